@@ -1,4 +1,3 @@
-using BrireTo.SDK.LorvaDex.Converter;
 using Newtonsoft.Json;
 using System;
 using System.Security.Cryptography;

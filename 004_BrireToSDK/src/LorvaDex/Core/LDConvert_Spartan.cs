@@ -3,14 +3,11 @@ using System.Runtime.InteropServices;
 using System.Linq;
 using System.Xml.Schema;
 using System.Reflection;
-using System.Windows.Forms;
 using Newtonsoft.Json;
 
 using BrireTo.SDK.LorvaDex.Legacy;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.TypeHelper;
 using BrireTo.SDK.LorvaDex.Utilities;
-using BrireTo.SDK.LorvaDex.FileHandlers;
 using BrireTo.SDK.LorvaDex.Exceptions;
 using BrireTo.SDK.LorvaDex.Extension;
 

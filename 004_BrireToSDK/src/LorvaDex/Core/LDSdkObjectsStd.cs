@@ -3,8 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MVVM;
-using BrireTo.SDK.LorvaDex.SessionLogging;
-using BrireTo.SDK.LorvaDex.SoundLevelMeter;
 
 #region String helper structs
 

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using BrireTo.SDK.LorvaDex.Constants;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BrireTo.SDK.LorvaDex.Constants;
 using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LorvaDex.Core

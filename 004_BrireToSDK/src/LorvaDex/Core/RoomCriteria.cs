@@ -1,4 +1,3 @@
-using BrireTo.SDK.LorvaDex.Constants;
 
 namespace BrireTo.SDK.LorvaDex.Core
 {

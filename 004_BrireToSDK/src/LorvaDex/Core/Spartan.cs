@@ -185,6 +185,7 @@ namespace BrireTo.SDK.LorvaDex.Core
         public ulong TimestampMs { get; set; }
         public uint? Tms { get; set; } = 0;
         public TimeHistoryFlags Flags { get; set; }
+        public bool peakOverloadFlag => Flags.HasFlag(TimeHistoryFlags.OVERLOAD);
         public List<float> X21MetricsList = new List<float>();
         public ListWithDefault<string> X21SpecialList = new ListWithDefault<string>("");
         public float[] Oba11 = new float[12];

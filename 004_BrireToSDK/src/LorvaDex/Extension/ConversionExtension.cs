@@ -1,11 +1,48 @@
 using BrireTo.SDK.LorvaDex.Core;
 using Newtonsoft.Json.Linq;
+using System;
 using System.Collections.Generic;
 
 namespace BrireTo.SDK.LorvaDex.Extension
 {
 	public static class ConversionExtension
 	{
+		/// <summary>
+		/// Converts the input to TOut: as it is when it already is one, to a JObject or JArray by
+		/// the rules below, and otherwise through its JSON value. False when it cannot.
+		/// </summary>
+		public static bool Convert<T1, TOut>(this T1 input, out TOut output)
+		{
+			output = default(TOut);
+			try
+			{
+				if (input == null)
+				{
+					return false;
+				}
+				if (input is TOut same)
+				{
+					output = same;
+					return true;
+				}
+				if (typeof(TOut) == typeof(JObject))
+				{
+					return ConvertToJObject(input, ref output);
+				}
+				if (typeof(TOut) == typeof(JArray))
+				{
+					return ConvertToJArray(input, ref output);
+				}
+				JToken token = input as JToken ?? JToken.FromObject(input);
+				output = token.ToObject<TOut>();
+				return true;
+			}
+			catch (Exception)
+			{
+				return false;
+			}
+		}
+
 		/// <summary>
 		/// Typed dictionaries are serialized as objects; a string, or any other input via ToString,
 		/// is parsed as JSON text and throws if it is not an object.

@@ -3,8 +3,12 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
 
-namespace BrireTo.SDK.LorvaDex.Extension
+namespace BrireTo.SDK.LorvaDex.Extension.MeterTypes
 {
+    /// <summary>
+    /// The earlier copy of the meter type checks in EnumExtensions, kept in its own namespace so
+    /// that calls through BrireTo.SDK.LorvaDex.Extension bind to EnumExtensions alone.
+    /// </summary>
     public static class MeterTypeExtensions
     {
         /// <summary>

@@ -294,7 +294,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 }
                 else if (model.Contains("730"))
                 {
-                    if (MeasSettings.Dos1Mode == DosMode.Dose)
+                    if (MeasSettings.Dos1Mode == DoseMode_t.Dose)
                     {
                         type = "Dose";
                     }

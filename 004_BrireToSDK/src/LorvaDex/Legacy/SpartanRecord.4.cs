@@ -12,7 +12,6 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MetaData;
 
-using BrireTo.SDK.LorvaDex.NoteData;
 using BrireTo.SDK.LorvaDex.Utilities;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
@@ -96,14 +95,14 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         ["UserDefinedName"] = SysSettings.UserDefinedName,
                         ["DeviceDescription"] = DeviceDesc,
                         ["Language"] = string.Format("{0}", SysSettings.Language),
-                        ["DecimalChar"] = SysSettings.DecimalChar == DecimalChar_t.PERIOD ? LDStrings.Properties.Resources.GIDS_decimalPoint : LDStrings.Properties.Resources.GIDS_comma,
+                        ["DecimalChar"] = SysSettings.DecimalChar == DecimalFormat.PERIOD ? LDStrings.Properties.Resources.GIDS_decimalPoint : LDStrings.Properties.Resources.GIDS_comma,
                         ["AutoOffTime"] = string.Format("{0}",SysSettings.AutoOffTime),
                         ["CalLevel"] = string.Format("{0:F2}", SysSettings.CalLevel),
                         ["Overload"] = NFOverload,
                         ["dBReference"] = SysSettings.dBReference,
                         ["MicModel"] = SysSettings.MicModel,
                         ["MicSerial"] = SysSettings.MicSerial,
-                        ["CorrSelect"] = ((RICorrections)SysSettings.CorrSelect).GetDisplayString(includeSeparator: true),
+                        ["CorrSelect"] = ((CorrSelect)SysSettings.CorrSelect).GetLocalizedDisplayString(),
                         ["PreampType"] = PreampName,
                         ["PreampSerial"] = SysSettings.PreampSerial,
                         ["AutoStoreEnable"] = string.Format("{0}", SysSettings.AutoStoreEnable),

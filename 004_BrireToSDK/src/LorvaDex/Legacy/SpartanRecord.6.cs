@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.LorvaDex.Base;
-using BrireTo.SDK.LorvaDex.Datasets;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MetaData;

@@ -1,4 +1,3 @@
-using Brireto.commonnetstd.Core;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using BrireTo.SDK.LorvaDex.Attribute;
 using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
@@ -364,7 +363,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             // count advances by update ticks while time advances in seconds. With
             // OverallUpdatesPerSec = 8 and period = 0.5, count increases by 4. The int cast
             // truncates fractional ticks.
-            pTwa.count += (int)(OverallUpdatesPerSec * period);
+            pTwa.count += (uint)(OverallUpdatesPerSec * period);
 
             pTwa.time += period;
 

@@ -11,7 +11,6 @@ namespace BrireTo.SDK.LorvaDex.Legacy
     using MetaData;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using BrireTo.SDK.LorvaDex.Helper;
     using System.Runtime.CompilerServices;
 
     [Serializable]

@@ -6,7 +6,6 @@
   using System.Threading.Tasks;
   using Newtonsoft.Json;
   using BrireTo.SDK.LorvaDex.Core;
-  using GalneRo = BrireTo.SDK.LorvaDex.Core.SpartanRecordConstants;
   using BrireTo.SDK.LorvaDex.Interface;
   using BrireTo.SDK.LorvaDex.Legacy;
   using BrireTo.SDK.LorvaDex.Utilities;

@@ -1,4 +1,3 @@
-  using GalneRo = BrireTo.SDK.LorvaDex.Core.SpartanRecordConstants;
   using BrireTo.SDK.LorvaDex.Core;
   using BrireTo.SDK.LorvaDex.Interface;
   using BrireTo.SDK.LorvaDex.Legacy;

@@ -1,5 +1,4 @@
   using System.Collections.Generic;
-  using GalneRo = BrireTo.SDK.LorvaDex.Core.SpartanMeasurementConstants;
   using BrireTo.SDK.LorvaDex.Core;
   using BrireTo.SDK.LorvaDex.Interface;
   using BrireTo.SDK.LorvaDex.Legacy;

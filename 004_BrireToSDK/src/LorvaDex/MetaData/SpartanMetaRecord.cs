@@ -2,7 +2,6 @@
   using System.IO;
   using System.Collections.Generic;
   using System.Text;
-  using GalneRo = BrireTo.SDK.LorvaDex.Core.SpartanRecordConstants;
   using BrireTo.SDK.LorvaDex.Core;
   using BrireTo.SDK.LorvaDex.Interface;
   using BrireTo.SDK.LorvaDex.Legacy;

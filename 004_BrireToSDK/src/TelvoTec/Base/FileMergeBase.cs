@@ -2,7 +2,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
-using BrireTo.SDK.LorvaDex.Core.Logging;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.ZennoFenStd;

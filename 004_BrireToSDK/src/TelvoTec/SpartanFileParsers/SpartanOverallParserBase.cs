@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.Legacy;
-using BrireTo.SDK.TelvoTec.Common.Helper;
 using BrireTo.SDK.TelvoTec.Utilities;
 
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
@@ -27,9 +26,9 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             }
 
             // Maybe counts as enabled; only an explicit No leaves the bit clear.
-            if (dataRec.MeasSettings.OBAEnable != TriState.No)
+            if ((int)dataRec.MeasSettings.OBAEnable != (int)TriState.No)
                 dataRec.Options[0] |= (uint) SpartanOptionId.OBARecording;
-            if (dataRec.MeasSettings.EventSoundRecEnable != TriState.No)
+            if ((int)dataRec.MeasSettings.EventSoundRecEnable != (int)TriState.No)
                 dataRec.Options[0] |= (uint) SpartanOptionId.EventSoundRecording;
         }
 

@@ -22,7 +22,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
         #region Public Interface
 
-        public override (ParseResult parseResult, ParseError overallParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             var parseResult = ParseResult.NoResult;
             var overallParseError = ParseError.None;

@@ -20,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// Returns Success only when all five sections pass; parseFlags carries one bit per failed
         /// section. A record that is not a SpartanRecord yields NoResult with no flags.
         /// </summary>
-        public override (ParseResult parseResult, ParseError parseFlags) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult tempResult = ParseResult.NoResult;
             ParseError parseError = ParseError.None;
@@ -60,7 +60,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && dataFile.deviceInfoHeader.length > 0
                     && Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(DeviceInfoSpartanV1_t))) == dataFile.deviceInfoFooter.crc)
                 {
-                    tsRecord.DeviceInfo = dataFile.deviceInfo;
+                    tsRecord.DeviceInfo = (DeviceInfoSpartan_t)dataFile.deviceInfo;
                     tsRecord.Model = dataFile.deviceInfo.Model;
                     tsRecord.MeterType = LDConvert.GetMeterTypeFromModel(tsRecord.Model);
                     tsRecord.SerialNumber = dataFile.deviceInfo.SerialNumber;
@@ -82,7 +82,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && dataFile.systemSettingsHeader.length > 0
                     && Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(SysSettingsSpartanNoAdmin_t))) == dataFile.systemSettingsFooter.crc)
                 {
-                    tsRecord.SysSettings = dataFile.systemSettings;
+                    tsRecord.SysSettings = (SysSettingsSpartan_t)dataFile.systemSettings;
                     passedCountCheck++;
                 }
                 else
@@ -97,7 +97,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && dataFile.measurementSettingsHeader.length > 0
                     && Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(MeasSettingsSpartanV1_t))) == dataFile.measurementSettingsFooter.crc)
                 {
-                    tsRecord.MeasSettings = dataFile.measurementSettings;  // super important
+                    tsRecord.MeasSettings = (MeasSettingsSpartan_t)dataFile.measurementSettings;  // super important
                     passedCountCheck++;
                 }
                 else
@@ -120,7 +120,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && dataFile.overallDataHeader.length > 0
                     && Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(OverallDataSpartanv1_t))) == dataFile.overallDataFooter.crc)
                 {
-                    tsRecord.AssignPropertiesFromStruct(dataFile.overallData);
+                    tsRecord.AssignPropertiesFromStruct((OverallDataSpartan_t)dataFile.overallData);
                     passedCountCheck++;
                 }
                 else

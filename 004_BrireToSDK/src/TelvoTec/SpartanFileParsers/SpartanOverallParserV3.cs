@@ -20,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// Same contract as the TimeHist2 parser; error bits are set through SetParseErrors from a
         /// per-section validity flag.
         /// </summary>
-        public override (ParseResult parseResult, ParseError parseFlags) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult tempResult = ParseResult.NoResult;
             ParseError parseError = ParseError.None;
@@ -62,7 +62,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     // and raises the DeviceInfo flag.
                     if (Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(DeviceInfoSpartanV1_t))) == dataFile.deviceInfoFooter.crc)
                     {
-                        tsRecord.DeviceInfo = dataFile.deviceInfo;
+                        tsRecord.DeviceInfo = (DeviceInfoSpartan_t)dataFile.deviceInfo;
                         tsRecord.Model = dataFile.deviceInfo.Model;
                         tsRecord.MeterType = LDConvert.GetMeterTypeFromModel(tsRecord.Model);
                         tsRecord.SerialNumber = dataFile.deviceInfo.SerialNumber;
@@ -83,7 +83,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && dataFile.systemSettingsHeader.length > 0
                     && Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(SysSettingsSpartanNoAdmin_t))) == dataFile.systemSettingsFooter.crc)
                 {
-                    tsRecord.SysSettings = dataFile.systemSettings;
+                    tsRecord.SysSettings = (SysSettingsSpartan_t)dataFile.systemSettings;
                     passedCountCheck++;
                     blockIsValid = true;
                 }
@@ -99,7 +99,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && dataFile.measurementSettingsHeader.length > 0
                     && Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(MeasSettingsSpartanV2_t))) == dataFile.measurementSettingsFooter.crc)
                 {
-                    tsRecord.MeasSettings = dataFile.measurementSettings;  // super important
+                    tsRecord.MeasSettings = (MeasSettingsSpartan_t)dataFile.measurementSettings;  // super important
                     passedCountCheck++;
                     blockIsValid = true;
                 }
@@ -121,7 +121,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && dataFile.overallDataHeader.length > 0
                     && Crc.Crc16(0, blockBytes, currentOffset, Marshal.SizeOf(typeof(OverallDataSpartanv1_t))) == dataFile.overallDataFooter.crc)
                 {
-                    tsRecord.AssignPropertiesFromStruct(dataFile.overallData);
+                    tsRecord.AssignPropertiesFromStruct((OverallDataSpartan_t)dataFile.overallData);
                     passedCountCheck++;
                     blockIsValid = true;
                 }

@@ -50,7 +50,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         ///  <item>PostCal data footer</item>
         /// </list>
         /// </remarks>
-        public override (ParseResult parseResult, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult parseResult = ParseResult.NoResult;
             ParseError parseError = ParseError.None;

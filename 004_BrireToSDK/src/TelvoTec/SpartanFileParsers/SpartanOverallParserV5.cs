@@ -62,7 +62,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 int validSections = 0;
                 // GetData - yes, we are doing it this way because we can't guareantee the memory is going to be contigous between
                 //  these is over an 8 year span and there is no gaurantee that they aren't separated by large chunks of null data
-                OverallDataFileSpartanV5_t fileData = TaldeFen.ByteArrayToStruct<OverallDataFileSpartanV5_t>(byteArray, 0);
+                OverallDataFileSpartanV5_t fileData = LDConvert.ByteArrayToStruct<OverallDataFileSpartanV5_t>(byteArray, 0);
                 // The file name is taken before any block check, so it is set even when every
                 // block later fails.
                 m730Rec.DataFileName = fileData.fileHeader.name;
@@ -82,7 +82,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     {
                         m730Rec.DeviceInfo = (DeviceInfoSpartan_t)fileData.deviceInfo;
                         m730Rec.Model = fileData.deviceInfo.Model;
-                        m730Rec.MeterType = TaldeFen.GetMeterTypeFromModel(m730Rec.Model);
+                        m730Rec.MeterType = LDConvert.GetMeterTypeFromModel(m730Rec.Model);
                         m730Rec.SerialNumber = fileData.deviceInfo.SerialNumber;
                         m730Rec.FwVersion = fileData.deviceInfo.FWVersion;
                         validSections++;

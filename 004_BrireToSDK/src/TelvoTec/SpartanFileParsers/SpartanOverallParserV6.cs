@@ -19,7 +19,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 		/// Returns Success when all eight pass, ParseError when some pass, and CriticalError when
 		/// none pass. When the record is not a SpartanRecord, it returns NoResult with no errors.
 		/// </summary>
-		public override (ParseResult result, ParseError errors) Parse(Stream source,SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse(Stream source,SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			ParseResult        result   = ParseResult.NoResult;
 			ParseError         errors   = ParseError.None;

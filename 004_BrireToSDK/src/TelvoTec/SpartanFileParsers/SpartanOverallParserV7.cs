@@ -12,7 +12,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     [FileSection(Section = SpartanFileBlock.Overall)]
     public class SpartanOverallParserV7 : SpartanOverallParserBase
     {
-        public override (ParseResult parseResult, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             var parseResult = ParseResult.NoResult;
             var parseError = ParseError.None;

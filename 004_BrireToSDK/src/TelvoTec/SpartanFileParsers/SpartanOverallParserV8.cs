@@ -36,7 +36,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// <param name="manifestEntry">Manifest entry for this block. Start offset and length are important</param>
         /// <param name="record">The record where we will store the information we read</param>
         /// <returns>Whether or not the method succeeded</returns>
-        public override (ParseResult Result, ParseError ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             _blockVersion = blockVersion;
             // Versions below Overall8, and Overall738, use the older layouts. The overall,

@@ -13,7 +13,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     [FileSection(Section = SpartanFileBlock.SessionLog)]
     public class SpartanSessionLogParser : SpartanRecordParser
     {
-        public override (ParseResult result, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             var result = ParseResult.Success;
             var error = ParseError.None;

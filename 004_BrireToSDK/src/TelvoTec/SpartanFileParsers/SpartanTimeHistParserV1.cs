@@ -15,7 +15,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     [FileSection(Section = SpartanFileBlock.TimeHistory)]
     public class SpartanTimeHistParserV1 : SpartanRecordParser
     {
-        public override (ParseResult result, ParseError error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             var result = ParseResult.NoResult;
             var error = ParseError.None;

@@ -28,7 +28,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// <param name="manifestEntry">Manifest entry to parse</param>
         /// <param name="record">Spartan record which will be populated by this parser</param>
         /// <returns>Value tuple consisting of parse result and parse error</returns>
-        public override (ParseResult ParseResult, ParseError ParseError) Parse(
+        public override (ParseResult, ParseError) Parse(
             Stream source,
             SpartanFileBlockVersion blockVersion,
             ManifestEntrySpartan_t manifestEntry,
@@ -155,7 +155,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                         TimeHistoryMetricFlags_B2.None,
                                         TimeHistoryMetricFlags_B3.None,
                                         TimeHistoryMetricFlags_B4.None,
-                                        blockVersion: SpartanFileBlockVersion.TimeHist2);
+                                        fileVersion: SpartanFileBlockVersion.TimeHist2);
 
                                     spartanRecord.MetricMetaMapping = mapping;
                                     twa3index = mapping.FindIndex(m => m.Id == MetricId.TWA3);

@@ -27,7 +27,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// <param name="manifestEntry">Manifest entry to parse</param>
         /// <param name="record">Spartan record which will be populated by this parser</param>
         /// <returns>Value tuple consisting of parse result and parse error</returns>
-        public override (ParseResult ParseResult, ParseError ParseError) Parse(
+        public override (ParseResult, ParseError) Parse(
             Stream source,
             SpartanFileBlockVersion blockVersion,
             ManifestEntrySpartan_t manifestEntry,
@@ -196,8 +196,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                                         TimeHistoryMetricFlags_B2.None,
                                         TimeHistoryMetricFlags_B3.None,
                                         TimeHistoryMetricFlags_B4.None,
-                                        useHighDo: (overheadData.period < 0),
-                                        blockVersion: SpartanFileBlockVersion.TimeHist3);
+                                        tmsEnabled: (overheadData.period < 0),
+                                        fileVersion: SpartanFileBlockVersion.TimeHist3);
                                     spartanRecord.MetricMetaMapping = mapping;
                                     twa3index = mapping.FindIndex(m => m.Id == MetricId.TWA3);
                                     // FindIndex gives -1 when the metric is absent.

@@ -1,4 +1,3 @@
-using BrireTo.SDK.LorvaDex.Data;
 using BrireTo.SDK.LorvaDex.Legacy;
 
 namespace BrireTo.SDK.LorvaDex.Core.ReportGen

@@ -1,0 +1,14 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Core
+{
+    /// <summary>
+    /// Field type of a marshalled settings struct: the underlying type stays int (4 bytes), and the by-name
+    /// conversions between struct versions unbox the value as int.
+    /// The value indexes the detectors; 3 is linear (SpartanInterval).
+    /// </summary>
+    public enum DetectorSelect_t
+    {
+        DETECTOR_LINEAR = 3
+    }
+}

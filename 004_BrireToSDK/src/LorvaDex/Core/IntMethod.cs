@@ -1,0 +1,10 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Core
+{
+    public enum IntMethod
+    {
+        None,
+        Single
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Core
+{
+    public enum MinMax
+    {
+    }
+}

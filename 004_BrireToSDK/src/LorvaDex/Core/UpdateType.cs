@@ -1,0 +1,11 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Core
+{
+    public enum UpdateType
+    {
+        Firmware,
+        Options,
+        IntEt
+    }
+}

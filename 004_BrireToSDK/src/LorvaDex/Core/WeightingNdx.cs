@@ -1,0 +1,11 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Core
+{
+    public enum WeightingNdx
+    {
+        A,
+        C,
+        Z
+    }
+}

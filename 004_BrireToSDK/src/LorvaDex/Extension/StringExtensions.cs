@@ -1,0 +1,39 @@
+using System;
+using System.Text;
+using BrireTo.SDK.LorvaDex.Core;
+
+namespace BrireTo.SDK.LorvaDex.Extension
+{
+    public static class StringExtensions
+    {
+        /// <summary>
+        /// The message on a new line after the text; the message alone when the text is empty.
+        /// </summary>
+        public static string AppendMessage(this string text, string message)
+        {
+            return string.IsNullOrEmpty(text) ? message : text + Environment.NewLine + message;
+        }
+
+        /// <summary>
+        /// The text as UTF-8 bytes.
+        /// </summary>
+        public static byte[] StringToByteArray(this string text)
+        {
+            return Encoding.UTF8.GetBytes(text);
+        }
+
+        /// <summary>
+        /// Compares firmware versions such as "04.9.2P2" number by number; missing numbers count
+        /// as 0.
+        /// </summary>
+        public static bool VersionGreaterOrEqualTo(this string version, string other)
+        {
+            return CompareVersions.SpartanCompareVersions(version, other) >= 0;
+        }
+
+        public static bool VersionGreaterOrEqualTo(this string version, uint major, uint minor, uint build, uint revision)
+        {
+            return CompareVersions.Compare(CompareVersions.Numbers(version), new ulong[] { major, minor, build, revision }) >= 0;
+        }
+    }
+}

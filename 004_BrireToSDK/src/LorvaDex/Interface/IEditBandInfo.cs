@@ -1,0 +1,7 @@
+namespace BrireTo.SDK.LorvaDex.Interface
+{
+    public interface IEditBandInfo
+    {
+        int Id { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+using Newtonsoft.Json.Linq;
+
+namespace BrireTo.SDK.LorvaDex.Interface
+{
+    public interface IJsonResponse : IRawResponse
+    {
+        JToken Json { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace BrireTo.SDK.LorvaDex.Interface
+{
+    public interface ISoundRecordInfo : IMetaBlockInfo
+    {
+    }
+}

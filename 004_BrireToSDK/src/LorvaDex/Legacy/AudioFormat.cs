@@ -1,0 +1,11 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Legacy
+{
+    public enum AudioFormat
+    {
+        Unknown,
+        Wave,
+        Ogg
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace BrireTo.SDK.LorvaDex.Legacy
+{
+    public enum CalibrationType
+    {
+        Normal,
+        CalCheck
+    }
+}
