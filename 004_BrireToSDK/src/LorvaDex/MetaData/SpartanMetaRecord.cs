@@ -253,6 +253,10 @@
 
               WriteStartTag(stream);
 
+              // A record made here, not read from a file, is stamped with this version, so that
+              // reading it back does not take it for an old record whose edit bands need moving.
+              Version = Version ?? AppVersion;
+
               writer.Serialize(sw, this);
               // The flush must come before the end tag is written, because stream.Position counts
               // only the bytes that have reached the stream.
