@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Runtime.InteropServices;
 
-namespace BrireTo.SDK.LDDialogServiceStd.Core
+namespace BrireTo.SDK.LDDialogServiceStd
 {
     [ComVisible(true)]
     public enum LDMessageBoxButton
