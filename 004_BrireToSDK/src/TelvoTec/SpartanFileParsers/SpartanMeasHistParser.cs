@@ -12,7 +12,6 @@ using Path = System.IO.Path;
 namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 {
     [FileSection(Section = SpartanFileBlock.MeasHist)]
-    [FileVersion(Version = SpartanFileBlockVersion.TimeHist2)]
     [FileVersion(Version = SpartanFileBlockVersion.TimeHist3)]
     [FileVersion(Version = SpartanFileBlockVersion.TimeHist4)]
 

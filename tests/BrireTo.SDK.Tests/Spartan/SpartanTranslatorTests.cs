@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Linq;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.TelvoTec;
+using BrireTo.SDK.TelvoTec.Utilities;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BrireTo.SDK.Tests.Spartan
+{
+    public class SpartanTranslatorTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "spartan-" + Guid.NewGuid());
+
+        public SpartanTranslatorTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private static SpartanRecord Translate(string path, out ServiceResponse response)
+        {
+            var result = new SpartanTranslator().TranslateFileComplete(path);
+            response = result.Item1.Response;
+            Assert.True(result.Item1.Response == ServiceResponse.Success, result.Item1.Message + " " + string.Join("; ", result.Item2.RecordList.SelectMany(r => r.Record.Issues)));
+            return (SpartanRecord)result.Item2.RecordList.Single().Record;
+        }
+
+        private static void AssertHoldsTheWrittenMeasurement(SpartanRecord rec)
+        {
+            Assert.Equal("12345", rec.SerialNumber);
+            Assert.Equal(MeterType.M821, rec.MeterType);
+            Assert.Equal(SpartanTestFolder.Start, rec.StartTimeSeconds);
+            Assert.Equal(SpartanTestFolder.RunTime, rec.RunTimeSeconds);
+            Assert.Equal(SpartanTestFolder.LAeq, rec.LAeq, 2);
+            Assert.Equal(SpartanTestFolder.LCeq, rec.LCeq, 2);
+            Assert.Equal(SpartanTestFolder.LApk, rec.LApk, 2);
+            Assert.Equal(114f, rec.PreCal.cal_level);
+            Assert.Equal(85.5f, rec.LnData.lnData[0]);
+            Assert.Equal(new[] { SpartanSLogType.Run, SpartanSLogType.Stop }, rec.SessionLog.Select(e => e.TypeId));
+            Assert.Equal(new[] { "first note", "second note" }, rec.Notes);
+            Assert.Equal(SpartanTestFolder.ThLAeq, rec.TimeHistory.Select(t => t.Laeq));
+            Assert.Equal(new ulong[] { 1700000000000, 1700000001000, 1700000002000 }, rec.TimeHistory.Select(t => t.TimestampMs));
+            var audio = new MemoryStream();
+            rec.SoundRecords.Single().DataStream.CopyTo(audio);
+            Assert.Equal(SpartanTestFolder.Wave(Path.GetTempPath()), audio.ToArray());
+        }
+
+        [Fact]
+        public void TranslatesAFileIntoARecordHoldingItsSections()
+        {
+            string file = SpartanTestFolder.WriteFile(_dir, "23111401.ld7");
+
+            SpartanRecord rec = Translate(file, out _);
+
+            Assert.Equal("23111401.ld7", rec.DataFileName);
+            AssertHoldsTheWrittenMeasurement(rec);
+        }
+
+        [Fact]
+        public void TranslatesAnUnpackedFolderAsAFile()
+        {
+            string folder = SpartanTestFolder.Write(_dir, "23111402.ld7");
+
+            AssertHoldsTheWrittenMeasurement(Translate(folder, out _));
+        }
+
+        [Fact]
+        public void FileSplitIntoAFolderPacksBackToTheSameRecord()
+        {
+            string file = SpartanTestFolder.WriteFile(_dir, "23111403.ld7");
+            string split = Path.Combine(_dir, "split");
+
+            var reply = new SpartanTranslator().FileToDirectory(file, split);
+            Assert.Equal(ServiceResponse.Success, reply.Item1.Response);
+            string folder = Path.Combine(split, "23111403.ld7");
+            Assert.True(File.Exists(Path.Combine(folder, "OVERALL.BIN")));
+            Assert.True(File.Exists(Path.Combine(folder, "SREC1.wav")));
+
+            string packed = Path.Combine(_dir, "packed.ld7");
+            Assert.True(SpartanDirectoryToFile.TranslateDirectory(folder, packed));
+            AssertHoldsTheWrittenMeasurement(Translate(packed, out _));
+        }
+
+        [Fact]
+        public void BadManifestCrcGivesTheFailingReply()
+        {
+            string file = SpartanTestFolder.WriteFile(_dir, "23111404.ld7");
+            byte[] bytes = File.ReadAllBytes(file);
+            // The first manifest entry's start offset: covered by the manifest CRC.
+            bytes[48] ^= 0xFF;
+            File.WriteAllBytes(file, bytes);
+
+            var result = new SpartanTranslator().TranslateFileComplete(file);
+
+            Assert.Equal(ServiceResponse.TranslationFail, result.Item1.Response);
+            Assert.Empty(result.Item2.RecordList);
+        }
+
+        [Fact]
+        public void MetaSidecarIsAppliedWrittenIntoTheFileAndCleared()
+        {
+            string file = SpartanTestFolder.WriteFile(_dir, "23111405.ld7");
+            long length = new FileInfo(file).Length;
+            string meta = Path.ChangeExtension(file, ".meta");
+            File.WriteAllText(meta, new JObject { ["User"] = "Dana", ["Location"] = "Roof", ["Model"] = "821", ["SerialNumber"] = "12345" }.ToString());
+
+            SpartanRecord rec = Translate(file, out _);
+
+            Assert.Equal("Dana", rec.User);
+            Assert.Equal("Roof", rec.Location);
+            Assert.False(File.Exists(meta));
+            Assert.True(new FileInfo(file).Length > length);
+            Assert.Equal("Dana", Translate(file, out _).User);
+
+            Assert.True(new SpartanTranslator().ClearExistingMetadata(file));
+            Assert.Equal(length, new FileInfo(file).Length);
+        }
+    }
+}
