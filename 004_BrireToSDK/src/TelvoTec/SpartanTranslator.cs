@@ -625,8 +625,9 @@ namespace BrireTo.SDK.TelvoTec
                                 {
                                     //write sound records
                                     long soundEnd = (long)dataRec.FileManifest.soundRecordsManifestEntry.startOffset + dataRec.FileManifest.soundRecordsManifestEntry.length;
-                                    // The first sound header is read at the stream's current
-                                    // position, not at soundRecordsManifestEntry.startOffset.
+                                    // The first sound header is read at the start of the sound
+                                    // section, which the writes above have moved away from.
+                                    fs.Seek(dataRec.FileManifest.soundRecordsManifestEntry.startOffset, SeekOrigin.Begin);
                                     var sounds = fs.ReadStruct<FileInfoHeaderSpartan_t>();
                                     var record_parser = new SpartanRecordParser();
                                     var lastIndex = 0;

@@ -117,8 +117,12 @@ namespace BrireTo.SDK.Tests.Spartan
             Assert.Equal("Roof", rec.Location);
             Assert.False(File.Exists(meta));
             Assert.True(new FileInfo(file).Length > length);
-            Assert.Equal("Dana", Translate(file, out _).User);
+            SpartanRecord again = Translate(file, out _);
+            Assert.Equal("Dana", again.User);
 
+            // The sound records read the file through streams of their own, which a caller closes
+            // when done with the records.
+            rec.SoundRecords.Concat(again.SoundRecords).ToList().ForEach(s => s.DataStream.Dispose());
             Assert.True(new SpartanTranslator().ClearExistingMetadata(file));
             Assert.Equal(length, new FileInfo(file).Length);
         }
