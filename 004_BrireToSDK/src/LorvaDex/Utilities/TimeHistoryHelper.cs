@@ -205,11 +205,9 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
             var skipThreshold = rec.SkipThreshold;
 
-            // freqsObs still holds the value from the last set, so each AddOba call gets the
-            // divisor of the final set.
             for (i = 0; i < numObas; i++)
             {
-                chartData?.AddOba(heatData[i], i, skipThreshold, freqsObs);
+                chartData?.AddOba(heatData[i], i, skipThreshold, heatSeries[i].isOba13 ? ThirdFreqs.Length : FullFreqs.Length);
             }
         }
     }

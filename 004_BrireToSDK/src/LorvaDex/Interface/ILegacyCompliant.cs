@@ -1,0 +1,10 @@
+namespace BrireTo.SDK.LorvaDex.Interface
+{
+    /// <summary>
+    /// A bridge target that carries a header for older pages.
+    /// </summary>
+    public interface ILegacyCompliant
+    {
+        string Header { get; }
+    }
+}
