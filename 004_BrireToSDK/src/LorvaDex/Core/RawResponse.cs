@@ -112,8 +112,9 @@ namespace BrireTo.SDK.LorvaDex.Core
         }
 
         /// <summary>
-        /// Strips a trailing check block only when the last '*' is exactly the fourth to last
-        /// character. For example, "{...}*1A\n" is trimmed to "{...}*1A" and then cut to "{...}".
+        /// Strips a trailing check block only when the last '*' is exactly the third to last
+        /// character of the trimmed text. For example, "{...}*1A\n" is trimmed to "{...}*1A" and
+        /// then cut to "{...}".
         /// Null input returns null.
         /// </summary>
         public string TruncateAtCheckChar(string data)
@@ -125,10 +126,10 @@ namespace BrireTo.SDK.LorvaDex.Core
                 if (!string.IsNullOrEmpty(result) && result.Length >= 4)
                 {
                     // regex can't search for '*' smartly, do it manually
-                    int shouldBeIndex = result.Length - 4;
+                    int shouldBeIndex = result.Length - 3;
                     int lastIndex = result.LastIndexOf("*", StringComparison.InvariantCulture);
 
-                    // By convention the '*' is the fourth to last character
+                    // By convention the '*' is the third to last character once trimmed
                     if (lastIndex == shouldBeIndex && lastIndex >= 0)
                     {
                         // Remove it and everything after it
@@ -228,14 +229,15 @@ namespace BrireTo.SDK.LorvaDex.Core
         }
 
         /// <summary>
-        /// The new response copies status and Data from this instance and then replaces Json with
-        /// the freshly parsed token.
+        /// Parses first, so the new response carries the status and messages of the parse along
+        /// with Data and the freshly parsed token.
         /// </summary>
         public JsonResponse JsonResponseFromRawResponse(JsonSanitization sanitization)
         {
+            var json = ConvertRawDataToJson(sanitization);
             return new JsonResponse(this)
             {
-                Json = ConvertRawDataToJson(sanitization)
+                Json = json
             };
         }
 

@@ -4,6 +4,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 
@@ -26,9 +27,9 @@ namespace BrireTo.SDK.LorvaDex.Extension
 		{
 			return Task.Run(async () =>
 			{
-				long length = source.Length;              // This is the file length of the file we are writing
-
 				long startPos = source.Position;          // keep our starting position in case it is not at the first position
+
+				long length = source.Length - startPos;   // This is the file length of the file we are writing
 
 				var blockIndex = 0;
 				var result = new JObject();
@@ -64,6 +65,7 @@ namespace BrireTo.SDK.LorvaDex.Extension
 							}
 
 							var tcs = new TaskCompletionSource<bool>();
+							int sentCount = 0;
 
 							// An empty file has no blocks, so nothing would ever complete the wait
 							// below.
@@ -114,9 +116,9 @@ namespace BrireTo.SDK.LorvaDex.Extension
 												}
 											}
 
-											// Completion is tied to the send of the highest block
-											// number, not to all sends finishing.
-											if (tempBlockIndex + 1 >= blockCount)		// When we finish the last block, then we signal done
+											// Done once every block's send has finished, whichever
+											// finishes last, so close never overtakes a block.
+											if (Interlocked.Increment(ref sentCount) >= blockCount)
 											{
 												tcs.SetResult(true);
 											}
