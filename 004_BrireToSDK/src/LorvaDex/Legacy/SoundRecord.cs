@@ -3,11 +3,6 @@ using System.IO;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Archive;
 using BrireTo.SDK.LorvaDex.Interface;
-using BrireTo.SDK.LorvaDex.SingleFile;
-using BrireTo.SDK.LorvaDex.Display;
-using BrireTo.SDK.LorvaDex.TimeClasses;
-using BrireTo.SDK.LorvaDex.Log;
-using BrireTo.SDK.LorvaDex.Communication;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
