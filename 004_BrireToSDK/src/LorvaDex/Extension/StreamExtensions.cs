@@ -45,5 +45,15 @@ namespace BrireTo.SDK.LorvaDex.Extension
             }
             return copied;
         }
+
+        /// <summary>
+        /// Reads up to count bytes from the stream's position: fewer when the stream ends first.
+        /// </summary>
+        public static byte[] ReadBytes(this Stream stream, int count)
+        {
+            var ms = new MemoryStream();
+            stream.CopyBytesTo(ms, count);
+            return ms.ToArray();
+        }
     }
 }

@@ -1,12 +1,10 @@
 using Newtonsoft.Json;
-using System.IO;
-using System.Runtime.Serialization.Formatters.Binary;
 
 namespace BrireTo.SDK.LorvaDex.Utilities
 {
 	/// <summary>
 	/// Provides a method for performing a deep copy of an object.
-	/// Binary Serialization is used to perform the copy, since a memberwise clone method does not copy "complex",
+	/// A JSON round trip is used to perform the copy, since a memberwise clone method does not copy "complex",
 	/// non-primitive members.
 	/// </summary>
 	public static class ObjectCopier
@@ -23,25 +21,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			T result = default(T);
 			if (source != null)
 			{
-				// Types marked serializable go through the binary formatter; all others fall back
-				// to a JSON round trip, which copies only what Newtonsoft.Json serializes.
-				if (typeof(T).IsSerializable)
-				{
-					using (Stream stream = new MemoryStream())
-					{
-						var formatter = new BinaryFormatter();
-						formatter.Serialize(stream, source);
-						// The stream must be rewound after writing or deserialization reads from
-						// the end.
-						stream.Seek(0, SeekOrigin.Begin);
-						result = (T)formatter.Deserialize(stream);
-					}
-				}
-				else
-				{
-					string temp = JsonConvert.SerializeObject(source);
-					result = JsonConvert.DeserializeObject<T>(temp);
-				}
+				// BinaryFormatter is gone from .NET, so every type takes the JSON round trip, which
+				// copies only what Newtonsoft.Json serializes.
+				string temp = JsonConvert.SerializeObject(source);
+				result = JsonConvert.DeserializeObject<T>(temp);
 			}
 
 			return result;
