@@ -76,7 +76,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             // folder, or a file that does not exist, gives null.
             if (!hasExistingValue)
             {
-                string fileName = Path.Combine(_folderName, reader.ReadAsString());
+                string fileName = Path.Combine(_folderName, (string)reader.Value);
 
                 if (IsInsideFolder(fileName) && _dataStoreProvider.Exists(fileName))
                 {
