@@ -64,6 +64,21 @@ namespace BrireTo.SDK.Tests.Spartan
         }
 
         [Fact]
+        public void BlockSelectionParsesOnlyTheChosenSections()
+        {
+            string file = SpartanTestFolder.WriteFile(_dir, "23111406.ld7");
+
+            var result = new SpartanTranslator().TranslateFileComplete(file, SpartanFileBlock.Overall | SpartanFileBlock.Note, 0, 1);
+
+            var rec = (SpartanRecord)result.Item2.RecordList.Single().Record;
+            Assert.Equal(SpartanTestFolder.LAeq, rec.LAeq, 2);
+            Assert.Equal(2, rec.Notes.Count);
+            Assert.Empty(rec.SessionLog);
+            Assert.Empty(rec.TimeHistory);
+            Assert.Empty(rec.SoundRecords);
+        }
+
+        [Fact]
         public void TranslatesAnUnpackedFolderAsAFile()
         {
             string folder = SpartanTestFolder.Write(_dir, "23111402.ld7");
