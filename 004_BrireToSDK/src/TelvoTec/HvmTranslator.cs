@@ -15,7 +15,7 @@ using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 namespace BrireTo.SDK.TelvoTec
 {
-    public class HvmTranslator :TranslatorBase, ILanteNor, IHvmTranslator
+    public abstract class HvmTranslator :TranslatorBase, ILanteNor, IHvmTranslator
     {
         protected readonly int SetupSize = 56;
         protected readonly int RunTimeSize = 8;
@@ -31,6 +31,20 @@ namespace BrireTo.SDK.TelvoTec
         protected string MachineName = Environment.MachineName;
         protected DateTime prevRecEndTime = DateTime.MinValue;
         protected int FileVersionOffset = 0;
+
+        /// <summary>
+        /// Translates the file without merging its records.
+        /// </summary>
+        public override Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName)
+        {
+            return TranslateFileComplete(fileName, false);
+        }
+
+        /// <summary>
+        /// Translates the file; with autoMerge, records that follow each other in time are folded
+        /// into one.
+        /// </summary>
+        public abstract Tuple<ServiceReply, IDataFileInfo> TranslateFileComplete(string fileName, bool autoMerge);
 
         public override GeneralInfo ReadMetaData(ILDRecord record, string filename)
         {
@@ -76,7 +90,7 @@ namespace BrireTo.SDK.TelvoTec
         /// A(8) is the largest weighted axis value scaled to eight hours: k * Aeq * sqrt(T /
         /// 28800). With X Aeq 0.5, k 1.4 and T 7200 s: 1.4 * 0.5 * 0.5 = 0.35.
         /// </summary>
-        protected float GetA8ForWholeBody(HvmRecord record, uint A8RunTime)
+        protected float GetA8ForWholeBody(HvmRecord record, int A8RunTime)
         {
             var maxRms = 0.0;
             for (var i = 0; i < 3; i++)
@@ -92,6 +106,23 @@ namespace BrireTo.SDK.TelvoTec
 
             // Computed in m/s² and converted for the record only after the maximum is chosen.
             return ((float)maxRms).FromMps2(record);
+        }
+
+        /// <summary>
+        /// A level in m/s² in the record's units. ticks is the time stamp of the time history slot
+        /// the level belongs to (none for the summary levels).
+        /// </summary>
+        protected float ConvertUnitsFromMps2(float value, HvmRecord record, long ticks = 0)
+        {
+            return value.FromMps2(record);
+        }
+
+        /// <summary>
+        /// A level in the units given (not integrated) in m/s².
+        /// </summary>
+        protected double ConvertToMpss(float value, ReferenceLevel dbRef, HvmUnits units)
+        {
+            return ((double)value).FromSpecifiedUnitsToMpS2(units, dbRef, IntMethod.None);
         }
 
         /// <summary>
