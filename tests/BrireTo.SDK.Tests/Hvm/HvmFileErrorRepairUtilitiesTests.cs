@@ -13,7 +13,7 @@ namespace BrireTo.SDK.Tests.Hvm
 
         [Theory]
         [InlineData(1)]        // read whole
-        [InlineData(40000)]    // over 1 MiB: streamed line by line
+        [InlineData(50000)]    // 1.2 MB, over 1 MiB: streamed line by line
         public void ProcessFileReplacesTheInfinitySign(int lines)
         {
             string src = Path.Combine(_dir, "in.txt"), dest = Path.Combine(_dir, "out.txt");
