@@ -28,6 +28,9 @@ namespace BrireTo.SDK.Example
                 case TranslateType.Spartan:
                     result = new SpartanTranslator().TranslateFileComplete(args[0]);
                     break;
+                case TranslateType.Hvm100:
+                    result = new Hvm100Translator().TranslateFileComplete(args[0]);
+                    break;
                 default:
                     Console.Error.WriteLine($"No translator for [{args[0]}]");
                     return 2;
@@ -47,6 +50,8 @@ namespace BrireTo.SDK.Example
             {
                 case SpartanRecord spartan:
                     return spartan.GetOverallDataJson();
+                case HvmRecord hvm:
+                    return JObject.FromObject(hvm);
                 default:
                     return null;
             }
