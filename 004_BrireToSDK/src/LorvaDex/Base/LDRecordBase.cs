@@ -193,6 +193,19 @@ namespace BrireTo.SDK.LorvaDex.Base
         /// </summary>
         public virtual void SetPreampName() { }
 
+        /// <summary>
+        /// Records without room acoustics have none to give.
+        /// </summary>
+        public virtual bool IsRoomAcousticsAvailable()
+        {
+            return false;
+        }
+
+        public virtual JObject GetRoomsDataAsJson()
+        {
+            return null;
+        }
+
         public virtual string GetMicrophoneInfo()
         {
             throw new NotImplementedException();

@@ -35,7 +35,7 @@ namespace BrireTo.SDK.LorvaDex.Base
             return false;
         }
 
-        public virtual bool IsRoomAcousticsAvailable()
+        public override bool IsRoomAcousticsAvailable()
         {
             return false;
         }
@@ -60,7 +60,7 @@ namespace BrireTo.SDK.LorvaDex.Base
             return false;
         }
 
-        public virtual JObject GetRoomsDataAsJson()
+        public override JObject GetRoomsDataAsJson()
         {
             return GetRoomsDataAsJson(null);
         }

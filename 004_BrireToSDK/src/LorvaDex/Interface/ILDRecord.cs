@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
+using Newtonsoft.Json.Linq;
 
 namespace BrireTo.SDK.LorvaDex.Interface
 {
@@ -56,5 +57,9 @@ namespace BrireTo.SDK.LorvaDex.Interface
         string GetMicrophoneInfo();
 
         Calibration GetPreCalData(bool skipSessionLog = false);
+
+        bool IsRoomAcousticsAvailable();
+
+        JObject GetRoomsDataAsJson();
     }
 }

@@ -84,7 +84,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			_fullPath = Path.GetFullPath(fullPath);
 			Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
 			// Backslashes and colons are replaced because they are not allowed in a mutex name.
-			_storeMutex = LDMutexFactory.GetMutex(createdNew: false, "mtx" + fullPath.Replace('\\', '-').Replace(':', '='), out var _);
+			_storeMutex = LDMutexFactory.GetMutex(initiallyOwned: false, "mtx" + fullPath.Replace('\\', '-').Replace(':', '='), out var _);
 		}
 
 		public string Read()
@@ -263,9 +263,9 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			}
 			finally
 			{
-				// A new mutex is built for the current path, which may have changed. The old one
-				// is then released and disposed.
-				_storeMutex = new Mutex(initiallyOwned: false, "mtx" + _fullPath.Replace('\\', '-').Replace(':', '='), out var _);
+				// A new mutex is built for the current path, which may have changed, the same way
+				// as in the constructor. The old one is then released and disposed.
+				_storeMutex = LDMutexFactory.GetMutex(initiallyOwned: false, "mtx" + _fullPath.Replace('\\', '-').Replace(':', '='), out var _);
 				sm.ReleaseMutex();
 				sm.Dispose();
 			}

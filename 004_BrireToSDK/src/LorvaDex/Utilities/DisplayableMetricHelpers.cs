@@ -65,7 +65,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 				select p)
 			{
 				DisplayableMetricAttribute customAttribute = item.GetCustomAttribute<DisplayableMetricAttribute>();
-				string displayString = item.GetLocalizedDisplayString(useFullString: true);
+				string displayString = item.GetLocalizedDisplayString(fallBackToFieldName: true);
 				// An attribute that lists no modes applies the metric to every mode key in the
 				// map.
 				bool flag = customAttribute.GetModes<T>() == null || !customAttribute.GetModes<T>().Any();

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using BrireTo.SDK.LorvaDex.Extensions;
 using static System.Environment;
 
 namespace BrireTo.SDK.LorvaDex.Utilities

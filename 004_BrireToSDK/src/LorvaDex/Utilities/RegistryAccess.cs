@@ -1,6 +1,9 @@
 using GalaSoft.MvvmLight.Ioc;
 using GalaSoft.MvvmLight.Messaging;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
+using Newtonsoft.Json.Linq;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -16,6 +19,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
     /// </summary>
     public sealed class RegistryAccess : IPersistenceManager
     {
+        /// <summary>
+        /// Raised after this instance writes or deletes options.
+        /// </summary>
+        public event EventHandler<OptionChangeType> OptionsChanged;
+
         #region Singleton  
         /// <summary>
         /// Shared instance, created lazily from the command line on first access unless replaced
@@ -38,7 +46,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                     {
                         // Takes the argument after "--registry" as the base key; if the flag is
                         // last or absent, the default base path is used.
-                        var app  = LDEnvironment.CommandLineArgs.SkipWhile(arg => arg != "--registry").Skip(1).FirstOrDefault();
+                        var app  = LDEnvironmentLegacy.CommandLineArgs.SkipWhile(arg => arg != "--registry").Skip(1).FirstOrDefault();
                         if(String.IsNullOrEmpty(app))
                         _instance = new RegistryAccess();
                         else
@@ -113,9 +121,23 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 // Empty value names and null values are ignored, so no default value is written
                 // and no value is cleared by passing null.
                 if(!string.IsNullOrEmpty(valName))
-                    if(val != null) Registry.SetValue(key, valName, val);
+                    if(val != null)
+                    {
+                        Registry.SetValue(key, valName, val);
+                        var change = OptionChangeType.General;
+                        if (subKey == "Options" && valName == "ConfigFolder")
+                            change |= OptionChangeType.ConfigFolder;
+                        if (subKey == "Options" && valName == "DownloadFolder")
+                            change |= OptionChangeType.DataFolder;
+                        OptionsChanged?.Invoke(this, change);
+                    }
             }
             catch { }
+        }
+
+        public void Set<K, T>(string subKey, K valName, T val) where K : Enum
+        {
+            Set(subKey, valName.ToString(), val);
         }
         #endregion
 
@@ -138,6 +160,19 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 }
                 catch {/* Do now know how to handle */}
             return success;
+        }
+
+        public bool TryGet<K, T>(string subKey, K valName, out T result) where K : Enum
+        {
+            return TryGet(subKey, valName.ToString(), out result);
+        }
+
+        /// <summary>
+        /// Converts a value read from the registry to the type asked for.
+        /// </summary>
+        private bool Convert<T>(object val, out T result)
+        {
+            return val.Convert(out result);
         }
 
         public bool TryGetPath(string subKey, string valName, out string result)
@@ -226,6 +261,49 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 catch (Exception){/* Do now know how to handle */}
             return result;
         }
+
+        public T Get<K, T>(string subKey, K valName, T defVal) where K : Enum
+        {
+            return Get(subKey, valName.ToString(), defVal);
+        }
+
+        /// <summary>
+        /// The values and sub keys under the base key, sub keys as nested objects; empty when the
+        /// key cannot be read.
+        /// </summary>
+        public JObject ToJson()
+        {
+            var result = new JObject();
+            try
+            {
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(_keyBasePath))
+                {
+                    AddToJson(key, result);
+                }
+            }
+            catch { }
+            return result;
+        }
+
+        private static void AddToJson(RegistryKey key, JObject json)
+        {
+            if (key != null)
+            {
+                foreach (var name in key.GetValueNames())
+                {
+                    json[name] = JToken.FromObject(key.GetValue(name));
+                }
+                foreach (var name in key.GetSubKeyNames())
+                {
+                    var child = new JObject();
+                    using (RegistryKey subKey = key.OpenSubKey(name))
+                    {
+                        AddToJson(subKey, child);
+                    }
+                    json[name] = child;
+                }
+            }
+        }
         #endregion
 
         #region Public Cleanup Interface
@@ -246,6 +324,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 {
                     // Removes the whole tree; a missing key throws and is ignored.
                     Registry.CurrentUser.DeleteSubKeyTree(subSubKey);
+                    OptionsChanged?.Invoke(this, OptionChangeType.General);
                 }
                 catch
                 {
@@ -268,7 +347,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                     {
                         // Checked first because DeleteValue throws when the value does not exist.
                         if (subSubKey.GetValue(val, null) != null)
+                        {
                             subSubKey.DeleteValue(val);
+                            OptionsChanged?.Invoke(this, OptionChangeType.General);
+                        }
                         subSubKey.Close();
                     }
                 }

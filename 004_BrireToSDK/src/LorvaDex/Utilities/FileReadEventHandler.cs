@@ -1,0 +1,4 @@
+namespace BrireTo.SDK.LorvaDex.Utilities
+{
+    public delegate void FileReadEventHandler(object sender, FileReadEventArgs e);
+}
