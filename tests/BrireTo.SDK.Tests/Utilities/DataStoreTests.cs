@@ -1,0 +1,37 @@
+using System.IO;
+using System.Text;
+using BrireTo.SDK.LorvaDex.Utilities;
+using Xunit;
+
+namespace BrireTo.SDK.Tests.Utilities
+{
+    public class DataStoreTests
+    {
+        [Fact]
+        public void WritesReadsStreamsMovesAndDeletes()
+        {
+            using (var tmp = new TempFolder())
+            using (var store = tmp.Stores.Data("a.txt"))
+            {
+                Assert.Equal("", store.Read());
+                Assert.True(store.Write("one"));
+                Assert.Equal("one", store.Read());
+                using (var stream = store.GetStream(FileMode.Append, FileAccess.Write))
+                {
+                    stream.Write(Encoding.UTF8.GetBytes(" more"));
+                }
+                Assert.Equal("one more", tmp.Stores.Data("a.txt").Read());
+
+                tmp.Stores.Data("b.txt").Write("two");
+                Assert.True(store.Move("b.txt"));
+                Assert.Equal(Path.Combine(Path.GetDirectoryName(store.FullPath), "b.1.txt"), store.FullPath);
+                Assert.Equal("one more", store.Read());
+                Assert.Equal("two", tmp.Stores.Data("b.txt").Read());
+                Assert.False(tmp.Stores.Exists(tmp.Paths.Data("a.txt")));
+
+                store.Delete();
+                Assert.False(store.Exists());
+            }
+        }
+    }
+}
