@@ -1,17 +1,23 @@
-using System;
-using System.Diagnostics;
+using GalaSoft.MvvmLight.Ioc;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Extension;
+using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LorvaDex.Utilities
 {
     /// <summary>
-    /// The standard log that code without a log provider of its own writes to: each line goes to
-    /// the trace listeners, stamped with the time in the log format of LogProvider.
+    /// Static logging for callers that cannot take an ILogProvider: writes through the ILogProvider
+    /// registered in SimpleIoc, and writes nothing while none is registered.
     /// </summary>
-    public static partial class LogFileStd
+    public static class LogFileStd
     {
-        public static void WriteLog(string message)
+        public static void WriteLog(string msg, LogType type = LogType.GeneralLog, LogLevel logLevel = LogLevel.Critical,
+            LogOutputType writeOutput = LogOutputType.LogFile)
         {
-            Trace.WriteLine($"{DateTime.Now:yy-MM-dd HH:mm:ss.fff} {message}");
+            if (SimpleIoc.Default.TryGetInstance<ILogProvider>(out var logProvider))
+            {
+                logProvider.GetLog(type).Write(logLevel, msg, writeOutput);
+            }
         }
     }
 }
