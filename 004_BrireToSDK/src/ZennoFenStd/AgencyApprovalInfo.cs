@@ -77,6 +77,7 @@ namespace BrireTo.SDK.ZennoFenStd
                 var ag = agencyApproval.GetAgency(AgencyFirmwareVersion);
 
                 AgencyAcronym = Empty;
+                SealState = _rec.PTBInfo.sealState;
                 SealStateFlags = _rec.PTBInfo.sealStateFlags;
                 switch (ag)
                 {
@@ -85,8 +86,10 @@ namespace BrireTo.SDK.ZennoFenStd
                         // Sets the same bit that is read back as InvalidFirmware. It also makes
                         // SealStateFlags nonzero, which forces the seal to invalid below.
                         SealStateFlags |= 0x02;
+                        IsFirmwareApproved = false;
                         break;
                     default:
+                        IsFirmwareApproved = true;
                         // For example, PTB gives " - PTB". The leading separator is there so the
                         // text can be appended to another label.
                         AgencyAcronym = " - " + ag.ToString().ToUpper();
