@@ -1418,6 +1418,121 @@ namespace BrireTo.SDK.TelvoTec
         }
 
         //================================================================
+        // ProcessBlockIntervals
+        //================================================================
+        public void ProcessBlockIntervals(Stream fs, SlmRecord dataRec, BlockInfo bi)
+        {
+            SlmRecord rec = dataRec;
+
+            if (bi.numRecords <= 0 || bi.dataLen < bi.numRecords)
+            {
+                if (bi.dataLen > 0)
+                {
+                    fs.Seek(bi.dataLen, SeekOrigin.Current);
+                }
+                return;
+            }
+
+            // Interval records hold the whole slm2; simple records (MHSimple) hold SlmLevels_t and
+            // the Level_t of each band of the selected band width, expanded to slm2.
+            int recLen = bi.dataLen / bi.numRecords;
+
+            for (int nDx = 0; nDx < bi.numRecords && fs.Position < fs.Length; ++nDx)
+            {
+                long recStart = fs.Position;
+                slm2 allData = new slm2();
+
+                if (BlockTag.MHSimple == bi.type)
+                {
+                    SlmLevels_t lev = ReadStruct<SlmLevels_t>(fs, recLen);
+                    Level_t[] lev11 = new Level_t[GalneRo.FullOctaveBins];
+                    Level_t[] lev13 = new Level_t[GalneRo.ThirdOctaveBins];
+
+                    if (rec.ObaBandWidth == ObaBandwidth.FullOctave || rec.ObaBandWidth == ObaBandwidth.Both)
+                    {
+                        for (int iDx = 0; iDx < GalneRo.FullOctaveBins; ++iDx)
+                        {
+                            lev11[iDx] = ReadStruct<Level_t>(fs, Marshal.SizeOf(lev11[iDx]));
+                        }
+                    }
+
+                    if (rec.ObaBandWidth == ObaBandwidth.ThirdOctave || rec.ObaBandWidth == ObaBandwidth.Both)
+                    {
+                        for (int iDx = 0; iDx < GalneRo.ThirdOctaveBins; ++iDx)
+                        {
+                            lev13[iDx] = ReadStruct<Level_t>(fs, Marshal.SizeOf(lev13[iDx]));
+                        }
+                    }
+
+                    ExpandSimple(rec, ref allData, lev, lev11, lev13);
+                }
+                else
+                {
+                    allData = ReadStruct<slm2>(fs, recLen);
+                }
+
+                fs.Seek(recStart + recLen, SeekOrigin.Begin);
+
+                DetectorTs_t Dets = rec.FrequencyWeighting == RmsWeightId.C ? allData.c : rec.FrequencyWeighting == RmsWeightId.Z ? allData.z : allData.a;
+                DetectorTs_t PeakDets = rec.PeakWeighting == PeakWeightId.C ? allData.c : rec.PeakWeighting == PeakWeightId.Z ? allData.z : allData.a;
+                LevelTs_t Ts = rec.Detector == DetectorId.Impulse ? Dets.impulse : rec.Detector == DetectorId.Slow ? Dets.slow : Dets.fast;
+
+                rec.Intervals.Add(new IntervalInfo
+                {
+                    Id = rec.Intervals.Count,
+                    AnyData = allData,
+                    StartTime = allData.starttime,
+                    EndTime = allData.endtime,
+                    RunTime = (float)allData.count / 10,
+                    PauseTime = allData.pausetime,
+                    Leq = SlmConvert.ToDecibels(rec.Integration == IntegrationMethod.Linear ? Dets.linear.level : Ts.level, true),
+                    Max = SlmConvert.ToDecibels(Ts.max, true),
+                    Min = SlmConvert.ToDecibels(Ts.min, true),
+                    Peak = SlmConvert.ToDecibels(PeakDets.peak.max, true)
+                });
+            }
+        }
+
+
+        //================================================================
+        // ProcessBlockNoiseFloor
+        //================================================================
+        public void ProcessBlockNoiseFloor(Stream fs, SlmRecord dataRec, BlockInfo bi)
+        {
+            SlmRecord rec = dataRec;
+            NoiseFloor_t nf = ReadStruct<NoiseFloor_t>(fs, bi.dataLen);
+
+            // seek past extra data
+            int len = Math.Min(Marshal.SizeOf(nf), bi.dataLen);
+            if (bi.dataLen > len)
+            {
+                fs.Seek(bi.dataLen - len, SeekOrigin.Current);
+            }
+
+            rec.NFPreampType = (PreampType)nf.preampType;
+            rec.NFOverload = nf.overload;
+            Array.Copy(nf.underRangeRms, rec.NFUnderRangeLimitsRms, GalneRo.NumWeights);
+            Array.Copy(nf.underRangePeak, rec.NFUnderRangeLimitsPeak, GalneRo.NumWeights);
+            Array.Copy(nf.noiseFloor, rec.NFUnderNoiseFloor, GalneRo.NumWeights);
+            Array.Copy(nf.underRangeOctave, rec.UnderRangeLimitsOctave, GalneRo.FullOctaveBins);
+            Array.Copy(nf.underRangeThirdOctave, rec.UnderRangeLimitsThirdOctave, GalneRo.ThirdOctaveBins);
+            Array.Copy(nf.noiseFloorOctave, rec.NoiseFloorOctave, GalneRo.FullOctaveBins);
+            Array.Copy(nf.noiseFloorThirdOctave, rec.NoiseFloorThirdOctave, GalneRo.ThirdOctaveBins);
+        }
+
+
+        //================================================================
+        // ReadStruct: reads at most maxLen bytes of T (missing bytes read as zero)
+        //================================================================
+        private static T ReadStruct<T>(Stream fs, int maxLen) where T : struct
+        {
+            int len = Math.Max(0, Math.Min(Marshal.SizeOf<T>(), maxLen));
+            byte[] buf = new byte[len];
+            fs.Read(buf, 0, len);
+            return LDConvert.ByteArrayToStruct<T>(buf, 0);
+        }
+
+        //================================================================
         // ProcessBlockEventRecord
         //================================================================
         public void ProcessBlockEventRecord(Stream fs, SlmRecord dataRec, BlockInfo bi)

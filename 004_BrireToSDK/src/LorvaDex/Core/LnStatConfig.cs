@@ -12,6 +12,11 @@ namespace BrireTo.SDK.LorvaDex.Core
         public int UnderBin => 0;
         public int OverBin => (int)((UpperdB - LowerdB) * BinsPerdB) + 1;
 
+        /// <summary>
+        /// The number of spectra (bands) that have an Ln table.
+        /// </summary>
+        public int NumSpectra { get; set; }
+
         public LnStatConfig(int binsPerdB, float lowerdB, float upperdB)
         {
             BinsPerdB = binsPerdB;
@@ -20,6 +25,15 @@ namespace BrireTo.SDK.LorvaDex.Core
         }
 
         public LnStatConfig(LnStatConfig_t config) : this(config.binsPerdB, config.lowerdB, config.upperdB) { }
+
+        /// <summary>
+        /// The upper level of a table with numBins bins after its under range bin; without
+        /// excludesUnderBin the count holds the under range bin too.
+        /// </summary>
+        public float CalculateUpperdB(int numBins, bool excludesUnderBin)
+        {
+            return LowerdB + (float)(excludesUnderBin ? numBins : numBins - 1) / BinsPerdB;
+        }
 
         /// <summary>
         /// The level with one decimal, or "&lt; LowerdB" / "&gt; UpperdB" outside the range.

@@ -11,5 +11,10 @@ namespace BrireTo.SDK.LorvaDex.Core
         {
             return LDConvert.ByteArrayToStruct<T>(bytes, offset);
         }
+
+        public static string ByteArrayToString(this byte[] bytes)
+        {
+            return LDConvert.ByteArrayToString(bytes);
+        }
     }
 }

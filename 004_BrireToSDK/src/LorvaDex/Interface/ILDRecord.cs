@@ -27,6 +27,8 @@ namespace BrireTo.SDK.LorvaDex.Interface
 
         string GenInfoNote { get; set; }
 
+        string FilePath { get; set; }
+
         uint StartTimeSeconds { get; set; }
 
         uint RunTimeSeconds { get; set; }

@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.Services;
+using BrireTo.SDK.TelvoTec;
+using Xunit;
+
+namespace BrireTo.SDK.Tests.Slm
+{
+    public class SlmTranslatorTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "slm_" + Guid.NewGuid().ToString("N"));
+
+        public SlmTranslatorTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public void TranslatesSettingsOverallAndTimeHistoryIntoDecibels()
+        {
+            string path = WriteArchive("one.slmdl", Record("1234567", Settings(), Overall(), TimeHistory(1e7f, 1e8f, 1e6f, 1e5f)));
+
+            var (reply, info) = new SlmTranslator().TranslateFileComplete(path);
+
+            Assert.Equal(ServiceResponse.Success, reply.Response);
+            var rec = Assert.IsType<SlmRecord>(Assert.Single(info.RecordList).Record);
+            Assert.Equal("1234567", rec.SerialNumber);
+            Assert.Equal(MeterType.LxT, rec.MeterType);
+            Assert.Equal(IntegrationMethod.Linear, rec.Integration);
+            Assert.Equal(DetectorId.Fast, rec.Detector);
+            Assert.Equal(90f, rec.Leq, 3);
+            Assert.Equal(90f, rec.LAeq, 3);
+            Assert.Equal(100f, rec.Max, 3);
+            Assert.Equal(60f, rec.RunTime, 3);
+            Assert.Equal(2, rec.THMngr.NumTHRecords);
+            Assert.Equal(new[] { 70f, 80f }, rec.THMngr.THRecs[0].THFloatVals.Select(v => (float)Math.Round(v, 3)));
+            Assert.Equal(new[] { 60f, 50f }, rec.THMngr.THRecs[1].THFloatVals.Select(v => (float)Math.Round(v, 3)));
+        }
+
+        [Fact]
+        public void SplitsAnArchiveOfTwoRecordsIntoFilesBesideIt()
+        {
+            string path = WriteArchive("two.ldbin", Record("1111111", Settings()), Record("2222222", Settings()));
+
+            var (reply, info) = new SlmTranslator().TranslateFileComplete(path, false);
+
+            Assert.Equal(ServiceResponse.MultiRecord, reply.Response);
+            Assert.True(File.Exists(Path.Combine(_dir, "two_1.ldbin")));
+            Assert.True(File.Exists(Path.Combine(_dir, "two_2.ldbin")));
+            Assert.Equal(new[] { "1111111", "2222222" }, info.RecordList.Select(r => ((SlmRecord)r.Record).SerialNumber));
+        }
+
+        [Fact]
+        public void RejectsAFileWithoutTheArchiveHeader()
+        {
+            string path = Path.Combine(_dir, "bad.slmdl");
+            File.WriteAllBytes(path, new byte[64]);
+
+            var (reply, info) = new SlmTranslator().TranslateFileComplete(path);
+
+            Assert.Equal(ServiceResponse.BadFileFormat, reply.Response);
+            Assert.Contains("is not a valid ldbin file", reply.Message);
+            Assert.Empty(info.RecordList);
+        }
+
+        [Fact]
+        public void RejectsFirmwareOlderThan22()
+        {
+            string path = WriteArchive("old.slmdl", Record("1234567", Settings()), version: "2.1.0");
+
+            var (reply, _) = new SlmTranslator().TranslateFileExtractProperties(path);
+
+            Assert.Equal(ServiceResponse.ObsoleteFirmware, reply.Response);
+        }
+
+        [Fact]
+        public void AppendsMetadataWithManifestThatIsReadBackAndCleared()
+        {
+            string path = WriteArchive("meta.slmdl", Record("1234567", Settings(), Overall()));
+            long meterDataLength = new FileInfo(path).Length;
+            File.WriteAllText(Path.ChangeExtension(path, ".meta"), "{\"User\":\"Ann\",\"Location\":\"Hall\"}");
+
+            var (first, _) = new SlmTranslator().TranslateFileComplete(path);
+            Assert.Equal(ServiceResponse.Success, first.Response);
+            Assert.False(File.Exists(Path.ChangeExtension(path, ".meta")));
+            Assert.True(new FileInfo(path).Length > meterDataLength);
+
+            var (second, info) = new SlmTranslator().TranslateFileComplete(path);
+            Assert.Equal(ServiceResponse.Success, second.Response);
+            var rec = (SlmRecord)info.RecordList[0].Record;
+            Assert.Equal("Ann", rec.User);
+            Assert.Equal("Hall", rec.Location);
+            Assert.Contains(rec.MetaRec.ManifestBlock.BlockList, b => b.BlockTag == BlockTag.Overall);
+
+            Assert.True(new SlmTranslator().ClearExistingMetadata(path));
+            Assert.Equal(meterDataLength, new FileInfo(path).Length);
+        }
+
+        [Fact]
+        public void DecodesFullAndSimpleMeasurementHistoryRecords()
+        {
+            var parser = new SlmBlockParser(false);
+            var rec = new SlmRecord { ObaBandWidth = ObaBandwidth.FullOctave, Integration = IntegrationMethod.Linear };
+
+            slm2 full = NewSlm2();
+            full.a.linear.level = 1e6f;
+            full.count = 50;
+            byte[] fullBytes = LDConvert.StructToByteArray(full);
+            parser.ProcessBlockIntervals(new MemoryStream(fullBytes.Concat(fullBytes).ToArray()), rec,
+                new BlockInfo { type = BlockTag.Interval, dataLen = 2 * fullBytes.Length, numRecords = 2 });
+
+            var simple = new SlmLevels_t { count = 20 };
+            simple.MHslm.level = 1e4f;
+            var bands = Enumerable.Range(0, GalneRo.FullOctaveBins).SelectMany(i => LDConvert.StructToByteArray(new Level_t { level = 1e3f }));
+            byte[] simpleBytes = LDConvert.StructToByteArray(simple).Concat(bands).ToArray();
+            parser.ProcessBlockIntervals(new MemoryStream(simpleBytes), rec,
+                new BlockInfo { type = BlockTag.MHSimple, dataLen = simpleBytes.Length, numRecords = 1 });
+
+            Assert.Equal(new[] { 60f, 60f, 40f }, rec.Intervals.Select(i => (float)Math.Round(i.Leq, 3)));
+            Assert.Equal(new[] { 5f, 5f, 2f }, rec.Intervals.Select(i => i.RunTime));
+            Assert.Equal(30f, SlmConvert.ToDecibels(rec.Intervals[2].AnyData.octave[0].linear.level), 3);
+        }
+
+        private string WriteArchive(string name, params byte[][] records)
+        {
+            return WriteArchive(name, records, "2.2.0");
+        }
+
+        private string WriteArchive(string name, byte[] record, string version)
+        {
+            return WriteArchive(name, new[] { record }, version);
+        }
+
+        private string WriteArchive(string name, byte[][] records, string version)
+        {
+            string path = Path.Combine(_dir, name);
+            using (var bw = new BinaryWriter(File.Create(path)))
+            {
+                bw.Write(19524);
+                bw.Write(4344142);
+                bw.Write(1);
+                bw.Write(records.Length);
+                foreach (byte[] r in records)
+                {
+                    bw.Write(r.Length);
+                }
+                foreach (byte[] r in records)
+                {
+                    byte[] copy = (byte[])r.Clone();
+                    byte[] ver = LDConvert.StructToByteArray(new DataFileHeader_t { version = version });
+                    Array.Copy(ver, 8, copy, 8, 16);
+                    bw.Write(copy);
+                }
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// A record of an LxT with purchased time history: its header, then the blocks.
+        /// </summary>
+        private static byte[] Record(string serial, params byte[][] blocks)
+        {
+            var header = new DataFileHeader_t
+            {
+                size = Marshal.SizeOf<DataFileHeader_t>(),
+                version = "2.2.0",
+                serialnum = serial,
+                model = "LxT",
+                longname = "test",
+                options = (uint)PurchasedOption.DataLogging
+            };
+            return LDConvert.StructToByteArray(header).Concat(blocks.SelectMany(b => b)).ToArray();
+        }
+
+        private static byte[] Block(BlockTag tag, byte[] payload, uint records = 1)
+        {
+            var header = new BlockHeader_t { tag = (uint)tag, length = (uint)(Marshal.SizeOf<BlockHeader_t>() + payload.Length), records = records, ver = 1 };
+            return LDConvert.StructToByteArray(header).Concat(payload).ToArray();
+        }
+
+        /// <summary>
+        /// A, fast, linear integration, time history of the first two level items.
+        /// </summary>
+        private static byte[] Settings()
+        {
+            var settings = new MeasControls_t
+            {
+                EventLevel = new set_Float[SlmConstants.NumEventCounters],
+                DoseName = new set_String[SlmConstants.DoseChannels],
+                DoseThresholdEnable = new set_Enum[SlmConstants.DoseChannels],
+                DoseExRate = new set_Enum[SlmConstants.DoseChannels],
+                DoseThreshold = new set_Float[SlmConstants.DoseChannels],
+                DoseCriterionLevel = new set_Float[SlmConstants.DoseChannels],
+                DoseCriterionTime = new set_Float[SlmConstants.DoseChannels],
+                MarkerNames = new set_String[SlmConstants.NumMarkers],
+                Percentiles = new set_Percentiles { data = new float[SlmConstants.NumLns] }
+            };
+            settings.SlmDetector.data = (int)DetectorNdx.Fast;
+            settings.IntegrationInput.data = (int)IntegrationMethod.Linear;
+            settings.TimeHistoryEnable.data = 1;
+            settings.TimeHistoryOptions1.data = 0x3;
+            return Block(BlockTag.Settings, LDConvert.StructToByteArray(settings).Concat(new byte[16]).ToArray());
+        }
+
+        private static byte[] Overall()
+        {
+            slm2 overall = NewSlm2();
+            overall.a.linear.level = 1e9f;
+            overall.a.fast.max = 1e10f;
+            overall.count = 600;
+            return Block(BlockTag.Overall, LDConvert.StructToByteArray(overall));
+        }
+
+        private static byte[] TimeHistory(params float[] values)
+        {
+            var payload = new List<byte>();
+            for (int i = 0; i < values.Length; i += 2)
+            {
+                payload.AddRange(LDConvert.StructToByteArray(new TimeHistory_t { timestamp = (uint)(1000 + i), level = values[i] }));
+                payload.AddRange(BitConverter.GetBytes(values[i + 1]));
+            }
+            return Block(BlockTag.TimeHist, payload.ToArray(), (uint)(values.Length / 2));
+        }
+
+        private static slm2 NewSlm2()
+        {
+            return new slm2 { octave = new Detector_t[GalneRo.FullOctaveBins], third = new Detector_t[GalneRo.ThirdOctaveBins] };
+        }
+    }
+}
