@@ -4,13 +4,14 @@ using System.Diagnostics;
 namespace BrireTo.SDK.LorvaDex.Utilities
 {
     /// <summary>
-    /// The SDK's static log: each entry is written with its time to the trace listeners.
+    /// The standard log that code without a log provider of its own writes to: each line goes to
+    /// the trace listeners, stamped with the time in the log format of LogProvider.
     /// </summary>
-    public static class LogFileStd
+    public static partial class LogFileStd
     {
         public static void WriteLog(string message)
         {
-            Trace.WriteLine($"{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff} {message}");
+            Trace.WriteLine($"{DateTime.Now:yy-MM-dd HH:mm:ss.fff} {message}");
         }
     }
 }
