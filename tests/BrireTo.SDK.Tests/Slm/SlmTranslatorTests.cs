@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.LorvaDex.Services;
 using BrireTo.SDK.TelvoTec;
 using Xunit;
@@ -129,6 +130,44 @@ namespace BrireTo.SDK.Tests.Slm
             Assert.Equal(new[] { 60f, 60f, 40f }, rec.Intervals.Select(i => (float)Math.Round(i.Leq, 3)));
             Assert.Equal(new[] { 5f, 5f, 2f }, rec.Intervals.Select(i => i.RunTime));
             Assert.Equal(30f, SlmConvert.ToDecibels(rec.Intervals[2].AnyData.octave[0].linear.level), 3);
+        }
+
+        [Fact]
+        public void InsertsWaveAudioIntoTheSessionLog()
+        {
+            var wav = new MemoryStream();
+            WaveAudio.CreateHeader(8000, 1, 16, 32).CopyTo(wav);
+            wav.Write(Enumerable.Range(1, 32).Select(b => (byte)b).ToArray(), 0, 32);
+            var rec = new SlmRecord();
+
+            new SlmTranslator().InsertAudioIntoSlmRecord(rec, wav.ToArray());
+
+            SoundRecord sound = Assert.Single(rec.SessionLog.AudioData);
+            Assert.Equal(AudioFormat.Wave, sound.Format);
+            Assert.Equal(8000, sound.SampleRate);
+            Assert.Equal(16, sound.NumSamples);
+            Assert.Equal(wav.ToArray(), sound.Data);
+        }
+
+        [Fact]
+        public void AveragesRt60OverTheDecaysTheMetadataLeavesIncluded()
+        {
+            var rec = new SlmRecord { Rt60SaveAll = 1 };
+            foreach (float t20 in new[] { 1f, 2f, 4f })
+            {
+                var decay = new EventInfo { Id = rec.Events.Count };
+                decay.T2.SubType = MeasureSubType.Sample;
+                decay.T2.IncludeInAvg = true;
+                decay.T2.Rt60.stSpl.stSam.data[Rt60Metrics_t.T20Row].sample[5] = t20;
+                rec.Events.Add(decay);
+            }
+            rec.MetaRec.Rt60DecayBlock.Decays.Add(new Rt60DecayInfo(2, true));
+
+            new SlmTranslator().Rt60CalcData(rec, -1);
+
+            Assert.False(rec.Events[2].T2.IncludeInAvg);
+            Assert.Equal(1.5f, rec.P1.Rx.T2.Rt60.stAvg.stSam.data[Rt60Metrics_t.T20Row].sample[5]);
+            Assert.Equal(2, rec.P1.Rx.T2.AverageCount);
         }
 
         private string WriteArchive(string name, params byte[][] records)
