@@ -1,5 +1,3 @@
-using BrireTo.SDK.LorvaDex.Core;
-
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
     /// <summary>

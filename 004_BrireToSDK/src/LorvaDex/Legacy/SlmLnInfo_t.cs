@@ -1,5 +1,4 @@
 using System;
-using BrireTo.SDK.LorvaDex.Core;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
 {

@@ -4,7 +4,6 @@ using BrireTo.SDK.LorvaDex.Base;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.LorvaDex.MetaData;
-using BrireTo.SDK.ZennoFenStd;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
