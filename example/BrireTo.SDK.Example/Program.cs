@@ -28,6 +28,10 @@ namespace BrireTo.SDK.Example
                 case TranslateType.Spartan:
                     result = new SpartanTranslator().TranslateFileComplete(args[0]);
                     break;
+                case TranslateType.Slmdl:
+                case TranslateType.LDBin:
+                    result = new SlmTranslator().TranslateFileComplete(args[0]);
+                    break;
                 case TranslateType.Hvm100:
                     result = new Hvm100Translator().TranslateFileComplete(args[0]);
                     break;
@@ -50,6 +54,8 @@ namespace BrireTo.SDK.Example
             {
                 case SpartanRecord spartan:
                     return spartan.GetOverallDataJson();
+                case SlmRecord slm:
+                    return JObject.FromObject(slm.AnyData);
                 case HvmRecord hvm:
                     return JObject.FromObject(hvm);
                 default:
