@@ -84,7 +84,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                     InRecord1 = (SpartanRecord)rec1;
                     InRecord2 = (SpartanRecord)rec2;
                     var verify = VerifyMergeCompatibility(rec1, rec2);
-                    if (verify.verify)
+                    if (verify.result)
                     {
                         // Equal start times make record 2 count as first. The overlap check has
                         // already rejected that case, though. Every "first/second" choice below
@@ -164,7 +164,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                     else
                     {
                         result["Result"] = false;
-                        result["Message"] = verify.errorString ?? "";
+                        result["Message"] = verify.issue ?? "";
                     }
                 }
                 else
@@ -187,7 +187,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         /// All mismatch messages are collected so the caller sees every problem at once. If either
         /// record is not a SpartanRecord, the result is false with an empty message.
         /// </summary>
-        public override (bool verify, string errorString) VerifyMergeCompatibility(ILDRecord record1, ILDRecord record2)
+        public override (bool result, string issue) VerifyMergeCompatibility(ILDRecord record1, ILDRecord record2)
         {
             bool verify = false;
             string errorString = string.Empty;

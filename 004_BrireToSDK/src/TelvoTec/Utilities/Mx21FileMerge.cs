@@ -101,6 +101,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                             DeviceDesc = await this.MergeDeviceDesc().ConfigureAwait(false),
                             PostCal = await this.MergePostCalibrationData().ConfigureAwait(false),
                             Intervals = await this.MergeMeasHistRecords().ConfigureAwait(false),
+                            Notes = await this.MergeNotesData().ConfigureAwait(false),
                         };
 
                         var manifest = await this.CreateManifest();
@@ -198,7 +199,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         /// <param name="record1"></param>
         /// <param name="record2"></param>
         /// <returns></returns>
-        public override (bool isCompatible, string errMsg) VerifyMergeCompatibility(ILDRecord record1, ILDRecord record2)
+        public override (bool result, string issue) VerifyMergeCompatibility(ILDRecord record1, ILDRecord record2)
         {
             bool isCompatible = false;
             string errMsg = string.Empty;
@@ -211,7 +212,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                     var meas2 = mx21Record2.MeasSettings;
                     // If the base checks fail, the MX21 checks are skipped and the method returns
                     // false with an empty message.
-                    if (base.VerifyMergeCompatibility(mx21Record1, mx21Record2).isCompatible)
+                    if (base.VerifyMergeCompatibility(mx21Record1, mx21Record2).result)
                     {
                         bool lnOk = this.CheckLnData(meas1, meas2);
                         if (!lnOk)
@@ -357,6 +358,32 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         {
             // The LN data is taken whole from the earlier recording rather than combined.
             return Task.FromResult(this.In1First ? this.InRecord1.LnData : this.InRecord2.LnData);
+        }
+
+        /// <summary>
+        /// Adds up the daily noise accumulators of both records
+        /// </summary>
+        /// <returns></returns>
+        public Task<DailyNoise_t> MergeDailyNoiseData()
+        {
+            // Each period holds an accumulated linear level and its sample count, so the merged
+            // period is the sum of both recordings' levels and counts.
+            DailyNoise_t daily1 = this.InRecord1.DailyNoise;
+            DailyNoise_t daily2 = this.InRecord2.DailyNoise;
+            DailyNoise_t mergedData = new DailyNoise_t
+            {
+                Ldn_Day = daily1.Ldn_Day + daily2.Ldn_Day,
+                Ldn_Night = daily1.Ldn_Night + daily2.Ldn_Night,
+                Lden_Day = daily1.Lden_Day + daily2.Lden_Day,
+                Lden_Eve = daily1.Lden_Eve + daily2.Lden_Eve,
+                Lden_Night = daily1.Lden_Night + daily2.Lden_Night,
+                T_Ldn_Day = daily1.T_Ldn_Day + daily2.T_Ldn_Day,
+                T_Ldn_Night = daily1.T_Ldn_Night + daily2.T_Ldn_Night,
+                T_Lden_Day = daily1.T_Lden_Day + daily2.T_Lden_Day,
+                T_Lden_Eve = daily1.T_Lden_Eve + daily2.T_Lden_Eve,
+                T_Lden_Night = daily1.T_Lden_Night + daily2.T_Lden_Night
+            };
+            return Task.FromResult(mergedData);
         }
 
         /// <summary>

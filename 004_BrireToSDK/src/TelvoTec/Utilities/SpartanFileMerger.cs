@@ -53,10 +53,10 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 							manifest.blockHeader.starttag = 730000011;
 							manifest.blockFooter.endtag = -729999989;
 							manifest.blockHeader.ver = SpartanConstants.ManifestVersion;
-							// Five entries fill the manifest: overall, session log, notes, time
-							// history and sound records. This length and the CRC range further
-							// down both depend on that count of five.
-							int manifestSize = Marshal.SizeOf(manifest.overallManifestEntry) * 5;
+							// Five entries are filled: overall, session log, notes, time history and
+							// sound records; the measurement history entry stays zero. This length
+							// and the CRC range further down cover all entries of the manifest.
+							int manifestSize = Marshal.SizeOf(manifest.overallManifestEntry) * SpartanConstants.NumManifestEntries;
 							manifest.blockHeader.length = manifestSize;
 
 							combined = new SpartanRecord();
@@ -681,9 +681,9 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         }
 		private void CombineOBA()
         {
-			ObaDataSpartan_t oba = new ObaDataSpartan_t();
-			oba.oba = new DetectorTs_t[SpartanConstants.NumOba];
-			for (int i = 0; i < SpartanConstants.NumOba; i++)
+			ObaData48Bins_t oba = new ObaData48Bins_t();
+			oba.oba = new DetectorTs_t[SpartanConstants.NumObaAllBins];
+			for (int i = 0; i < SpartanConstants.NumObaAllBins; i++)
 			{
 				CombineDetectors(ref oba.oba[i], file1.ObaData.oba[i], file2.ObaData.oba[i]);
 			}
@@ -699,7 +699,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             }
 
 			//Check OBA settings match
-			if ((file1.MeasSettings.OBAEnable != file2.MeasSettings.OBAEnable) || (file1.MeasSettings.OBAEnable == PropOnOff_t.PROP_ON && file1.MeasSettings.OBAFreqWeight != file2.MeasSettings.OBAFreqWeight))
+			if ((file1.MeasSettings.OBAEnable != file2.MeasSettings.OBAEnable) || (file1.MeasSettings.OBAEnable != 0 && file1.MeasSettings.OBAFreqWeight != file2.MeasSettings.OBAFreqWeight))
             {
 				settingsMatch = false;
             }
@@ -728,7 +728,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 				// criterion, then requires all four to match. An index outside Cfg1 to Cfg3 falls
 				// through to the Cfg4 fields.
 				int file1Config = 0, file2Config = 0;
-				ExchangeRateId_t file1Rate = ExchangeRateId_t.dose_ex_rate_3dB, file2Rate = ExchangeRateId_t.dose_ex_rate_3dB;
+				ExchangeRateId_t file1Rate = ExchangeRateId_t.offset, file2Rate = ExchangeRateId_t.offset;
 				float file1ThresholdLevel = 0, file2ThresholdLevel = 0, file1CriterionLevel = 0, file2CriterionLevel = 0;
 				switch(i)
                 {
