@@ -27,17 +27,21 @@ namespace BrireTo.SDK.Tests.Spartan
 
         private static readonly SpartanRecordParser Tags = new SpartanRecordParser();
 
-        public static string Write(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk)
+        /// <summary>
+        /// The folder of one measurement starting at start (seconds), with one note block per note
+        /// ("first note", "second note" unless given) and the measurement settings passed through
+        /// settings when given, and its time history in section version thVersion (4 or 5).
+        /// </summary>
+        public static string Write(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk, uint start = Start, string[] notes = null, Func<MeasSettingsSpartan_t, MeasSettingsSpartan_t> settings = null, int thVersion = 5)
         {
             string dir = Path.Combine(parent, name);
             Directory.CreateDirectory(dir);
-            File.WriteAllBytes(Path.Combine(dir, "OVERALL.BIN"), Overall(name, thFlags));
+            File.WriteAllBytes(Path.Combine(dir, "OVERALL.BIN"), Overall(name, thFlags, start, settings));
             File.WriteAllBytes(Path.Combine(dir, "SLOG"), Section("SLOG", BlockTagSpartan.SessionLog, 1,
-                Block(BlockTagSpartan.SessionLog, 1, Entry(Start, SpartanSLogType.Run, SpartanSLogCause.Local), Entry(Start + RunTime, SpartanSLogType.Stop, SpartanSLogCause.Timer))));
+                Block(BlockTagSpartan.SessionLog, 1, Entry(start, SpartanSLogType.Run, SpartanSLogCause.Local), Entry(start + RunTime, SpartanSLogType.Stop, SpartanSLogCause.Timer))));
             File.WriteAllBytes(Path.Combine(dir, "NOTE"), Section("NOTE", BlockTagSpartan.Notes, 1,
-                Block(BlockTagSpartan.Notes, 1, Encoding.UTF8.GetBytes("first note")),
-                Block(BlockTagSpartan.Notes, 1, Encoding.UTF8.GetBytes("second note"))));
-            File.WriteAllBytes(Path.Combine(dir, "TIMEHIST"), TimeHistory(thFlags));
+                (notes ?? new[] { "first note", "second note" }).Select(n => Block(BlockTagSpartan.Notes, 1, Encoding.UTF8.GetBytes(n))).ToArray()));
+            File.WriteAllBytes(Path.Combine(dir, "TIMEHIST"), TimeHistory(thFlags, start, thVersion));
             File.WriteAllBytes(Path.Combine(dir, "SREC1.wav"), Wave(parent).Concat(Footer(BlockTagSpartan.SoundRecords, 0)).ToArray());
             return dir;
         }
@@ -45,9 +49,9 @@ namespace BrireTo.SDK.Tests.Spartan
         /// <summary>
         /// The folder packed into one file by the project's own packer.
         /// </summary>
-        public static string WriteFile(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk)
+        public static string WriteFile(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk, uint start = Start, string[] notes = null, Func<MeasSettingsSpartan_t, MeasSettingsSpartan_t> settings = null, int thVersion = 5)
         {
-            string dir = Write(Path.Combine(parent, "src"), name, thFlags);
+            string dir = Write(Path.Combine(parent, "src"), name, thFlags, start, notes, settings, thVersion);
             string file = Path.Combine(parent, name);
             SpartanDirectoryToFile.TranslateDirectory(dir, file);
             return file;
@@ -66,7 +70,7 @@ namespace BrireTo.SDK.Tests.Spartan
             return bytes;
         }
 
-        private static byte[] Overall(string name, TimeHistoryMetricFlags thFlags)
+        private static byte[] Overall(string name, TimeHistoryMetricFlags thFlags, uint start, Func<MeasSettingsSpartan_t, MeasSettingsSpartan_t> edit)
         {
             var device = new DeviceInfoSpartan_t { Model = "821", SerialNumber = "12345", FWVersion = "2.3.0", HWVersion = "B", Manufacturer = "Test", Options = new uint[8] };
             var settings = new MeasSettingsSpartan_t
@@ -89,24 +93,24 @@ namespace BrireTo.SDK.Tests.Spartan
             {
                 detectors = Enumerable.Range(0, 3).Select(_ => Detectors(0)).ToArray(),
                 twa = new Twa_t[4],
-                startTime = Start,
-                stopTime = Start + RunTime,
+                startTime = start,
+                stopTime = start + RunTime,
                 overallCount = RunTime,
             };
             overall.detectors[0].linear.level = Power(LAeq) * RunTime;
             overall.detectors[1].linear.level = Power(LCeq) * RunTime;
             overall.detectors[0].peak.max = Power(LApk);
-            overall.detectors[0].peak.tmax = Start + 30;
+            overall.detectors[0].peak.tmax = start + 30;
             var oba = new ObaData48Bins_t { oba = Enumerable.Range(0, 48).Select(i => Detectors(i)).ToArray() };
             var excd = new ExcdDataSpartan_t { excd = new ExceedanceDataRecordSpartan_t[5] };
             excd.excd[0] = new ExceedanceDataRecordSpartan_t { count = 2, duration = 7 };
             var ln = new LnDataSpartan_t { lnData = new[] { 85.5f, 80f, 75f, 0f, 0f, 0f } };
-            var preCal = new PrePostCalSpartan_v2_t { date = Start - 100, cal_level = 114f, sensitivity = -26f };
+            var preCal = new PrePostCalSpartan_v2_t { date = start - 100, cal_level = 114f, sensitivity = -26f };
 
             return Section(name, BlockTagSpartan.Overall, (int)SpartanFileBlockVersion.Overall8,
                 Block(BlockTagSpartan.DeviceInfo, 1, LDConvert.StructToByteArray(device)),
                 Block(BlockTagSpartan.SystemSettings, 3, LDConvert.StructToByteArray(new SysSettingsSpartan_t())),
-                Block(BlockTagSpartan.MeasSettings, 3, LDConvert.StructToByteArray(settings)),
+                Block(BlockTagSpartan.MeasSettings, 3, LDConvert.StructToByteArray(edit == null ? settings : edit(settings))),
                 Block(BlockTagSpartan.Overall, 2, LDConvert.StructToByteArray(overall)),
                 Block(BlockTagSpartan.OBA, 2, LDConvert.StructToByteArray(oba)),
                 Block(BlockTagSpartan.Excd, 1, LDConvert.StructToByteArray(excd)),
@@ -114,18 +118,22 @@ namespace BrireTo.SDK.Tests.Spartan
                 Block(BlockTagSpartan.Ln, 1, LDConvert.StructToByteArray(ln)),
                 Block(BlockTagSpartan.Daily, 1, LDConvert.StructToByteArray(new DailyNoise_t())),
                 Block(BlockTagSpartan.ProfileData, 1, new byte[4 * SpartanConstants.ProfileGraphPoints]),
+                Block(BlockTagSpartan.RangeData, 1, new byte[4 * SpartanConstants.RangeDataSize]),
                 Block(BlockTagSpartan.PreCal, 2, LDConvert.StructToByteArray(preCal)));
         }
 
-        private static byte[] TimeHistory(TimeHistoryMetricFlags thFlags)
+        private static byte[] TimeHistory(TimeHistoryMetricFlags thFlags, uint start, int version)
         {
-            var overhead = new TimeHistoryBlockOverheadV5_t { blockTimeStamp = Start, period = 1f, metricEnabledFlags = thFlags, numRecords = (uint)ThLAeq.Length };
-            byte[] records = ThLAeq.SelectMany(l => BitConverter.GetBytes(0u)
+            byte[] overhead = version == 4
+                ? LDConvert.StructToByteArray(new TimeHistoryBlockOverheadV4_t { blockTimeStamp = start, period = 1f, metricEnabledFlags = thFlags, numRecords = (uint)ThLAeq.Length })
+                : LDConvert.StructToByteArray(new TimeHistoryBlockOverheadV5_t { blockTimeStamp = start, period = 1f, metricEnabledFlags = thFlags, numRecords = (uint)ThLAeq.Length });
+            // A record starts with its flags: 2 bytes in version 4, 4 bytes in version 5.
+            byte[] records = ThLAeq.SelectMany(l => (version == 4 ? BitConverter.GetBytes((ushort)0) : BitConverter.GetBytes(0u))
                     .Concat(BitConverter.GetBytes((short)(l * 100)))
                     .Concat(thFlags.HasFlag(TimeHistoryMetricFlags.LApk) ? BitConverter.GetBytes((short)((l + 20) * 100)) : new byte[0]))
                 .ToArray();
-            return Section("TIMEHIST", BlockTagSpartan.TimeHist, (int)SpartanFileBlockVersion.TimeHist5,
-                Block(BlockTagSpartan.TimeHist, 5, LDConvert.StructToByteArray(overhead).Concat(records).ToArray()));
+            return Section("TIMEHIST", BlockTagSpartan.TimeHist, version,
+                Block(BlockTagSpartan.TimeHist, version, overhead.Concat(records).ToArray()));
         }
 
         private static DetectorTs_t Detectors(int seed)
