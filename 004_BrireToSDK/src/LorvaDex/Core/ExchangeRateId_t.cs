@@ -9,6 +9,7 @@ namespace BrireTo.SDK.LorvaDex.Core
     public enum ExchangeRateId_t
     {
         offset = 3,
+        dose_ex_rate_3dB = 3,
         dose_ex_rate_4dB = 4,
         dose_ex_rate_5dB = 5,
         dose_ex_rate_6dB = 6

@@ -11,8 +11,10 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
     public class SpartanOverallParserBase : SpartanRecordParser
     {
         /// <summary>
-        /// Exchange-rate ids below this value mean no adjustment; ids above it, or a non-custom
-        /// configuration, mean the plus 3 shift applies.
+        /// Exchange-rate ids below this value are the original ids (0 for 3 dB), which the plus 3
+        /// shift turns into the dB values that the record and RevertExchangeRateAdjustment work
+        /// with; ids above it already are dB values. Ids all equal to it are decided by the
+        /// configuration and the version.
         /// </summary>
         private const ExchangeRateId_t OddballExchangeRateLimit = (ExchangeRateId_t)3;
 
@@ -51,12 +53,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 meas.Dos2ExchangeRate < OddballExchangeRateLimit || 
                 meas.Dos3ExchangeRate < OddballExchangeRateLimit ||
                 meas.Dos4ExchangeRate < OddballExchangeRateLimit)
-                detectedGate = TriState.Yes;
+                detectedGate = TriState.No;
             else if (meas.Dos1ExchangeRate > OddballExchangeRateLimit || 
                      meas.Dos2ExchangeRate > OddballExchangeRateLimit || 
                      meas.Dos3ExchangeRate > OddballExchangeRateLimit ||
                      meas.Dos4ExchangeRate > OddballExchangeRateLimit)
-                detectedGate = TriState.No;
+                detectedGate = TriState.Yes;
             else if (meas.Dos1ConfigSelect != (int)MeasConfig.Custom || 
                      meas.Dos2ConfigSelect != (int) MeasConfig.Custom || 
                      meas.Dos3ConfigSelect != (int)MeasConfig.Custom || 

@@ -728,7 +728,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 				// criterion, then requires all four to match. An index outside Cfg1 to Cfg3 falls
 				// through to the Cfg4 fields.
 				int file1Config = 0, file2Config = 0;
-				ExchangeRateId_t file1Rate = ExchangeRateId_t.offset, file2Rate = ExchangeRateId_t.offset;
+				ExchangeRateId_t file1Rate = ExchangeRateId_t.dose_ex_rate_3dB, file2Rate = ExchangeRateId_t.dose_ex_rate_3dB;
 				float file1ThresholdLevel = 0, file2ThresholdLevel = 0, file1CriterionLevel = 0, file2CriterionLevel = 0;
 				switch(i)
                 {
