@@ -13,7 +13,8 @@ namespace BrireTo.SDK.Tests.Spartan
     /// <summary>
     /// Writes the section files of one Spartan measurement (an unpacked .ld7 folder) with the
     /// project's structs and CRC: an overall section of the block-walk layout, a session log,
-    /// notes, a time history and one sound recording.
+    /// notes, a time history and one sound recording. A test may change the settings and overall
+    /// blocks before they are written, and give the daily community noise block.
     /// </summary>
     internal static class SpartanTestFolder
     {
@@ -27,11 +28,12 @@ namespace BrireTo.SDK.Tests.Spartan
 
         private static readonly SpartanRecordParser Tags = new SpartanRecordParser();
 
-        public static string Write(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk)
+        public static string Write(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk,
+            Func<MeasSettingsSpartan_t, MeasSettingsSpartan_t> settings = null, Func<OverallDataSpartan_t, OverallDataSpartan_t> overall = null, DailyNoise_t daily = default)
         {
             string dir = Path.Combine(parent, name);
             Directory.CreateDirectory(dir);
-            File.WriteAllBytes(Path.Combine(dir, "OVERALL.BIN"), Overall(name, thFlags));
+            File.WriteAllBytes(Path.Combine(dir, "OVERALL.BIN"), Overall(name, thFlags, settings, overall, daily));
             File.WriteAllBytes(Path.Combine(dir, "SLOG"), Section("SLOG", BlockTagSpartan.SessionLog, 1,
                 Block(BlockTagSpartan.SessionLog, 1, Entry(Start, SpartanSLogType.Run, SpartanSLogCause.Local), Entry(Start + RunTime, SpartanSLogType.Stop, SpartanSLogCause.Timer))));
             File.WriteAllBytes(Path.Combine(dir, "NOTE"), Section("NOTE", BlockTagSpartan.Notes, 1,
@@ -45,9 +47,10 @@ namespace BrireTo.SDK.Tests.Spartan
         /// <summary>
         /// The folder packed into one file by the project's own packer.
         /// </summary>
-        public static string WriteFile(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk)
+        public static string WriteFile(string parent, string name, TimeHistoryMetricFlags thFlags = TimeHistoryMetricFlags.LAeq | TimeHistoryMetricFlags.LApk,
+            Func<MeasSettingsSpartan_t, MeasSettingsSpartan_t> settings = null, Func<OverallDataSpartan_t, OverallDataSpartan_t> overall = null, DailyNoise_t daily = default)
         {
-            string dir = Write(Path.Combine(parent, "src"), name, thFlags);
+            string dir = Write(Path.Combine(parent, "src"), name, thFlags, settings, overall, daily);
             string file = Path.Combine(parent, name);
             SpartanDirectoryToFile.TranslateDirectory(dir, file);
             return file;
@@ -66,7 +69,8 @@ namespace BrireTo.SDK.Tests.Spartan
             return bytes;
         }
 
-        private static byte[] Overall(string name, TimeHistoryMetricFlags thFlags)
+        private static byte[] Overall(string name, TimeHistoryMetricFlags thFlags, Func<MeasSettingsSpartan_t, MeasSettingsSpartan_t> changeSettings,
+            Func<OverallDataSpartan_t, OverallDataSpartan_t> changeOverall, DailyNoise_t daily)
         {
             var device = new DeviceInfoSpartan_t { Model = "821", SerialNumber = "12345", FWVersion = "2.3.0", HWVersion = "B", Manufacturer = "Test", Options = new uint[8] };
             var settings = new MeasSettingsSpartan_t
@@ -102,6 +106,8 @@ namespace BrireTo.SDK.Tests.Spartan
             excd.excd[0] = new ExceedanceDataRecordSpartan_t { count = 2, duration = 7 };
             var ln = new LnDataSpartan_t { lnData = new[] { 85.5f, 80f, 75f, 0f, 0f, 0f } };
             var preCal = new PrePostCalSpartan_v2_t { date = Start - 100, cal_level = 114f, sensitivity = -26f };
+            settings = changeSettings?.Invoke(settings) ?? settings;
+            overall = changeOverall?.Invoke(overall) ?? overall;
 
             return Section(name, BlockTagSpartan.Overall, (int)SpartanFileBlockVersion.Overall8,
                 Block(BlockTagSpartan.DeviceInfo, 1, LDConvert.StructToByteArray(device)),
@@ -112,7 +118,7 @@ namespace BrireTo.SDK.Tests.Spartan
                 Block(BlockTagSpartan.Excd, 1, LDConvert.StructToByteArray(excd)),
                 Block(BlockTagSpartan.LnConfig, 1, LDConvert.StructToByteArray(new LnStatConfig_t { binsPerdB = 10, lowerdB = 20f, upperdB = 150f })),
                 Block(BlockTagSpartan.Ln, 1, LDConvert.StructToByteArray(ln)),
-                Block(BlockTagSpartan.Daily, 1, LDConvert.StructToByteArray(new DailyNoise_t())),
+                Block(BlockTagSpartan.Daily, 1, LDConvert.StructToByteArray(daily)),
                 Block(BlockTagSpartan.ProfileData, 1, new byte[4 * SpartanConstants.ProfileGraphPoints]),
                 Block(BlockTagSpartan.PreCal, 2, LDConvert.StructToByteArray(preCal)));
         }

@@ -36,7 +36,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 if (stopRecord == -1)
                 {
-                    stopRecord = TimeHistory.Count - startRecord;
+                    stopRecord = TimeHistory.Count;
                 }
 
                 if (stopRecord > TimeHistory.Count)

@@ -298,12 +298,12 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             // If we're above threshold, account for the removed sample's contribution
             if (sample >= Threshold)
             {
-                // Mirror of addTwaSample: removes one sample's level^q from the summed exposure.
-                // The result can reach zero or go negative if the sample was never added, and
-                // Math.Log of that gives -Infinity or NaN.
+                // Mirror of addTwaSample: removes one sample's level^q from the summed exposure and
+                // averages over the samples left. The result can reach zero or go negative if the
+                // sample was never added, and Math.Log of that gives -Infinity or NaN.
                 double f64AccumDose = (Math.Exp(Math.Log(pTwa.level) * q) * pTwa.time) - Math.Exp(q * Math.Log(sample));
 
-                pTwa.level = (float)(f64AccumDose / pTwa.time);
+                pTwa.level = (float)(f64AccumDose / (pTwa.time - 1f));
                 pTwa.level = (float)Math.Exp(Math.Log(pTwa.level) / q);
             }
 
@@ -331,12 +331,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             if (sample >= Threshold)
             {
                 // Converts the running average back to a summed exposure (level^q times elapsed
-                // samples), adds this sample's level^q, then divides by the same old time.
-                // pTwa.time is only incremented afterwards, so the mean is over the previous
-                // count. pTwa.level must be above zero or Math.Log yields NaN or -Infinity.
+                // samples), adds this sample's level^q, then divides by the new sample count.
                 double f64AccumDose = (Math.Exp(Math.Log(pTwa.level) * q) * pTwa.time) + Math.Exp(q * Math.Log(sample));
 
-                pTwa.level = (float)(f64AccumDose / pTwa.time);
+                pTwa.level = (float)(f64AccumDose / (pTwa.time + 1f));
                 pTwa.level = (float)Math.Exp(Math.Log(pTwa.level) / q);
             }
 
@@ -374,11 +372,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 var f64Dose = f64Sample * (period);             // compute sound dose
 
                 // The dose sum is kept as two 32-bit halves: the low word goes to dosefract and
-                // the high word to dose. A carry out of dosefract is not propagated into dose.
+                // the high word to dose, with the carry out of dosefract going into dose.
                 // Casting a negative or NaN double to ulong is unspecified in C#.
-                var u64AccumDose = (ulong)f64Dose;                   // convert to 64 bit int for splitting
-                pTwa.dosefract += (uint)u64AccumDose;
-                pTwa.dose += (uint)(u64AccumDose >> 32);
+                var u64AccumDose = ((ulong)pTwa.dose << 32) + pTwa.dosefract + (ulong)f64Dose;   // convert to 64 bit int for splitting
+                pTwa.dosefract = (uint)u64AccumDose;
+                pTwa.dose = (uint)(u64AccumDose >> 32);
             }
 
             // Now take the sum of the doses and get the TWA

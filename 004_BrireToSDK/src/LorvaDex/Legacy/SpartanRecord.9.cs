@@ -25,7 +25,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         /// <summary>
         /// Keeps the settings and mirrors them into the record's dose, alarm, time history, OBA,
-        /// sound recording, trigger, timer, community noise, Ln and interval properties.
+        /// sound recording, trigger, timer, community noise, Ln, interval and marker properties.
         /// </summary>
         public void AssignPropertiesFromStruct(MeasSettingsSpartan_t settings)
         {
@@ -121,6 +121,18 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             MeasHistInterval = (uint)settings.MeasHistInterval;
             IntervalTimeSynced = IsOn(settings.IntervalTimeSync);
             GainEnabled = IsOn(settings.GainEnable);
+
+            Marker1 = settings.Marker1;
+            Marker2 = settings.Marker2;
+            Marker3 = settings.Marker3;
+            Marker4 = settings.Marker4;
+            Marker5 = settings.Marker5;
+            Marker6 = settings.Marker6;
+            Marker7 = settings.Marker7;
+            Marker8 = settings.Marker8;
+            Marker9 = settings.Marker9;
+            Marker10 = settings.Marker10;
+            Markers = new[] { Marker1, Marker2, Marker3, Marker4, Marker5, Marker6, Marker7, Marker8, Marker9, Marker10 };
 
             TimeHistoryMetricFlags = settings.TimeHistFlags1;
             TimeHistoryMetricFlags_B2 = settings.TimeHistFlags2;
