@@ -35,7 +35,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             {
                 dose_enable[x] = DoseCriteria[x].ThresholdEnabled;
                 exchange_rate[x] = (int)DoseCriteria[x].ExchangeRate;
-                threshold[x] = DoseCriteria[x].ThresholdLevel;
+                threshold[x] = dose_enable[x] ? DoseCriteria[x].ThresholdLevel : 0f;
             }
             var normalDurationPeriod = GetDurationPeriod(MeasSettings.TimeHistoryPeriod);
 
