@@ -150,30 +150,16 @@ namespace BrireTo.SDK.Tests.Utilities
         [Fact]
         public void ThemeFallsBackAndOnlyKnownThemesAreStored()
         {
-            var options = new Options();
-            var bridge = new JintBridge(options);
-            Assert.Equal("Dark", bridge.GetTheme());
-            options.Set("Options", "ColorTheme", "Light");
-            Assert.Equal("Light", bridge.GetTheme());
-            bridge.SetTheme("Blue");
-            Assert.Equal("Dark", bridge.GetTheme());
-        }
-
-        private class Options : IPersistenceManager
-        {
-            private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-
-            public T Get<T>(string subKey, string valName, T defVal) => TryGet(subKey, valName, out T v) ? v : defVal;
-            public bool TryGet<T>(string subKey, string valName, out T result)
+            using (var tmp = new TempFolder())
             {
-                var found = _values.TryGetValue(subKey + "/" + valName, out var v);
-                result = found ? (T)v : default;
-                return found;
+                var options = tmp.NewOptions();
+                var bridge = new JintBridge(options);
+                Assert.Equal("Dark", bridge.GetTheme());
+                options.Set("Options", "ColorTheme", "Light");
+                Assert.Equal("Light", bridge.GetTheme());
+                bridge.SetTheme("Blue");
+                Assert.Equal("Dark", bridge.GetTheme());
             }
-            public void Set<T>(string subKey, string valName, T val) => _values[subKey + "/" + valName] = val;
-            public T Get<K, T>(string subKey, K valName, T defVal) where K : Enum => Get(subKey, valName.ToString(), defVal);
-            public bool TryGet<K, T>(string subKey, K valName, out T result) where K : Enum => TryGet(subKey, valName.ToString(), out result);
-            public void Set<K, T>(string subKey, K valName, T val) where K : Enum => Set(subKey, valName.ToString(), val);
         }
     }
 }
