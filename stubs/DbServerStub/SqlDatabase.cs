@@ -28,6 +28,9 @@ namespace BrireTo.SDK.Stubs.Db
             _pageSize = pageSize;
             _conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
             _conn.Open();
+            // The SDK writes string values in double quotes (ForeignId="..."), which SQLite reads as
+            // strings only with this setting on; this build of SQLite has it off by default.
+            SQLitePCL.raw.sqlite3_db_config(_conn.Handle, SQLitePCL.raw.SQLITE_DBCONFIG_DQS_DML, 1, out int _);
             if (isNew && !string.IsNullOrEmpty(schema))
             {
                 using (var cmd = _conn.CreateCommand())
