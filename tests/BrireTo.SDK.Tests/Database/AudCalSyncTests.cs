@@ -159,6 +159,20 @@ namespace BrireTo.SDK.Tests.Database
         }
 
         [Fact]
+        public async Task BulkSyncSendsLargeTablesInBatches()
+        {
+            using (var s = new Setup(pageSize: 100))
+            {
+                await s.Put(s.Pc, "cImages", Enumerable.Range(1, 450).Select(i => Row($@"{{""Id"":{i}}}", s.Now - 10, s.Now - 10)).ToArray());
+
+                var result = await s.Sync.Sync(s.Pc, s.Other);
+
+                Assert.Equal(450, result.Data.AddedOnOther);
+                Assert.Equal(450, (await s.Rows(s.Other, "Images")).Count);
+            }
+        }
+
+        [Fact]
         public async Task UpdateSyncHistoryStampsEachSideWithItsPeer()
         {
             using (var s = new Setup())
