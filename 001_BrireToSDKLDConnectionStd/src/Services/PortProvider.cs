@@ -51,7 +51,7 @@ namespace BrireTo.SDK.LDConnectionStd.Services
 
                 // Ports already used by the system, not our library.
                 ushort port = (ushort)Enumerable
-                    .Range(basePort, maxPort)
+                    .Range(basePort, maxPort - basePort + 1)
                     .Except(
                         properties
                             .GetActiveTcpConnections()

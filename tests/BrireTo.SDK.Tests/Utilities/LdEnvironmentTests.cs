@@ -30,16 +30,9 @@ namespace BrireTo.SDK.Tests.Utilities
             Assert.False(env.LoadLocal || env.FinalizeInstall || env.ShowRecalcSection);
             Assert.Equal(0, (int)new LdEnvironment(null, null, new string[0]).EnableConnService);
 
-            SimpleIoc.Default.Register<ILdEnvironment>(() => env);
-            try
-            {
-                Assert.Equal("MyConn", LDEnvironmentLegacy.ConnectionServiceName);
-                Assert.Equal(ServiceToggle.Disable, LDEnvironmentLegacy.EnableConnService);
-            }
-            finally
-            {
-                SimpleIoc.Default.Unregister<ILdEnvironment>();
-            }
+            Assert.Same(SharedEnvironment.Registered, SimpleIoc.Default.GetInstance<ILdEnvironment>());
+            Assert.Equal("SharedConn", LDEnvironmentLegacy.ConnectionServiceName);
+            Assert.Equal(ServiceToggle.Disable, LDEnvironmentLegacy.EnableConnService);
         }
     }
 }

@@ -23,6 +23,21 @@ namespace BrireTo.SDK.LorvaDex.Extension
         }
 
         /// <summary>
+        /// The major, minor and patch parts of a version, from the full form ("4.8.1") or the short
+        /// form that keeps minor and patch as one number after the dot ("4.81"): both give "4", "8",
+        /// "1". Further parts of a full form follow.
+        /// </summary>
+        public static string[] SplitVersionString(this string version)
+        {
+            var parts = version.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 2 && parts[1].Length > 1)
+            {
+                parts = new[] { parts[0], parts[1].Substring(0, 1), parts[1].Substring(1) };
+            }
+            return parts;
+        }
+
+        /// <summary>
         /// Compares firmware versions such as "04.9.2P2" number by number; missing numbers count
         /// as 0.
         /// </summary>
