@@ -5,15 +5,26 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using BrireTo.SDK.LDConnectionStd.Interface;
 using BrireTo.SDK.LDConnectionStd.Services;
 using BrireTo.SDK.LDConnectionStd.Utilities;
+using BrireTo.SDK.LorvaDex.Interface;
+using BrireTo.SDK.LorvaDex.Utilities;
 using BrireTo.SDK.Tests.Utilities;
+using GalaSoft.MvvmLight.Ioc;
 using Xunit;
 
 namespace BrireTo.SDK.Tests.LDConnection
 {
     public class ProcessTests
     {
+        private class JobRecorder : IJobManager
+        {
+            public IntPtr Handle { get; private set; }
+
+            public void AddProcess(IntPtr processHandle) => Handle = processHandle;
+        }
+
         private static async Task<T> Within<T>(Task<T> task, int seconds = 30)
         {
             Assert.Same(task, await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(seconds))));
@@ -59,6 +70,68 @@ namespace BrireTo.SDK.Tests.LDConnection
                 finally
                 {
                     File.Delete(tool);
+                }
+            }
+        }
+
+        [Fact]
+        public void LaunchLDDaemonStartsTheHelperOnTheHldPathAndLogsItsOutput()
+        {
+            using (var tmp = new TempFolder())
+            {
+                string hld = Path.Combine(tmp.Root, "hld");
+                var env = new LdEnvironment(new NoOpFileSystemHelper(), tmp, new[] { "G4", "--hldPath", hld, "-LogHld" });
+                var jobs = new JobRecorder();
+                var start = new StartProcess(tmp.NewOptions(), jobs, env, new PathProvider((ILogProvider)null, tmp.NewOptions(), env));
+
+                Assert.Equal(Path.Combine(hld, "HttpLD.exe"), start.ResolveHLDPath());
+                Assert.Equal("", start.GetLocalHLDVersion());
+                StandInPrograms.CopyHelperProgram(hld, "HttpLD.exe");
+
+                SimpleIoc.Default.Register<IPathProvider>(() => tmp.Paths);
+                try
+                {
+                    using (var daemon = start.LaunchLDDaemon(start.ResolveHLDPath(), "-port 5000", logKey: "key"))
+                    {
+                        Assert.True(daemon.WaitForExit(30000));
+                        daemon.WaitForExit();
+                        Assert.Equal(2, daemon.ExitCode);
+                        Assert.Equal(daemon.Handle, jobs.Handle);
+                    }
+
+                    using (var log = new StreamReader(new FileStream(tmp.Paths.Logs("HLD_key.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        var lines = log.ReadToEnd().Split(Environment.NewLine);
+                        Assert.EndsWith(": Starting HLD", lines[1]);
+                        Assert.Contains(lines, l => l.EndsWith(" SO: -port"));
+                        Assert.Contains(lines, l => l.EndsWith(" SE: HttpLD.exe"));
+                    }
+                }
+                finally
+                {
+                    SimpleIoc.Default.Unregister<IPathProvider>();
+                }
+            }
+        }
+
+        [Fact]
+        public void PoseidonViewerIsStartedFromTheOptionWithPortWindowAndTitle()
+        {
+            using (var tmp = new TempFolder())
+            {
+                Assert.NotNull(SharedEnvironment.Registered);
+                var options = tmp.NewOptions();
+                var start = new StartProcess(options, null, tmp.Env, tmp.Paths);
+                string viewer = Path.Combine(tmp.Root, "viewer", "ApplicationScreenGrabber.exe");
+                options.SetPath("Options", "PoseidonRemoteView", viewer);
+                Assert.False(start.CanLaunchPoseidonViewer);
+
+                StandInPrograms.CopyHelperProgram(Path.GetDirectoryName(viewer), Path.GetFileName(viewer));
+                Assert.True(start.CanLaunchPoseidonViewer);
+                using (var process = start.LaunchPoseidonRemoteView(5000, 42, "Remote"))
+                {
+                    Assert.True(process.WaitForExit(30000));
+                    Assert.Equal(6, process.ExitCode);
                 }
             }
         }
