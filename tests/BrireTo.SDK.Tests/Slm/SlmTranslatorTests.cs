@@ -29,7 +29,7 @@ namespace BrireTo.SDK.Tests.Slm
         [Fact]
         public void TranslatesSettingsOverallAndTimeHistoryIntoDecibels()
         {
-            string path = WriteArchive("one.slmdl", Record("1234567", Settings(), Overall(), TimeHistory(1e7f, 1e8f, 1e6f, 1e5f)));
+            string path = SlmArchive.Write(_dir, "one.slmdl", SlmArchive.Record("1234567", SlmArchive.Settings(), SlmArchive.Overall(), TimeHistory(1e7f, 1e8f, 1e6f, 1e5f)));
 
             var (reply, info) = new SlmTranslator().TranslateFileComplete(path);
 
@@ -51,7 +51,7 @@ namespace BrireTo.SDK.Tests.Slm
         [Fact]
         public void SplitsAnArchiveOfTwoRecordsIntoFilesBesideIt()
         {
-            string path = WriteArchive("two.ldbin", Record("1111111", Settings()), Record("2222222", Settings()));
+            string path = SlmArchive.Write(_dir, "two.ldbin", SlmArchive.Record("1111111", SlmArchive.Settings()), SlmArchive.Record("2222222", SlmArchive.Settings()));
 
             var (reply, info) = new SlmTranslator().TranslateFileComplete(path, false);
 
@@ -77,7 +77,7 @@ namespace BrireTo.SDK.Tests.Slm
         [Fact]
         public void RejectsFirmwareOlderThan22()
         {
-            string path = WriteArchive("old.slmdl", Record("1234567", Settings()), version: "2.1.0");
+            string path = SlmArchive.Write(_dir, "old.slmdl", SlmArchive.Record("1234567", SlmArchive.Settings()), version: "2.1.0");
 
             var (reply, _) = new SlmTranslator().TranslateFileExtractProperties(path);
 
@@ -87,7 +87,7 @@ namespace BrireTo.SDK.Tests.Slm
         [Fact]
         public void AppendsMetadataWithManifestThatIsReadBackAndCleared()
         {
-            string path = WriteArchive("meta.slmdl", Record("1234567", Settings(), Overall()));
+            string path = SlmArchive.Write(_dir, "meta.slmdl", SlmArchive.Record("1234567", SlmArchive.Settings(), SlmArchive.Overall()));
             long meterDataLength = new FileInfo(path).Length;
             File.WriteAllText(Path.ChangeExtension(path, ".meta"), "{\"User\":\"Ann\",\"Location\":\"Hall\"}");
 
@@ -113,7 +113,7 @@ namespace BrireTo.SDK.Tests.Slm
             var parser = new SlmBlockParser(false);
             var rec = new SlmRecord { ObaBandWidth = ObaBandwidth.FullOctave, Integration = IntegrationMethod.Linear };
 
-            slm2 full = NewSlm2();
+            slm2 full = SlmArchive.NewSlm2();
             full.a.linear.level = 1e6f;
             full.count = 50;
             byte[] fullBytes = LDConvert.StructToByteArray(full);
@@ -170,96 +170,6 @@ namespace BrireTo.SDK.Tests.Slm
             Assert.Equal(2, rec.P1.Rx.T2.AverageCount);
         }
 
-        private string WriteArchive(string name, params byte[][] records)
-        {
-            return WriteArchive(name, records, "2.2.0");
-        }
-
-        private string WriteArchive(string name, byte[] record, string version)
-        {
-            return WriteArchive(name, new[] { record }, version);
-        }
-
-        private string WriteArchive(string name, byte[][] records, string version)
-        {
-            string path = Path.Combine(_dir, name);
-            using (var bw = new BinaryWriter(File.Create(path)))
-            {
-                bw.Write(19524);
-                bw.Write(4344142);
-                bw.Write(1);
-                bw.Write(records.Length);
-                foreach (byte[] r in records)
-                {
-                    bw.Write(r.Length);
-                }
-                foreach (byte[] r in records)
-                {
-                    byte[] copy = (byte[])r.Clone();
-                    byte[] ver = LDConvert.StructToByteArray(new DataFileHeader_t { version = version });
-                    Array.Copy(ver, 8, copy, 8, 16);
-                    bw.Write(copy);
-                }
-            }
-            return path;
-        }
-
-        /// <summary>
-        /// A record of an LxT with purchased time history: its header, then the blocks.
-        /// </summary>
-        private static byte[] Record(string serial, params byte[][] blocks)
-        {
-            var header = new DataFileHeader_t
-            {
-                size = Marshal.SizeOf<DataFileHeader_t>(),
-                version = "2.2.0",
-                serialnum = serial,
-                model = "LxT",
-                longname = "test",
-                options = (uint)PurchasedOption.DataLogging
-            };
-            return LDConvert.StructToByteArray(header).Concat(blocks.SelectMany(b => b)).ToArray();
-        }
-
-        private static byte[] Block(BlockTag tag, byte[] payload, uint records = 1)
-        {
-            var header = new BlockHeader_t { tag = (uint)tag, length = (uint)(Marshal.SizeOf<BlockHeader_t>() + payload.Length), records = records, ver = 1 };
-            return LDConvert.StructToByteArray(header).Concat(payload).ToArray();
-        }
-
-        /// <summary>
-        /// A, fast, linear integration, time history of the first two level items.
-        /// </summary>
-        private static byte[] Settings()
-        {
-            var settings = new MeasControls_t
-            {
-                EventLevel = new set_Float[SlmConstants.NumEventCounters],
-                DoseName = new set_String[SlmConstants.DoseChannels],
-                DoseThresholdEnable = new set_Enum[SlmConstants.DoseChannels],
-                DoseExRate = new set_Enum[SlmConstants.DoseChannels],
-                DoseThreshold = new set_Float[SlmConstants.DoseChannels],
-                DoseCriterionLevel = new set_Float[SlmConstants.DoseChannels],
-                DoseCriterionTime = new set_Float[SlmConstants.DoseChannels],
-                MarkerNames = new set_String[SlmConstants.NumMarkers],
-                Percentiles = new set_Percentiles { data = new float[SlmConstants.NumLns] }
-            };
-            settings.SlmDetector.data = (int)DetectorNdx.Fast;
-            settings.IntegrationInput.data = (int)IntegrationMethod.Linear;
-            settings.TimeHistoryEnable.data = 1;
-            settings.TimeHistoryOptions1.data = 0x3;
-            return Block(BlockTag.Settings, LDConvert.StructToByteArray(settings).Concat(new byte[16]).ToArray());
-        }
-
-        private static byte[] Overall()
-        {
-            slm2 overall = NewSlm2();
-            overall.a.linear.level = 1e9f;
-            overall.a.fast.max = 1e10f;
-            overall.count = 600;
-            return Block(BlockTag.Overall, LDConvert.StructToByteArray(overall));
-        }
-
         private static byte[] TimeHistory(params float[] values)
         {
             var payload = new List<byte>();
@@ -268,12 +178,7 @@ namespace BrireTo.SDK.Tests.Slm
                 payload.AddRange(LDConvert.StructToByteArray(new TimeHistory_t { timestamp = (uint)(1000 + i), level = values[i] }));
                 payload.AddRange(BitConverter.GetBytes(values[i + 1]));
             }
-            return Block(BlockTag.TimeHist, payload.ToArray(), (uint)(values.Length / 2));
-        }
-
-        private static slm2 NewSlm2()
-        {
-            return new slm2 { octave = new Detector_t[GalneRo.FullOctaveBins], third = new Detector_t[GalneRo.ThirdOctaveBins] };
+            return SlmArchive.Block(BlockTag.TimeHist, payload.ToArray(), (uint)(values.Length / 2));
         }
     }
 }

@@ -63,5 +63,10 @@ namespace BrireTo.SDK.LorvaDex.Core
         /// Ln table version from which a table holds NumLnStatBins + 1 bins.
         /// </summary>
         public const int NewCalcLnVersion = 3;
+
+        /// <summary>
+        /// Ln table versions up to this one are legacy tables, read from LnInfo.
+        /// </summary>
+        public const int LegacyLnTableVersion = 2;
     }
 }

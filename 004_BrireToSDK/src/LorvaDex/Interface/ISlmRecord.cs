@@ -11,6 +11,14 @@ namespace BrireTo.SDK.LorvaDex.Interface
 
         int XducerUnits { get; }
 
+        InstrumentMode Mode { get; }
+
+        uint PurOptions { get; }
+
+        bool MeasSnapShotEnable { get; }
+
+        bool EnableExceedAudioSnapshot { get; }
+
         SystemSettings_t SysProperties { get; }
 
         UserPreferences_t UserProperties { get; }

@@ -110,5 +110,11 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public set_UnsignedInt VaisalaHeaterDisTime;
         public set_Enum MeasAlertTriggerSource;
         public set_Float MeasAlertTriggerLevel;
+
+        /// <summary>
+        /// Range of the sound recordings: 0 is the low range, whose audio calibration takes
+        /// SystemSettings_t.ObaLowRangeCalibration (MarineMammalsProtection).
+        /// </summary>
+        public set_Enum SRRange;
     }
 }

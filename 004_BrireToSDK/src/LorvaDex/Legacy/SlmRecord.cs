@@ -188,9 +188,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         #region Overall
 
         public slm2 AnyData { get; set; }
+        [DisplayableMetric]
         public float Leq { get; set; }
+        [DisplayableMetric]
         public float LAeq { get; set; }
+        [DisplayableMetric]
         public float LCeq { get; set; }
+        [DisplayableMetric]
         public float Peak { get; set; }
         public float Min { get; set; }
         public float Max { get; set; }

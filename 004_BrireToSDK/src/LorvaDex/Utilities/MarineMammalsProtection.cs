@@ -240,12 +240,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 				_prePeakSamples = (int)((double)prePeakTime / 1000.0 * (double)_sampleRate);
 				_postPeakSamples = (int)((double)postPeakTime / 1000.0 * (double)_sampleRate);
 			}
-			// dB to linear amplitude via integer division, so the level is rounded down to a
-			// multiple of 10 dB first. For example, 185 becomes 18, giving sqrt(10^18) = 1e9.
-			_rawEventTriggerLevel = Math.Sqrt(Math.Pow(10.0, triggerLevel / 10));
+			// dB to linear amplitude. For example, 185 dB gives sqrt(10^18.5).
+			_rawEventTriggerLevel = Math.Sqrt(Math.Pow(10.0, triggerLevel / 10.0));
 			// Re-arm level 40 dB below the trigger. Once a triggered event falls under this, its
 			// window begins counting toward the post-peak limit.
-			_rawTriggerMinus40dB = Math.Sqrt(Math.Pow(10.0, (triggerLevel - 40) / 10));
+			_rawTriggerMinus40dB = Math.Sqrt(Math.Pow(10.0, (triggerLevel - 40) / 10.0));
 			_rawFishSELThreshold = Math.Sqrt(Math.Pow(10.0, GalneRo.FishSELThreshold / 10.0));
 			foreach (SoundRecord audioDatum in rec.SessionLog.AudioData)
 			{
@@ -526,7 +525,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 		public ProcessingType GetMethod(ISlmRecord rec, bool quietly = false)
 		{
 			ProcessingMethod = ProcessingType.NotEnabled;
-			if (rec.Mode != MeasurementMode.SoundLevelMeter)
+			if (rec.Mode != InstrumentMode.Slm)
 			{
 				return ProcessingMethod;
 			}
@@ -692,8 +691,8 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			float calConstant = 0f;
 			if (rec is SlmRecord slmRecord)
 			{
-				ushort range = slmRecord.MeasProperties.SRRange.data;
-				ushort gain = slmRecord.MeasProperties.SlmGain.data;
+				ushort range = (ushort)slmRecord.MeasProperties.SRRange.data;
+				ushort gain = (ushort)slmRecord.MeasProperties.SlmGain.data;
 				float calibrationOffset = slmRecord.GetPreCalData(true).CalibrationOffset;
 				double baseFactor = Math.Sqrt(1.42825E-07f);
 				double voltageFactor = Math.Sqrt(slmRecord.SysProperties.VoltageCalibration);
