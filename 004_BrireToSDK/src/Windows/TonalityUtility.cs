@@ -168,7 +168,7 @@ namespace BrireTo.SDK.Windows
 
         private ToneInfo Tone20065ToToneInfo(Tone20065 tone, int count, bool isOverall, bool cpm = false)
         {
-            // The factor of 60 applies to the tone frequency, LevelCB and the critical band edges.
+            // The factor of 60 applies to the tone frequency and the critical band and its edges.
             // The CbNoise bounds are copied without scaling.
             int factor = cpm ? 60 : 1;
             return new ToneInfo()
@@ -180,7 +180,7 @@ namespace BrireTo.SDK.Windows
                 Audibility = tone.Audibility,
                 Uncertainty = tone.Uncertainty,
                 MaskingNoise = tone.MaskingNoise,
-                CriticalBw = tone.LevelCB * factor,
+                CriticalBw = (tone.CB.End - tone.CB.Start) * factor,
                 CritBandStart = tone.CB.Start * factor,
                 CritBandEnd = tone.CB.End * factor,
                 RegLineStart = tone.CbNoise.Start,

@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using BrireTo.UnmanagedUtils;
+
 namespace BrireTo.SDK.LorvaDex.Legacy
 {
     /// <summary>
@@ -10,6 +13,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public FftLines NumLines { get; set; }
         public FftWindow Window { get; set; }
         public FftTriggerInfo_t TriggerInfo { get; set; }
+        /// <summary>
+        /// The tones found in this spectrum, null until the tonality is worked out.
+        /// </summary>
+        public IList<ToneInfo> ToneInfo { get; set; }
 
         /// <summary>
         /// Sizes the average and maximum level arrays for size lines.
