@@ -62,7 +62,7 @@ namespace BrireTo.UnmanagedUtils
 
                 // Fit the noise line, dropping the lines that stand above it by more than the
                 // tone seek criterion, until none is dropped.
-                List<int> noise = Enumerable.Range(lo, hi - lo + 1).ToList();
+                List<int> noise = Enumerable.Range(lo, Math.Max(0, hi - lo + 1)).ToList();
                 double slope = 0, intercept = 0;
                 for (int it = 0; it < MaxIterations && noise.Count >= 2; it++)
                 {
