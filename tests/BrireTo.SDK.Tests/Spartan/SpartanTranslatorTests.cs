@@ -87,6 +87,22 @@ namespace BrireTo.SDK.Tests.Spartan
         }
 
         [Fact]
+        public void UnpackedFolderIsCopiedIntoTheMetersStorageOfThePathProvider()
+        {
+            string folder = SpartanTestFolder.Write(_dir, "23111407.ld7");
+            using (var paths = new Utilities.TempFolder())
+            {
+                var result = new SpartanTranslator().TranslateFileComplete(folder, paths.Paths);
+
+                var rec = (SpartanRecord)result.Item2.RecordList.Single().Record;
+                string expected = Path.Combine(paths.Paths.GetPathToMeterData(), "Meters", "821 12345", "23111407.ld7");
+                Assert.Equal(expected, rec.FilePath);
+                Assert.True(File.Exists(expected));
+                rec.SoundRecords.Single().DataStream.Dispose();
+            }
+        }
+
+        [Fact]
         public void FileSplitIntoAFolderPacksBackToTheSameRecord()
         {
             string file = SpartanTestFolder.WriteFile(_dir, "23111403.ld7");
