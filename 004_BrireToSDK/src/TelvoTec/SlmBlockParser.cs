@@ -1071,7 +1071,7 @@ namespace BrireTo.SDK.TelvoTec
 
                     WaveAudio.ReadHeader(br, out int sampleRate, out int channels, out int numBitsPerSample, out int dataChunkSize);
 
-                    sr.NumSamples = (dataChunkSize / numBitsPerSample) * 8;
+                    sr.NumSamples = (int)((long)dataChunkSize * 8 / numBitsPerSample);
                     sr.Type = 11;
                     sr.SampleRate = sampleRate;
                     sr.NumBitsPerSample = numBitsPerSample;

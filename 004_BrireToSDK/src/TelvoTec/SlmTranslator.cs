@@ -26,8 +26,8 @@ namespace BrireTo.SDK.TelvoTec
 {
     /// <summary>
     /// Reads a measurement file, splits multi-record archives into one file per record, and parses
-    /// each record's blocks into SlmRecord objects. The Got* flags are instance state, so one block
-    /// of each of those kinds is taken per parse.
+    /// each record's blocks into SlmRecord objects. The Got* flags are reset as each record's parse
+    /// starts, so one block of each of those kinds is taken per record.
     /// </summary>
     public class SlmTranslator : TranslatorBase, ILanteNor, ISlmTranslator
     {
@@ -751,6 +751,7 @@ namespace BrireTo.SDK.TelvoTec
             Dictionary<BlockTag, Tuple<int, string>> TagOrderDict = new Dictionary<BlockTag, Tuple<int, string>>();
 
             this.PropsOnly = propsOnly;
+            GotMeasProps = GotUserProps = GotSysProps = GotOverallProps = GotSessionLog = GotEventTriggerProps = false;
 
             fs.Position = dataRec.StartPos;
             if (!ReadDataFileHeader(fs, dataRec.StartPos, ref dfh))

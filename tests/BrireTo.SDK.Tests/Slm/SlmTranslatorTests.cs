@@ -51,14 +51,35 @@ namespace BrireTo.SDK.Tests.Slm
         [Fact]
         public void SplitsAnArchiveOfTwoRecordsIntoFilesBesideIt()
         {
-            string path = SlmArchive.Write(_dir, "two.ldbin", SlmArchive.Record("1111111", SlmArchive.Settings()), SlmArchive.Record("2222222", SlmArchive.Settings()));
+            byte[] second = SlmArchive.Record("2222222", SlmArchive.Settings(s => { s.SlmDetector.data = (int)DetectorNdx.Impulse; return s; }),
+                SlmArchive.Overall(o => { o.a.linear.level = 1e6f; return o; }));
+            string path = SlmArchive.Write(_dir, "two.ldbin", SlmArchive.Record("1111111", SlmArchive.Settings(), SlmArchive.Overall()), second);
 
             var (reply, info) = new SlmTranslator().TranslateFileComplete(path, false);
 
             Assert.Equal(ServiceResponse.MultiRecord, reply.Response);
             Assert.True(File.Exists(Path.Combine(_dir, "two_1.ldbin")));
             Assert.True(File.Exists(Path.Combine(_dir, "two_2.ldbin")));
-            Assert.Equal(new[] { "1111111", "2222222" }, info.RecordList.Select(r => ((SlmRecord)r.Record).SerialNumber));
+            var recs = info.RecordList.Select(r => (SlmRecord)r.Record).ToList();
+            Assert.Equal(new[] { "1111111", "2222222" }, recs.Select(r => r.SerialNumber));
+            // Each record takes its own settings and overall blocks.
+            Assert.Equal(new[] { DetectorId.Fast, DetectorId.Impulse }, recs.Select(r => r.Detector));
+            Assert.Equal(new[] { 90f, 60f }, recs.Select(r => (float)Math.Round(r.LAeq, 3)));
+        }
+
+        [Fact]
+        public void TranslatesARecordWithTheAgencyOption()
+        {
+            byte[] record = SlmArchive.Record("1234567", SlmArchive.Settings(), SlmArchive.Overall());
+            BitConverter.GetBytes((uint)PurchasedOption.DataLogging | 1u << 27).CopyTo(record, (int)Marshal.OffsetOf<DataFileHeader_t>("options"));
+
+            var (reply, info) = new SlmTranslator().TranslateFileComplete(SlmArchive.Write(_dir, "agency.slmdl", record));
+
+            Assert.Equal(ServiceResponse.Success, reply.Response);
+            var agency = ((SlmRecord)Assert.Single(info.RecordList).Record).AgencyInfo;
+            Assert.True(agency.HasAgencyApprovalOption);
+            Assert.Equal(string.Empty, agency.MicrophoneInfo);
+            Assert.Equal("Invalid", agency.SealValidString);
         }
 
         [Fact]
@@ -136,8 +157,8 @@ namespace BrireTo.SDK.Tests.Slm
         public void InsertsWaveAudioIntoTheSessionLog()
         {
             var wav = new MemoryStream();
-            WaveAudio.CreateHeader(8000, 1, 16, 32).CopyTo(wav);
-            wav.Write(Enumerable.Range(1, 32).Select(b => (byte)b).ToArray(), 0, 32);
+            WaveAudio.CreateHeader(8000, 1, 16, 200).CopyTo(wav);
+            wav.Write(Enumerable.Range(1, 200).Select(b => (byte)b).ToArray(), 0, 200);
             var rec = new SlmRecord();
 
             new SlmTranslator().InsertAudioIntoSlmRecord(rec, wav.ToArray());
@@ -145,7 +166,7 @@ namespace BrireTo.SDK.Tests.Slm
             SoundRecord sound = Assert.Single(rec.SessionLog.AudioData);
             Assert.Equal(AudioFormat.Wave, sound.Format);
             Assert.Equal(8000, sound.SampleRate);
-            Assert.Equal(16, sound.NumSamples);
+            Assert.Equal(100, sound.NumSamples);
             Assert.Equal(wav.ToArray(), sound.Data);
         }
 

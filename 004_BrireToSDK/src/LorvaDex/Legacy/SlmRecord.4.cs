@@ -143,5 +143,13 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             }
             return new Calibration(CalibrationType.Normal, PreampName, Model, SerialNumber, calData, level, fromLog);
         }
+
+        /// <summary>
+        /// None of the blocks an SLM record is read from names its microphone, so there is none to give.
+        /// </summary>
+        public override string GetMicrophoneInfo()
+        {
+            return string.Empty;
+        }
     }
 }
