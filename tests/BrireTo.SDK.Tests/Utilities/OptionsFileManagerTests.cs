@@ -55,5 +55,20 @@ namespace BrireTo.SDK.Tests.Utilities
                 Assert.Equal(6, tmp.NewOptions().Get("Options", "Any", 0));
             }
         }
+
+        [Fact]
+        public void MissingSectionGivesNoValuesAndDeletesNothing()
+        {
+            using (var tmp = new TempFolder())
+            {
+                var options = tmp.NewOptions();
+                options.Set("Options", "Count", 3);
+
+                Assert.False(options.TryGet("Options/Sub", "Count", out int _));
+                options.DeleteSubkeyValue("Options/Sub", "Count");
+                options.DeleteAllSubkeys("Options/Sub");
+                Assert.Equal(3, tmp.NewOptions().Get("Options", "Count", 0));
+            }
+        }
     }
 }

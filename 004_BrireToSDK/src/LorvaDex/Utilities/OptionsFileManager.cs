@@ -351,6 +351,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                         section[parts[i]] = new JObject();
                         section = section[parts[i]] as JObject;
                     }
+                    else
+                    {
+                        section = null;
+                    }
                 }
             }
 
