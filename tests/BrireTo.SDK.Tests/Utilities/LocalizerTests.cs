@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -29,6 +30,19 @@ namespace BrireTo.SDK.Tests.Utilities
                 const string page = "<b>IDS_HELLO</b> IDS_BRAND HIDS_TIP GIDS_valid IDS_NONE.";
                 Assert.Equal("<b>Hallo</b> Brand Tip Valid .", Encoding.UTF8.GetString(localizer.Localize(page, "de-de").ToArray()));
                 Assert.Equal("<b>Hello</b> Brand Tip Valid .", Encoding.UTF8.GetString(localizer.Localize(page, "fr-FR").ToArray()));
+            }
+        }
+
+        [Fact]
+        public void StringsFileReadsQuotedKeysWithWideTexts()
+        {
+            using (var tmp = new TempFolder())
+            {
+                var file = tmp.Stores.Data("Strings_en-US.h");
+                file.Write("{ \"IDS_TEST_EN\", L\"Hello World!\" },\nIDS_B, \"B\"\n");
+                var entry = new LanguageMapEntry { Translations = new Dictionary<string, string>() };
+                entry.ParseLocalFile(file);
+                Assert.Equal(new Dictionary<string, string> { ["IDS_TEST_EN"] = "Hello World!", ["IDS_B"] = "B" }, entry.Translations);
             }
         }
     }

@@ -20,7 +20,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         // "IDS_ACTIONLIBRARY_116_E", L"======================="
         // Give a bit of head room for whitespace and whatnot.
         private static readonly Regex s_idsDefinition =
-            new Regex(@"(H?IDS_\w+)\s*,\s*""([^""]+)""", RegexOptions.Compiled);
+            new Regex(@"(H?IDS_\w+)""?\s*,\s*L?""([^""]+)""", RegexOptions.Compiled);
 
         /// <summary>
         /// Dictionary of ResourceString names to their translated content
