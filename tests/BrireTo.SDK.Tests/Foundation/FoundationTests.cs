@@ -129,5 +129,12 @@ namespace BrireTo.SDK.Tests.Foundation
             Assert.False("4.6.3.201".VersionGreaterOrEqualTo(4, 6, 3, 202));
             Assert.True("4.6.3".VersionGreaterOrEqualTo("4.6.3.0"));
         }
+
+        [Fact]
+        public void ShortVersionsCompareByTheirSplitParts()
+        {
+            Assert.False("4.95".VersionGreaterOrEqualTo("4.9.6.0"));
+            Assert.True("4.9.6.0".VersionGreaterOrEqualTo("4.95"));
+        }
     }
 }

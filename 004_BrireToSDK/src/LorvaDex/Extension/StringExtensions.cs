@@ -38,12 +38,12 @@ namespace BrireTo.SDK.LorvaDex.Extension
         }
 
         /// <summary>
-        /// Compares firmware versions such as "04.9.2P2" number by number; missing numbers count
-        /// as 0.
+        /// Compares firmware versions such as "04.9.2P2" number by number, by the parts that
+        /// SplitVersionString gives (so "4.95" is 4.9.5); missing numbers count as 0.
         /// </summary>
         public static bool VersionGreaterOrEqualTo(this string version, string other)
         {
-            return CompareVersions.SpartanCompareVersions(version, other) >= 0;
+            return CompareVersions.SpartanCompareVersions(string.Join(".", (version ?? "").SplitVersionString()), string.Join(".", (other ?? "").SplitVersionString())) >= 0;
         }
 
         public static bool VersionGreaterOrEqualTo(this string version, uint major, uint minor, uint build, uint revision)
