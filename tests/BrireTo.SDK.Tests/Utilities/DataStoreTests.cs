@@ -33,5 +33,23 @@ namespace BrireTo.SDK.Tests.Utilities
                 Assert.False(store.Exists());
             }
         }
+
+        [Fact]
+        public void MoveNumbersOnlyTheFileName()
+        {
+            using (var tmp = new TempFolder())
+            using (var store = tmp.Stores.Data("a.txt"))
+            {
+                store.Write("one");
+                tmp.Stores.Data(Path.Combine("d.txt", "b.txt")).Write("two");
+                tmp.Stores.Data("c").Write("three");
+
+                Assert.True(store.Move("c"));
+                Assert.Equal(tmp.Paths.Data("c.1"), store.FullPath);
+                Assert.True(store.Move(Path.Combine("d.txt", "b.txt")));
+                Assert.Equal(tmp.Paths.Data(Path.Combine("d.txt", "b.1.txt")), store.FullPath);
+                Assert.Equal("one", store.Read());
+            }
+        }
     }
 }

@@ -243,11 +243,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 						int num = 1;
 						// When the target exists, a counter goes in before the extension: a.txt
 						// becomes a.1.txt, then a.2.txt.
-						while (File.Exists(newPath.Replace(extension, $".{num}{extension}")))
+						while (File.Exists(Path.ChangeExtension(newPath, $"{num}{extension}")))
 						{
 							num++;
 						}
-						newPath = newPath.Replace(extension, $".{num}{extension}");
+						newPath = Path.ChangeExtension(newPath, $"{num}{extension}");
 					}
 					if (!File.Exists(newPath))
 					{
