@@ -51,5 +51,15 @@ namespace BrireTo.SDK.Tests.Utilities
             // One colour scale for all sets, from the entries on the axis (not the pause or stop).
             Assert.All(chart.HeatMaps, h => Assert.Equal((20.0, 20 + 35 + 22.0), (h.min, h.max)));
         }
+
+        [Fact]
+        public void HeatMapColumnsTakeTheTimeAxisStep()
+        {
+            // 61 axis points (a trailing stop) keep every 7th; the 60 columns must too.
+            var chart = new ChartDataInteropBase();
+            chart.AddTimes(Enumerable.Range(0, 61).Select(s => s * 1000.0).ToList(), 10);
+            chart.AddOba(Enumerable.Range(0, 60).Select(c => (float)c).ToArray(), 0, 10, 1);
+            Assert.Equal(chart.Times.Select(t => (float)(t / 1000)), chart.ObaData[0]);
+        }
     }
 }

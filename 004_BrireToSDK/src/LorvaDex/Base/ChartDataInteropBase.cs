@@ -21,6 +21,7 @@ namespace BrireTo.SDK.LorvaDex.Base
         /// Band data by series index, one column of bands per time point.
         /// </summary>
         public Dictionary<int, float[]> ObaData { get; } = new Dictionary<int, float[]>();
+        private int _timesSkip;
 
         /// <summary>
         /// Step between the points kept: 1 up to skipThreshold points, else ceil(count /
@@ -33,7 +34,7 @@ namespace BrireTo.SDK.LorvaDex.Base
 
         public virtual void AddTimes(List<double> times, int skipThreshold)
         {
-            var skip = GetSkip(times.Count, skipThreshold);
+            var skip = _timesSkip = GetSkip(times.Count, skipThreshold);
             for (var i = 0; i < times.Count; i += skip)
             {
                 Times.Add(times[i]);
@@ -46,13 +47,13 @@ namespace BrireTo.SDK.LorvaDex.Base
         }
 
         /// <summary>
-        /// Keeps the band data of series index, freqs values per time point, thinned like the
-        /// time axis; the series' column count follows the thinned data.
+        /// Keeps the band data of series index, freqs values per time point, thinned by the step
+        /// AddTimes took (its own, before AddTimes); the series' column count follows the thinned data.
         /// </summary>
         public virtual void AddOba(float[] data, int index, int skipThreshold, int freqs)
         {
             var cols = data.Length / freqs;
-            var skip = GetSkip(cols, skipThreshold);
+            var skip = _timesSkip > 0 ? _timesSkip : GetSkip(cols, skipThreshold);
             var kept = new List<float>();
             for (var c = 0; c < cols; c += skip)
             {
