@@ -76,11 +76,26 @@ namespace BrireTo.SDK.Tests.Spartan
             var rec = (SpartanRecord)translated.Item2.RecordList.Single().Record;
             Assert.Equal(Start, rec.StartTimeSeconds);
             Assert.Equal(new[] { Start, Start + SpartanTestFolder.RunTime, Later, Later + SpartanTestFolder.RunTime }, rec.SessionLog.Select(e => e.Timestamp));
-            // SpartanFileMerger joins the note texts into one note block; the others keep one block a note.
+            // Every merger keeps one note block a note.
             Assert.Equal("early.ld7 notelate.ld7 note", string.Concat(rec.Notes));
             Assert.Equal(SpartanTestFolder.ThLAeq.Concat(SpartanTestFolder.ThLAeq), rec.TimeHistory.Select(t => t.Laeq));
             Assert.Equal(new ulong[] { 1700000000000, 1700000001000, 1700000002000, 1700000100000, 1700000101000, 1700000102000 }, rec.TimeHistory.Select(t => t.TimestampMs));
             Assert.Equal(SpartanTestFolder.LAeq, rec.LAeq, 2);
+        }
+
+        [Fact]
+        public void SpartanFileMergerOfAFileWithoutNotesAndOneWithTwoKeepsTheTwoNotes()
+        {
+            string dir = SpartanTestFolder.Write(Path.Combine(_dir, "src"), "early.ld7", start: Start, thVersion: 4);
+            File.Delete(Path.Combine(dir, "NOTE"));
+            string early = Path.Combine(_dir, "early.ld7");
+            SpartanDirectoryToFile.TranslateDirectory(dir, early);
+            string late = SpartanTestFolder.WriteFile(_dir, "late.ld7", start: Later, thVersion: 4);
+            string merged = Path.Combine(_dir, "merged.ld7");
+
+            Assert.True((bool)new SpartanFileMerger().MergeFiles(early, late, merged)["Result"]);
+            var rec = (SpartanRecord)new SpartanTranslator().TranslateFileComplete(merged).Item2.RecordList.Single().Record;
+            Assert.Equal(new[] { "first note", "second note" }, rec.Notes);
         }
 
         [Theory]

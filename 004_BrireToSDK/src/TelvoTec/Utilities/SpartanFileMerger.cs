@@ -209,64 +209,38 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 				fileHeader.ver = SpartanConstants.NotesVersion;
 				fileHeader.size = 0;
 
-				//Create block header for our merged file
-				BlockHeaderSpartan_t blockHeader = new BlockHeaderSpartan_t();
-				blockHeader.starttag = 730000010;
-				blockHeader.ver = SpartanConstants.NotesVersion;
-				blockHeader.length = 0;
-
-				//Create block footer for our merged file
-				BlockFooterSpartan_t blockEnd = new BlockFooterSpartan_t();
-				blockEnd.endtag = -729999990;
-
-				// The payload is the manifest length minus one file header, one block header and
-				// one footer. The seek skips both headers, so only the note bodies are joined
-				// under a single new header and footer.
-				int notesSize1 = trans1.FileManifest.notesManifestEntry.length - Marshal.SizeOf(fileHeader) - Marshal.SizeOf(blockHeader) - Marshal.SizeOf(blockEnd);
-				int notesSize2 = trans2.FileManifest.notesManifestEntry.length - Marshal.SizeOf(fileHeader) - Marshal.SizeOf(blockHeader) - Marshal.SizeOf(blockEnd);
+				// Each input's note blocks, all that follows its file header, are copied after the
+				// one new file header, so every note stays a block of its own. An input without
+				// notes has a manifest length of zero and adds nothing.
+				int notesSize1 = Math.Max(0, trans1.FileManifest.notesManifestEntry.length - Marshal.SizeOf(fileHeader));
+				int notesSize2 = Math.Max(0, trans2.FileManifest.notesManifestEntry.length - Marshal.SizeOf(fileHeader));
 				byte[] notesData1 = new byte[notesSize1];
 				byte[] notesData2 = new byte[notesSize2];
-				// The new block length is the sum of both payloads. When one file has no notes,
-				// its manifest length is zero, so its computed size here goes negative.
-				blockHeader.length = notesSize1 + notesSize2;
 				//Read notes in from first file
 				Stream f1Stream = File.OpenRead(file1.FilePath);
-				f1Stream.Seek((trans1.FileManifest.notesManifestEntry.startOffset + Marshal.SizeOf(fileHeader) + Marshal.SizeOf(blockHeader)), SeekOrigin.Begin);
+				f1Stream.Seek((trans1.FileManifest.notesManifestEntry.startOffset + Marshal.SizeOf(fileHeader)), SeekOrigin.Begin);
 				f1Stream.Read(notesData1, 0, notesSize1);
 				f1Stream.Close();
 
 				//Read notes in from second file
 				Stream f2Stream = File.OpenRead(file2.FilePath);
-				f2Stream.Seek((trans2.FileManifest.notesManifestEntry.startOffset + Marshal.SizeOf(fileHeader) + Marshal.SizeOf(blockHeader)), SeekOrigin.Begin);
+				f2Stream.Seek((trans2.FileManifest.notesManifestEntry.startOffset + Marshal.SizeOf(fileHeader)), SeekOrigin.Begin);
 				f2Stream.Read(notesData2, 0, notesSize2);
 				f2Stream.Close();
 
 				//Write outfile header to output file
 				outFile.Write(LDConvert.StructToByteArray(fileHeader), 0, Marshal.SizeOf(fileHeader));
-				//Write new block header out
-				outFile.Write(LDConvert.StructToByteArray(blockHeader), 0, Marshal.SizeOf(blockHeader));
-				// The CRC is chained across both payloads in the order they are written. Swapping
-				// the write order without swapping the CRC order gives a different checksum.
-				ushort tempCrc = 0;
 				//Write notes to output file with earlier notes first
 				if (file1.OverallData.startTime < file2.OverallData.startTime)
 				{
 					outFile.Write(notesData1, 0, notesSize1);
-					tempCrc = Crc.Crc16(tempCrc, notesData1, 0, notesSize1);
 					outFile.Write(notesData2, 0, notesSize2);
-					tempCrc = Crc.Crc16(tempCrc, notesData2, 0, notesSize2);
 				}
 				else
 				{
 					outFile.Write(notesData2, 0, notesSize2);
-					tempCrc = Crc.Crc16(tempCrc, notesData2, 0, notesSize2);
 					outFile.Write(notesData1, 0, notesSize1);
-					tempCrc = Crc.Crc16(tempCrc, notesData1, 0, notesSize1);
 				}
-				//Set our CRC
-				blockEnd.crc = tempCrc;
-				//Write block end
-				outFile.Write(LDConvert.StructToByteArray(blockEnd), 0, Marshal.SizeOf(blockEnd));
 				outFile.Flush();
 			}
 		}
