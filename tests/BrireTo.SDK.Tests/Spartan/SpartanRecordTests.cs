@@ -128,6 +128,20 @@ namespace BrireTo.SDK.Tests.Spartan
         }
 
         [Fact]
+        public void AudioDataAndSettingsGiveTheRecordingsLengthDepthAndRate()
+        {
+            var rec = (SpartanRecord)new SpartanTranslator().TranslateFileComplete(SpartanTestFolder.WriteFile(_dir, "23111406.ld7")).Item2.RecordList.Single().Record;
+            JObject audio = rec.GetAudioData();
+            rec.SoundRecords.Single().DataStream.Dispose();
+
+            // The one recording, 16-bit at 8000 Hz: its WAV stream at 16000 bytes a second.
+            Assert.Equal(new JObject { ["0"] = new JObject { ["length"] = SpartanTestFolder.Wave(_dir).Length * 1000 / 16000 } }.ToString(), audio.ToString());
+            JObject meas = rec.GetMeasSettingsAsJson();
+            Assert.Equal("16-bit", (string)meas["SoundRecFormat"]);
+            Assert.Equal("8000 Hz", (string)meas["SoundRecSampleRate"]);
+        }
+
+        [Fact]
         public void CommunityNoiseFromKnownHourlyLevelsMatchesTheHandValues()
         {
             // Day 07-19 (Ldn day to 22), evening 19-22, night 22-07. Measured: day hours at 60

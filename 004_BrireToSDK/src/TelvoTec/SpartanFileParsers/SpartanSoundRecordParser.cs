@@ -59,6 +59,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                         if (blockHeaderValid)
                         {
                             record.SoundRecords.Add(new SpartanSoundRecord(stream));
+                            // The record's audio rate and depth are those in its recordings' WAV headers.
+                            WaveAudio.ReadHeader(new BinaryReader(stream), out int sampleRate, out _, out int bitDepth, out _);
+                            ((SpartanRecord)record).AudioSampleRate = sampleRate;
+                            ((SpartanRecord)record).AudioBitRate = bitDepth;
+                            stream.Position = 0;
                             if (result == ParseResult.NoResult)
                                 result = ParseResult.Success;
                         }
