@@ -183,6 +183,7 @@ namespace BrireTo.SDK.TelvoTec
                             currRec.RunTimeSeconds += rec.RunTimeSeconds;
                             if (currRec.Mode == OperatingMode.WholeBody)
                               currRec.WholeBodyA8 = GetA8ForWholeBody(currRec, currRec.RunTimeSeconds);
+                            GenerateHandArmA8Data(currRec);
                           // This index is removed from RecordList after the loop. Its slots now
                           // live in the run head.
                           idx.Add(i);
@@ -373,6 +374,8 @@ namespace BrireTo.SDK.TelvoTec
 
         if ((setup.startOfRecord == 52) || (setup.startOfRecord == 53))
         {
+          // Marker 53 shifts every later offset within this record by one byte.
+          FileVersionOffset = (setup.startOfRecord == 53) ? 1 : 0;
           rec.Mode = (OperatingMode)setup.mode;
 
           rec.IntervalTime = (IntervalTimeEnum)setup.averaging;
@@ -524,6 +527,7 @@ namespace BrireTo.SDK.TelvoTec
         }
 
         rec.MeasStartTime = new DateTime(year, month, day, hour, minute, second);
+        rec.StartTimeSeconds = (uint)(rec.MeasStartTime - GalneRo.Epoch).TotalSeconds;
 
         rec.OvAminX = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(summary.AminXaxis, rec.Integration), rec);
         rec.OvAmaxX = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(summary.AmaxXaxis, rec.Integration), rec);
@@ -550,10 +554,10 @@ namespace BrireTo.SDK.TelvoTec
         rec.OvVdvZ = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(summary.AvdvZ, rec.Integration), rec);
         rec.OvVdvSum = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(summary.AvdvSum, rec.Integration), rec);
 
-        // Axis-weighted Aeq is the axis sum factor times the overall Aeq.
-        rec.AeqkX = rec.Sum_X * rec.OvAeqX;
-        rec.AeqkY = rec.Sum_Y * rec.OvAeqY;
-        rec.AeqkZ = rec.Sum_Z * rec.OvAeqZ;
+        // Axis-weighted Aeq is the axis sum factor times the overall Aeq in m/s².
+        rec.AeqkX = ConvertUnitsFromMps2(rec.Sum_X * (float)ConvertToMpss(rec.OvAeqX, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
+        rec.AeqkY = ConvertUnitsFromMps2(rec.Sum_Y * (float)ConvertToMpss(rec.OvAeqY, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
+        rec.AeqkZ = ConvertUnitsFromMps2(rec.Sum_Z * (float)ConvertToMpss(rec.OvAeqZ, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
 
         int secs = summary.RunSeconds;
         int mins = summary.RunMinutes;
@@ -652,9 +656,6 @@ namespace BrireTo.SDK.TelvoTec
       {
         if (dataBuffer[i] == 52 || dataBuffer[i] == 53)
         {
-          // Marker 53 sets the one-byte shift used for every later offset within this record.
-          if (dataBuffer[i] == 53)
-            FileVersionOffset = 1;
           return offset + i;
         }
       }
@@ -703,21 +704,22 @@ namespace BrireTo.SDK.TelvoTec
       return (intValue - (tensFactor * 16) + (tensFactor * 10));
     }
 
-    float CombineEq(int srcRunTime, int destRuntime, float srcAeq, float destAeq)
+    float CombineEq(int srcRunTime, int destRuntime, float srcAeq, float destAeq, HvmRecord rec)
     {
-      // Time-weighted energy mean: 60 s at 2 and 120 s at 1 gives sqrt((240 + 120) / 180) ≈ 1.414.
-      double temp = srcRunTime * srcAeq * srcAeq;
-      double temp2 = destRuntime * destAeq * destAeq;
-      destAeq = (float)Math.Sqrt((temp + temp2) / (srcRunTime + destRuntime));
+      // Time-weighted energy mean in m/s²: 60 s at 2 and 120 s at 1 gives sqrt((240 + 120) / 180) ≈ 1.414.
+      double src = ConvertToMpss(srcAeq, rec.dBReference, rec.SelectedUnits, rec.Integration), dest = ConvertToMpss(destAeq, rec.dBReference, rec.SelectedUnits, rec.Integration);
+      double temp = srcRunTime * src * src;
+      double temp2 = destRuntime * dest * dest;
+      destAeq = ConvertUnitsFromMps2((float)Math.Sqrt((temp + temp2) / (srcRunTime + destRuntime)), rec);
       return destAeq;
     }
 
-    float CombineVDV(float srcAeq, float destAeq)
+    float CombineVDV(float srcAeq, float destAeq, HvmRecord rec)
     {
-      // VDV values combine as a fourth-root of summed fourth powers: 1 and 1 give about 1.189.
-      double temp2 = Math.Pow(srcAeq, 4);
-      double temp = Math.Pow(destAeq, 4);
-      destAeq = (float)Math.Pow(temp + temp2, 0.25);
+      // VDV values in m/s² combine as a fourth-root of summed fourth powers: 1 and 1 give about 1.189.
+      double temp2 = Math.Pow(ConvertToMpss(srcAeq, rec.dBReference, rec.SelectedUnits, rec.Integration), 4);
+      double temp = Math.Pow(ConvertToMpss(destAeq, rec.dBReference, rec.SelectedUnits, rec.Integration), 4);
+      destAeq = ConvertUnitsFromMps2((float)Math.Pow(temp + temp2, 0.25), rec);
       return destAeq;
     }
 
@@ -739,19 +741,19 @@ namespace BrireTo.SDK.TelvoTec
       destRec.OvAmpZ = destRec.OvAmpZ < srcRec.OvAmpZ ? srcRec.OvAmpZ : destRec.OvAmpZ;
       destRec.OvAmpSum = destRec.OvAmpSum < srcRec.OvAmpSum ? srcRec.OvAmpSum : destRec.OvAmpSum;
 
-      destRec.OvAeqX = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqX, destRec.OvAeqX);
-      destRec.OvAeqY = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqY, destRec.OvAeqY);
-      destRec.OvAeqZ = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqZ, destRec.OvAeqZ);
-      destRec.OvAeqSum = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqSum, destRec.OvAeqSum);
+      destRec.OvAeqX = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqX, destRec.OvAeqX, destRec);
+      destRec.OvAeqY = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqY, destRec.OvAeqY, destRec);
+      destRec.OvAeqZ = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqZ, destRec.OvAeqZ, destRec);
+      destRec.OvAeqSum = CombineEq(srcRec.RunTimeSeconds, destRec.RunTimeSeconds, srcRec.OvAeqSum, destRec.OvAeqSum, destRec);
 
-      destRec.OvVdvX = CombineVDV(srcRec.OvVdvX, destRec.OvVdvX);
-      destRec.OvVdvY = CombineVDV(srcRec.OvVdvY, destRec.OvVdvY);
-      destRec.OvVdvZ = CombineVDV(srcRec.OvVdvZ, destRec.OvVdvZ);
-      destRec.OvVdvSum = CombineVDV(srcRec.OvVdvSum, destRec.OvVdvSum);
+      destRec.OvVdvX = CombineVDV(srcRec.OvVdvX, destRec.OvVdvX, destRec);
+      destRec.OvVdvY = CombineVDV(srcRec.OvVdvY, destRec.OvVdvY, destRec);
+      destRec.OvVdvZ = CombineVDV(srcRec.OvVdvZ, destRec.OvVdvZ, destRec);
+      destRec.OvVdvSum = CombineVDV(srcRec.OvVdvSum, destRec.OvVdvSum, destRec);
 
-      destRec.AeqkX = destRec.Sum_X * destRec.OvAeqX;
-      destRec.AeqkY = destRec.Sum_Y * destRec.OvAeqY;
-      destRec.AeqkZ = destRec.Sum_Z * destRec.OvAeqZ;
+      destRec.AeqkX = ConvertUnitsFromMps2(destRec.Sum_X * (float)ConvertToMpss(destRec.OvAeqX, destRec.dBReference, destRec.SelectedUnits, destRec.Integration), destRec);
+      destRec.AeqkY = ConvertUnitsFromMps2(destRec.Sum_Y * (float)ConvertToMpss(destRec.OvAeqY, destRec.dBReference, destRec.SelectedUnits, destRec.Integration), destRec);
+      destRec.AeqkZ = ConvertUnitsFromMps2(destRec.Sum_Z * (float)ConvertToMpss(destRec.OvAeqZ, destRec.dBReference, destRec.SelectedUnits, destRec.Integration), destRec);
 
       if (destRec.Mode == OperatingMode.WholeBody)
         GetCrestFactorForWholeBody(destRec);
@@ -783,29 +785,29 @@ namespace BrireTo.SDK.TelvoTec
         record.A2X = GetA8Value(Aeq, time, 2.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A4X = GetA8Value(Aeq, time, 4.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A8X = GetA8Value(Aeq, time, 8.0f, record.dBReference, record.Integration, record.SelectedUnits);
-        record.A8ExpX = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits);
+        record.A8ExpX = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits, record.Integration);
 
         Aeq = record.OvAeqY;
         record.A1Y = GetA8Value(Aeq, time, 1.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A2Y = GetA8Value(Aeq, time, 2.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A4Y = GetA8Value(Aeq, time, 4.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A8Y = GetA8Value(Aeq, time, 8.0f, record.dBReference, record.Integration, record.SelectedUnits);
-        record.A8ExpY = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits);
+        record.A8ExpY = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits, record.Integration);
 
         Aeq = record.OvAeqZ;
         record.A1Z = GetA8Value(Aeq, time, 1.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A2Z = GetA8Value(Aeq, time, 2.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A4Z = GetA8Value(Aeq, time, 4.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A8Z = GetA8Value(Aeq, time, 8.0f, record.dBReference, record.Integration, record.SelectedUnits);
-        record.A8ExpZ = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits);
+        record.A8ExpZ = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits, record.Integration);
 
         Aeq = record.OvAeqSum;
         record.A1Sum = GetA8Value(Aeq, time, 1.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A2Sum = GetA8Value(Aeq, time, 2.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A4Sum = GetA8Value(Aeq, time, 4.0f, record.dBReference, record.Integration, record.SelectedUnits);
         record.A8Sum = GetA8Value(Aeq, time, 8.0f, record.dBReference, record.Integration, record.SelectedUnits);
-        record.A8ExpSum = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits);
-        record.PE_Sum = GetExposurePoints(record.A8Sum, record.dBReference, record.ExposureReference, record.SelectedUnits);
+        record.A8ExpSum = GetA8ExpTimeMax(Aeq, record.dBReference, record.ExposureReference, record.SelectedUnits, record.Integration);
+        record.PE_Sum = GetExposurePoints(record.A8Sum, record.dBReference, record.ExposureReference, record.SelectedUnits, record.Integration);
       }
       catch
       {
@@ -839,22 +841,22 @@ namespace BrireTo.SDK.TelvoTec
       return ret;
     }
 
-    float GetA8ExpTimeMax(float Aeq, ReferenceLevel dbRef, ExposureRef expRef, HvmUnits units)
+    float GetA8ExpTimeMax(float Aeq, ReferenceLevel dbRef, ExposureRef expRef, HvmUnits units, IntMethod integration)
     {
       if (units != HvmUnits.M_PerSecSq)
       {
-        Aeq = (float)ConvertToMpss(Aeq, dbRef, units);
+        Aeq = (float)ConvertToMpss(Aeq, dbRef, units, integration);
       }
       // Hours until the reference is reached: (ref / Aeq)² × 8, rounded to 3 decimals. Ref 2.5 and
       // Aeq 5 gives 2 h.
       return ((float)(Math.Round(Math.Pow((GetExpRef(expRef) / Aeq), 2) * 8 * 1000, 0) / 1000));
     }
 
-    float GetExposurePoints(float A8, ReferenceLevel dbRef, ExposureRef expRef, HvmUnits units)
+    float GetExposurePoints(float A8, ReferenceLevel dbRef, ExposureRef expRef, HvmUnits units, IntMethod integration)
     {
       if (units != HvmUnits.M_PerSecSq)
       {
-        A8 = (float)ConvertToMpss(A8, dbRef, units);
+        A8 = (float)ConvertToMpss(A8, dbRef, units, integration);
       }
 
       // Exposure points are 100 × (A8 / ref)². A8 equal to the reference gives 100.
@@ -873,16 +875,11 @@ namespace BrireTo.SDK.TelvoTec
       {
         if (units != HvmUnits.M_PerSecSq)
         {
-          Aeq = (float)ConvertToMpss(Aeq, dbRef, units);
+          Aeq = (float)ConvertToMpss(Aeq, dbRef, units, integration);
         }
 
         // A(T) = Aeq × sqrt(t / T). 2 h at 4 m/s² gives A8 = 4 × sqrt(7200 / 28800) = 2.
         Aval = Math.Sqrt((double)(runTime / (hours * 3600f))) * Aeq;
-
-        if (integration != IntMethod.None)
-        {
-          Aval /= ((integration == IntMethod.Single) ? 10.0 : 100.0);
-        }
 
         // Linear units return here. Only the dB case continues to the log conversion.
         switch (units)

@@ -98,7 +98,7 @@ namespace BrireTo.SDK.TelvoTec
                 // Indices 0 and 1 (X, Y) take factor 1.4, index 2 (Z) takes 1.0; the summed value
                 // at index 3 is never used here.
                 var bodyPart = (i == 2) ? 1.0 : 1.4;
-                var aeqValue = GetIndexedAeq(record, i);
+                var aeqValue = ConvertToMpss((float)GetIndexedAeq(record, i), record.dBReference, record.SelectedUnits, record.Integration);
                 var a8 = bodyPart * aeqValue * Math.Sqrt(((double)A8RunTime) / LDConvert.ConvertHoursToSeconds(8));
                 if (a8 > maxRms)
                     maxRms = a8;
@@ -118,11 +118,11 @@ namespace BrireTo.SDK.TelvoTec
         }
 
         /// <summary>
-        /// A level in the units given (not integrated) in m/s².
+        /// A level in the units and integration given in m/s².
         /// </summary>
-        protected double ConvertToMpss(float value, ReferenceLevel dbRef, HvmUnits units)
+        protected double ConvertToMpss(float value, ReferenceLevel dbRef, HvmUnits units, IntMethod integration)
         {
-            return ((double)value).FromSpecifiedUnitsToMpS2(units, dbRef, IntMethod.None);
+            return ((double)value).FromSpecifiedUnitsToMpS2(units, dbRef, integration);
         }
 
         /// <summary>

@@ -134,6 +134,56 @@ namespace BrireTo.SDK.Tests.Hvm
             Assert.Equal(expected, rec.OvAeqX, expected * 1e-5);
         }
 
+        private static double Db(double v, double aref = 1e-5) => 20 * Math.Log10(v / aref);
+
+        [Fact]
+        public void EachRecordTakesItsOwnMarkerShiftAndStartTime()
+        {
+            byte[] first = Record(Start, 120, 1, 1536);
+            first = first.Take(56).Append((byte)0).Concat(first.Skip(56)).Take(2560).ToArray(); // marker 53: shifted a byte
+            first[0] = 53;
+            string path = Write(first, Record(Start.AddSeconds(300), 60, 2, 1024));
+
+            var recs = new Hvm100Translator().TranslateFileComplete(path, false).Item2.RecordList.Select(r => (HvmRecord)r.Record).ToList();
+
+            Assert.Equal(new[] { Start, Start.AddSeconds(300) }, recs.Select(r => r.MeasStartTime));
+            Assert.Equal(new[] { 120, 60 }, recs.Select(r => r.RunTimeSeconds));
+            Assert.Equal(new[] { 8f, 4f }, recs.Select(r => r.OvAeqX));
+            Assert.Equal(new[] { 1705312800u, 1705313100u }, recs.Select(r => r.StartTimeSeconds)); // seconds from 1970-01-01
+        }
+
+        [Fact]
+        public void DbWholeBodyFiguresAreWorkedOutInMpss()
+        {
+            string path = Write(Record(Start, 120, 1, 1536, OperatingMode.WholeBody, HvmUnits.dB),
+                Record(Start.AddSeconds(120), 60, 2, 1024, OperatingMode.WholeBody, HvmUnits.dB));
+
+            var rec = (HvmRecord)new Hvm100Translator().TranslateFileComplete(path, false).Item2.RecordList[0].Record;
+            Assert.Equal(Db(1.4 * 8), rec.AeqkX, 1e-3);
+            Assert.Equal(Db(16 * Math.Sqrt(120 / 28800.0)), rec.WholeBodyA8, 1e-3);
+
+            rec = (HvmRecord)new Hvm100Translator().TranslateFileComplete(path, true).Item2.RecordList[0].Record;
+            double x = Math.Sqrt((120 * 64 + 60 * 16) / 180.0), z = Math.Sqrt((120 * 256 + 60 * 64) / 180.0);
+            Assert.Equal(Db(x), rec.OvAeqX, 1e-3);
+            Assert.Equal(Db(1.4 * x), rec.AeqkX, 1e-3);
+            Assert.Equal(Db(Math.Pow(8 * 8 * 8 * 8 + 4 * 4 * 4 * 4, 0.25)), rec.OvVdvX, 1e-3);
+            Assert.Equal(Db(z * Math.Sqrt(180 / 28800.0)), rec.WholeBodyA8, 1e-3);
+        }
+
+        [Fact]
+        public void MergedIntegratedDbHandArmRecordGetsItsA8Again()
+        {
+            string path = Write(Record(Start, 120, 1, 1536, units: HvmUnits.dB, integration: IntMethod.Single),
+                Record(Start.AddSeconds(120), 60, 2, 2048, units: HvmUnits.dB, integration: IntMethod.Single));
+
+            var rec = (HvmRecord)new Hvm100Translator().TranslateFileComplete(path, true).Item2.RecordList[0].Record;
+
+            double x = Math.Sqrt((120 * 0.8 * 0.8 + 60 * 1.6 * 1.6) / 180.0), a8 = x * Math.Sqrt(180 / 28800.0); // levels / 10
+            Assert.Equal(Db(a8, 1e-8), rec.A8X, 1e-3);
+            Assert.Equal(100 * Math.Pow(a8 / 2.5, 2), rec.PE_Sum, 1e-4);
+            Assert.Equal(8 * Math.Pow(2.5 / x, 2), rec.A8ExpX, 1e-3);
+        }
+
         [Fact]
         public void MetaSideCarSetsTheRecordAndNeedsItsLimitLineKeys()
         {
