@@ -554,10 +554,7 @@ namespace BrireTo.SDK.TelvoTec
         rec.OvVdvZ = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(summary.AvdvZ, rec.Integration), rec);
         rec.OvVdvSum = ConvertUnitsFromMps2(HvmConvert.GetLevelInMeters(summary.AvdvSum, rec.Integration), rec);
 
-        // Axis-weighted Aeq is the axis sum factor times the overall Aeq in m/s².
-        rec.AeqkX = ConvertUnitsFromMps2(rec.Sum_X * (float)ConvertToMpss(rec.OvAeqX, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
-        rec.AeqkY = ConvertUnitsFromMps2(rec.Sum_Y * (float)ConvertToMpss(rec.OvAeqY, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
-        rec.AeqkZ = ConvertUnitsFromMps2(rec.Sum_Z * (float)ConvertToMpss(rec.OvAeqZ, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
+        SetAeqk(rec);
 
         int secs = summary.RunSeconds;
         int mins = summary.RunMinutes;
@@ -723,6 +720,14 @@ namespace BrireTo.SDK.TelvoTec
       return destAeq;
     }
 
+    // Axis-weighted Aeq is the axis sum factor times the overall Aeq in m/s².
+    void SetAeqk(HvmRecord rec)
+    {
+      rec.AeqkX = ConvertUnitsFromMps2(rec.Sum_X * (float)ConvertToMpss(rec.OvAeqX, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
+      rec.AeqkY = ConvertUnitsFromMps2(rec.Sum_Y * (float)ConvertToMpss(rec.OvAeqY, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
+      rec.AeqkZ = ConvertUnitsFromMps2(rec.Sum_Z * (float)ConvertToMpss(rec.OvAeqZ, rec.dBReference, rec.SelectedUnits, rec.Integration), rec);
+    }
+
     void MergeOverallMetrics(HvmRecord srcRec, HvmRecord destRec)
     {
       destRec.OvAminX = destRec.OvAminX < srcRec.OvAminX ? destRec.OvAminX : srcRec.OvAminX;
@@ -751,9 +756,7 @@ namespace BrireTo.SDK.TelvoTec
       destRec.OvVdvZ = CombineVDV(srcRec.OvVdvZ, destRec.OvVdvZ, destRec);
       destRec.OvVdvSum = CombineVDV(srcRec.OvVdvSum, destRec.OvVdvSum, destRec);
 
-      destRec.AeqkX = ConvertUnitsFromMps2(destRec.Sum_X * (float)ConvertToMpss(destRec.OvAeqX, destRec.dBReference, destRec.SelectedUnits, destRec.Integration), destRec);
-      destRec.AeqkY = ConvertUnitsFromMps2(destRec.Sum_Y * (float)ConvertToMpss(destRec.OvAeqY, destRec.dBReference, destRec.SelectedUnits, destRec.Integration), destRec);
-      destRec.AeqkZ = ConvertUnitsFromMps2(destRec.Sum_Z * (float)ConvertToMpss(destRec.OvAeqZ, destRec.dBReference, destRec.SelectedUnits, destRec.Integration), destRec);
+      SetAeqk(destRec);
 
       if (destRec.Mode == OperatingMode.WholeBody)
         GetCrestFactorForWholeBody(destRec);
