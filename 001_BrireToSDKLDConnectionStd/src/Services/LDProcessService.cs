@@ -151,8 +151,8 @@ namespace BrireTo.SDK.LDConnectionStd.Services
         }
 
         /// <summary>
-        /// Returns close=true when a new server must be started, on a "closing" reply or on a
-        /// timeout; other exceptions give close=false with port 0.
+        /// Returns close=true when a new server must be started, on a "closing" reply, on a
+        /// timeout or on any other exception, with port 0.
         /// </summary>
         private (bool close, ushort port) GetServerPort(int procId, int timeout = 1000)
         {
@@ -209,8 +209,8 @@ namespace BrireTo.SDK.LDConnectionStd.Services
                 }
                 catch (Exception ex)
                 {
-                    // close=false means the caller will not launch, and the port stays 0.
-                    close = false;
+                    // close=true means the caller will launch a new instance, and the port stays 0.
+                    close = true;
                     string message = ex.ToFullExceptionString();
                     LogFileStd.WriteLog("NamedPipeClientStream: Exception:" + Environment.NewLine + message, LogType.Error, LogLevel.Error, LogOutputType.File);
                 }
