@@ -272,9 +272,9 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
                 }
 
                 client.BaseAddress = new Uri(baseAddr);
-                // The client is disposed when the block ends while the caller still reads this
-                // stream.
-                resources = await client.GetStreamAsync(file);
+                // The body is buffered in memory so the stream stays readable after the client is
+                // disposed.
+                resources = new MemoryStream(await client.GetByteArrayAsync(file));
             }
 
             return resources;
@@ -332,7 +332,8 @@ namespace BrireTo.SDK.LDConnectionStd.Utilities
                             {
                                 ex.ToFullExceptionString();
                                 // A failed download or extract falls back to the root; a partial
-                                // folder may be left and will be reused next time.
+                                // folder is removed so the next run retries.
+                                RecursiveDelete(new DirectoryInfo(resourcePath));
                                 resourcePath = ResourceRoot;
                             }
                         }
