@@ -131,7 +131,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 if (ValidateBlock(
                     headerInfo: dataRecord.obaDataHeader,
                     footerInfo: dataRecord.obaDataFooter,
-                    payload: tmpBuffer.Take(Marshal.SizeOf(dataRecord.measurementSettings)),
+                    payload: tmpBuffer.Take(Marshal.SizeOf(dataRecord.obaData)),
                     blockTag: BlockTagSpartan.ObaBins,
                     blockVersion: 1))
                 {
