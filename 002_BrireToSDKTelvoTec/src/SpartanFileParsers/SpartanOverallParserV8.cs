@@ -223,6 +223,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -330,6 +331,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -368,6 +370,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -402,6 +405,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -441,6 +445,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -475,6 +480,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -509,6 +515,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -543,6 +550,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -577,6 +585,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -611,6 +620,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -645,6 +655,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -679,6 +690,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -717,6 +729,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -751,6 +764,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -796,6 +810,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -830,6 +845,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
+                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
