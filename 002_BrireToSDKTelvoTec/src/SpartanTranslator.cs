@@ -595,6 +595,7 @@ namespace BrireTo.SDK.TelvoTec
                                         {
                                             record.Issues.Add(msg);
                                         }
+                                        fileHeader = fs.ReadStruct<FileInfoHeaderSpartan_t>();
 
                                     }
 
