@@ -516,11 +516,11 @@ namespace BrireTo.SDK.LorvaDex.Core
                 Timestamp = recTimestamp;
                 foreach (X21MetricMeta elem in metaList)
                 {
-                    if (elem.IsMetric && index < data.Length)
+                    if (elem.IsMetric && index + 4 <= data.Length)
                     {
                         // The pre-increment skips the flags before the first metric and moves 2
-                        // bytes per metric after that. The check above uses the old index, so the
-                        // last read can run 2 bytes past a record that ends on an odd boundary.
+                        // bytes per metric after that. The check above allows for the increment,
+                        // so reading stops when the next metric would not fit.
                         var metricValue = BitConverter.ToInt16(data, index += 2) / 100f;
                         elem.MetricListIndex = X21MetricsList.Count;
                         if (elem.Id == MetricId.IntTemp || elem.Id == MetricId.GaugeTemp || elem.Id == MetricId.AvgCurrent)
