@@ -267,13 +267,13 @@ namespace BrireTo.SDK.LorvaDex.Extension
           retVal = columnOrderAttrs.First().Column;
         else
         {
-          // Sorted ascending by FileVersion; the first later entry at or below fileVersion wins,
-          // otherwise the earliest. E.g. versions 1, 3, 5 with fileVersion 4 pick 3, since 3 is
-          // checked before 5; with fileVersion 0 the loop matches nothing and version 1 is kept.
+          // Sorted ascending by FileVersion; the highest later entry at or below fileVersion wins,
+          // otherwise the earliest. E.g. versions 1, 3, 5 with fileVersion 4 pick 3, since 5 is
+          // above 4; with fileVersion 0 the loop matches nothing and version 1 is kept.
           var order = columnOrderAttrs.OrderBy(o => o.FileVersion);
           var attr = order.FirstOrDefault();
 
-          foreach (var o in order.Skip(1))
+          foreach (var o in order.Skip(1).Reverse())
           {
             if (o.FileVersion <= fileVersion)
             {
