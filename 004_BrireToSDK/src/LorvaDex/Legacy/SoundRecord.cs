@@ -23,7 +23,20 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         public int Id { get; set; }
         public AudioFormat Format { get; set; }
         public Stream DataStream { get; set; }
-        public byte[] Data { get { var b = new byte[DataStream?.Length ?? 0]; DataStream?.Read(b, 0, b.Length); return b; } }
+        public byte[] Data
+        {
+            get
+            {
+                if (DataStream == null) return new byte[0];
+                var pos = DataStream.Position;
+                DataStream.Position = 0;
+                var b = new byte[DataStream.Length];
+                int read = 0, n;
+                while (read < b.Length && (n = DataStream.Read(b, read, b.Length - read)) > 0) read += n;
+                DataStream.Position = pos;
+                return b;
+            }
+        }
         public long DataOffset { get; set; }
         public int PreRecord { get; set; }
         public float Gain { get; set; }
