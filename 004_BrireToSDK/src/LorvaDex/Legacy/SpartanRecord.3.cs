@@ -115,7 +115,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         #endregion
 
                         _intervalHeaders.Add(Resources.GIDS_numOverloads);
+                        _cellFormat.Add(string.Empty);
                         _intervalHeaders.Add(Resources.GIDS_overloadDuration);
+                        _cellFormat.Add(string.Empty);
                     }
 
                     _measHistJson["Headers"] = _intervalHeaders;
