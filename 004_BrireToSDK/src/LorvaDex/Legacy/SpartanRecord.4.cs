@@ -21,8 +21,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// <summary>
         /// Builds the overall-summary JSON once and caches it in _overallFileJson, so later calls
         /// return the same object even if record fields change. If any step throws, the exception
-        /// is swallowed and the partly filled object stays cached, so callers can get a summary
-        /// missing later sections and it is never rebuilt.
+        /// is swallowed and the partly filled object is returned for that call only; the cache is
+        /// cleared so a later call rebuilds it.
         /// </summary>
         public virtual JObject GetOverallDataJson()
         {
@@ -31,9 +31,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 try
                 {
                     var is730 = MeterType.Is730();
-                    // The cache field is assigned before any content is added, so a failure
-                    // further down still leaves a non-null object and the null check above skips
-                    // the rebuild on every later call.
+                    // The cache field is assigned before any content is added; if a step further
+                    // down fails, the catch below clears it so a later call rebuilds it.
                     _overallFileJson = new JObject();
                     var jRoot = new JObject();
                     _overallFileJson["OverallFile"] = jRoot;
@@ -481,6 +480,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 catch (Exception error)
                 {
                     error.ToFullExceptionString();
+                    var partialJson = _overallFileJson;
+                    _overallFileJson = null;
+                    return partialJson;
                 }
             }
             return _overallFileJson;
