@@ -268,6 +268,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             // zero or less selects the first sample and a row past the end selects the last. An
             // empty TimeHistory still throws on the indexer.
             stopRow = stopRow > (TimeHistory.Count - 1) + 1 ? (TimeHistory.Count - 1) + 1 : stopRow;
+            startRow = startRow > (TimeHistory.Count - 1) + 1 ? (TimeHistory.Count - 1) + 1 : startRow;
             var start = TimeHistory[startRow - 1].TimestampMs;
             var stop = TimeHistory[stopRow - 1].TimestampMs;
             // Works by timestamp, not by position: every sample from the first one at or after the
