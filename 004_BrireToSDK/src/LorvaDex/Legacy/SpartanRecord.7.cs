@@ -210,6 +210,10 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                                 }
                                 overload_count += normalDurationPeriod;
                             }
+                            else
+                            {
+                                overloadStarted = false;
+                            }
                             overall.overallData.overallFlags |= (UInt16)th.Flags;
                             // The first included sample sets the start time; a sample whose
                             // timestamp is 0 leaves it unset so the next one sets it.
