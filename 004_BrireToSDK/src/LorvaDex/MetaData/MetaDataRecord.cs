@@ -90,9 +90,9 @@
       /// <returns>true: write was successful</returns>
       public Task<bool> AppendMetaBlocks(FileStream fs)
       {
-        // Starts as true, so a null ManifestBlock or a stream that cannot be written still reports
-        // success even though nothing was written.
-        bool result = true;
+        // Starts as false, so a null ManifestBlock or a stream that cannot be written reports
+        // failure because nothing was written.
+        bool result = false;
         try
         {
           // Without a manifest there is no known end of the measured data, and writing anywhere
@@ -412,6 +412,8 @@
               // Set the file length
               fs.SetLength(fs.Position);
             }
+
+            result = true;
           }
         }
         catch (Exception ex)
