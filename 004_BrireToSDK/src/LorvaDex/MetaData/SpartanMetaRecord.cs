@@ -112,7 +112,7 @@
 
         try
         {
-          using (FileStream fs = File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+          using (FileStream fs = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
           {
             retVal = ReadFromStream(fs);
           }
