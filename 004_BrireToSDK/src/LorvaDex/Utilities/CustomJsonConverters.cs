@@ -133,7 +133,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 		{
 			int result = 0;
 			string s = reader.Value.ToString();
-			if (TimeSpan.TryParse(s, out var result2))
+			if (s.Contains(":") && TimeSpan.TryParse(s, out var result2))
 			{
 				result = (int)result2.TotalSeconds;
 			}
