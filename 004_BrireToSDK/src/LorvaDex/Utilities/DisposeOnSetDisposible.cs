@@ -30,9 +30,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
 		public void Dispose()
 		{
-			// Clears the element without disposing it.
+			// Disposes the element and clears it.
 			if (_element != null)
 			{
+				_element.Dispose();
 				_element = default(T);
 			}
 		}
