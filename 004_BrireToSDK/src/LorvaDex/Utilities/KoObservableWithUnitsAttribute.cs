@@ -1,5 +1,6 @@
 using BrireTo.SDK.LorvaDex.Extension;
 using Newtonsoft.Json;
+using System.Globalization;
 
 namespace BrireTo.SDK.LorvaDex.Utilities
 {
@@ -24,7 +25,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
             if(!float.IsInfinity(greaterThan))
             {
-                fromAtt += string.Format(", greaterThan: {0}", greaterThan);
+                fromAtt += string.Format(CultureInfo.InvariantCulture, ", greaterThan: {0}", greaterThan);
             }
 
             if (!string.IsNullOrEmpty(units))
