@@ -58,20 +58,23 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         public MemoryStream Localize(TextReader source, string lang)
         {
             lang = lang.ToLower();
-            if (!_languageMap.ContainsKey(lang))
-            {
-                lang = "en-us";
-            }
-
             var stream = new MemoryStream();
-            // "en-us" is always the fallback, and its Longest sets the buffer span, so IDs found
-            // only in other languages may be longer than that span.
-            LocalizingStreamWriter sw = new LocalizingStreamWriter(stream, _languageMap[lang].Translations, _languageMap["en-us"].Translations, _languageMap["en-us"].Longest);
             string content = source.ReadToEnd();
+            lock (_languageMap)
+            {
+                if (!_languageMap.ContainsKey(lang))
+                {
+                    lang = "en-us";
+                }
 
-            sw.Write(content);
-            // Flush writes out the buffered tail; without it text after the last ID would be lost.
-            sw.Flush();
+                // "en-us" is always the fallback, and its Longest sets the buffer span, so IDs found
+                // only in other languages may be longer than that span.
+                LocalizingStreamWriter sw = new LocalizingStreamWriter(stream, _languageMap[lang].Translations, _languageMap["en-us"].Translations, _languageMap["en-us"].Longest);
+
+                sw.Write(content);
+                // Flush writes out the buffered tail; without it text after the last ID would be lost.
+                sw.Flush();
+            }
 
             return stream;
         }
