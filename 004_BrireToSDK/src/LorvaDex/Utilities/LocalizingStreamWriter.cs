@@ -20,6 +20,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         private Dictionary<string, string> _lookup;
         private Dictionary<string, string> _fallback;
         private StringBuilder _sb = new StringBuilder();
+        private bool _final;
 
         /// <summary>
         /// Creates a new instance, with the distance the lookup might span.
@@ -62,6 +63,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 if (checkLength > value.Length)
                 {
                     checkLength = value.Length;
+                    if (!_final)
+                    {
+                        // A trailing word may be a key that the next chunk completes, so hold it back.
+                        checkLength -= Regex.Match(value, @"\w*\z").Length;
+                    }
                 }
 
                 string toCheck = value.Substring(0, checkLength);
@@ -140,9 +146,13 @@ namespace BrireTo.SDK.LorvaDex.Utilities
         /// </summary>
         public override void Flush()
         {
-            // Writes the held tail as it is, without replacing IDs, since no later data can finish
-            // a split token.
+            // Processes the held tail as final data, since no later data can finish
+            // a split token, then writes whatever remains as it is.
+            _final = true;
+            Write(string.Empty);
+            _final = false;
             base.Write(_sb.ToString());
+            _sb.Clear();
             base.Flush();
         }
     }
