@@ -115,6 +115,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			IpAddress = meter.IpAddress;
 			Port = meter.Port;
 			Password = meter.Password;
+			UsbId = meter.UsbId;
 			LastConnected = meter.LastConnected;
 			AvailConnections = meter.AvailConnections;
 			ConnectionState = meter.ConnectionState;
