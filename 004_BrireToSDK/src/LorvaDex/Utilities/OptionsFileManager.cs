@@ -91,6 +91,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
             if (other is OptionsFileManager manOther)
             {
                 _dataStore = dataStoreProvider.CreateDataStore(manOther._dataStore.FullPath);
+                _data = manOther.ToJson();
             }
             else
             {
