@@ -24,7 +24,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                 // An open generic type has to be closed with genericArgTypes before a constructor
                 // can be looked up on it. A wrong argument count throws and ends up as (false,
                 // default).
-                if (instanceType.IsGenericType)
+                if (instanceType.IsGenericTypeDefinition)
                 {
                     instanceType = instanceType.MakeGenericType(genericArgTypes);
                 }
@@ -58,7 +58,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
             try
             {
-                if (instanceType.IsGenericType)
+                if (instanceType.IsGenericTypeDefinition)
                 {
                     instanceType = instanceType.MakeGenericType(genericArgTypes);
                 }
