@@ -85,9 +85,9 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
                     Directory.CreateDirectory(Path.GetDirectoryName(absAudioPath));
 
-                    // OpenOrCreate does not truncate, so a longer file already at this path keeps
+                    // Create truncates, so a longer file already at this path does not keep
                     // its old trailing bytes.
-                    using (Stream fStream = _dataStoreProvider.GetStream(absAudioPath, FileMode.OpenOrCreate))
+                    using (Stream fStream = _dataStoreProvider.GetStream(absAudioPath, FileMode.Create))
                     {
                         Stream dataStream = value.DataStream;
                         long position = dataStream.Position;
