@@ -59,7 +59,7 @@ namespace BrireTo.SDK.TelvoTec
                 {
                     var configInfo = JObject.Parse(File.ReadAllText(metaNameFilename));
 
-                    // Missing string keys give null, but the bool and double casts below throw
+                    // Missing string keys give null, while the current values are kept
                     // when "DisplayLimitLine" or "LimitLineValue" is absent.
                     hvmRecord.Model = (string)configInfo?["Model"];
                     // Must follow the Model assignment because the meter type is derived from it.
@@ -70,8 +70,8 @@ namespace BrireTo.SDK.TelvoTec
                     hvmRecord.Location = (string)configInfo?["Location"];
                     hvmRecord.JobDescription = (string)configInfo?["JobDescription"];
                     hvmRecord.GenInfoNote = (string)configInfo?["Note"];
-                    hvmRecord.DisplayLimitLine = (bool)configInfo?["DisplayLimitLine"];
-                    hvmRecord.LimitLineValue = (double)configInfo?["LimitLineValue"];
+                    hvmRecord.DisplayLimitLine = (bool?)configInfo?["DisplayLimitLine"] ?? hvmRecord.DisplayLimitLine;
+                    hvmRecord.LimitLineValue = (double?)configInfo?["LimitLineValue"] ?? hvmRecord.LimitLineValue;
 
                     result = new GeneralInfo()
                     {

@@ -185,7 +185,7 @@ namespace BrireTo.SDK.Tests.Hvm
         }
 
         [Fact]
-        public void MetaSideCarSetsTheRecordAndNeedsItsLimitLineKeys()
+        public void MetaSideCarSetsTheRecordAndKeepsDefaultsForMissingKeys()
         {
             string path = Write(Record(Start, 60, 3, 1536));
             string meta = Path.ChangeExtension(path, ".meta");
@@ -200,7 +200,11 @@ namespace BrireTo.SDK.Tests.Hvm
             Assert.Equal(2.5, rec.LimitLineValue);
 
             File.WriteAllText(meta, "{\"Model\":\"HVM100\",\"DisplayLimitLine\":true}");
-            Assert.Equal(ServiceResponse.TranslationFail, new Hvm100Translator().TranslateFileComplete(path, false).Item1.Response);
+            (reply, file) = new Hvm100Translator().TranslateFileComplete(path, false);
+            Assert.Equal(ServiceResponse.Success, reply.Response);
+            rec = (HvmRecord)Assert.Single(file.RecordList).Record;
+            Assert.True(rec.DisplayLimitLine);
+            Assert.Equal(0, rec.LimitLineValue);
             Assert.Equal(ServiceResponse.BadFileName, new Hvm100Translator().TranslateFileComplete(path + "x", false).Item1.Response);
         }
     }
