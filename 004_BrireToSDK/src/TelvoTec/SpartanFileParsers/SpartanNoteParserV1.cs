@@ -41,7 +41,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                 if (fileHeader.name.StartsWith("NOTE") && fileHeader.tag == 730000010)
                 {
-                    while (source.Position < start + manifestEntry.length)
+                    while (source.Position < start + manifestEntry.length && source.Position < source.Length)
                     {
                         BlockHeaderSpartan_t blockHeader = StreamExtensions.ReadStruct<BlockHeaderSpartan_t>(source);
 
@@ -49,6 +49,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                         if (success)
                         {
+                            if (source.Position + blockHeader.length > start + manifestEntry.length)
+                            {
+                                result = ParseResult.ParseError;
+                                parseError |= ParseError.Note;
+                                break;
+                            }
+
                             var data = new byte[blockHeader.length];
                             source.Read(data, 0, blockHeader.length);
 
