@@ -135,13 +135,13 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                 // The threshold is 4 and is reached only when all four known blocks parse, so a
                 // duplicate block that parses twice can also count toward it. The branch that
-                // follows tests "> 3", which any count failing ">= 4" never passes, so every count
-                // below 4 gives CriticalError.
+                // follows tests "> 0", so a count of one to three gives ParseError and only a
+                // count of zero gives CriticalError.
                 if (parseSuccesses >= ExpectedSuccesses)
                 {
                     parseResult = overallParseError == ParseError.None ? ParseResult.FullSuccess : ParseResult.PartialSuccess;
                 }
-                else if (parseSuccesses > 3)
+                else if (parseSuccesses > 0)
                 {
                     parseResult = ParseResult.ParseError;
                 }
