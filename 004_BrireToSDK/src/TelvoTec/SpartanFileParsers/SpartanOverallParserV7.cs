@@ -57,7 +57,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     numParsed++;
                     parseSuccessful = true;
                 }
-                parseError = SetParseErrors(parseError, ParseError.PreCal, parseSuccessful);
+                parseError = SetParseErrors(parseError, ParseError.DeviceInfo, parseSuccessful);
                 // The flag is reset after every section so each section's error bit depends only
                 // on its own checks.
                 parseSuccessful = false;
