@@ -86,7 +86,10 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
             while (source.Position < blockEnd)
             {
                 //Read a block header into a common buffer to reduce allocations
-                source.Read(overallBytes, 0, SpartanRecordParser.BlockHeaderSize);
+                if (source.Read(overallBytes, 0, SpartanRecordParser.BlockHeaderSize) == 0)
+                {
+                    break;
+                }
 
                 //Convert the block header to a struct
                 var blockHeader = overallBytes.ByteArrayToStruct<BlockHeaderSpartan_t>();
@@ -101,6 +104,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     continue;
                 }
 
+                var payloadStart = source.Position;
                 //Depending on what the high word of the BlockHeaderTag says, we know what to do with the rest of the block
                 switch (GetBlockTagFromStartTag(blockHeader.starttag))
                 {
@@ -303,6 +307,12 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                             source.Seek(1, SeekOrigin.Current);
                         }
                         break;
+                }
+
+                // A block whose header check failed is stepped over, payload and footer.
+                if (source.Position == payloadStart)
+                {
+                    source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
                 }
             }
 
