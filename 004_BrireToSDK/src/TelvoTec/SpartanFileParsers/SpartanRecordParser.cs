@@ -285,8 +285,8 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 SpartanMetaRecord metaData = new SpartanMetaRecord();
                 // The stored metadata is read before any section is parsed. When none is found,
                 // the fresh empty record is used in its place.
-                SpartanMetaRecord metaRecFromFile = metaData.ReadFromStream(source) ?? metaData;
-                rec.MetaRec = metaRecFromFile;
+                SpartanMetaRecord metaRecFromFile = metaData.ReadFromStream(source);
+                rec.MetaRec = metaRecFromFile ?? metaData;
                 foreach ((FileSectionAttribute Attribute, FieldInfo field) t in manifest.GetType().GetFields().Select(field => (field.GetCustomAttribute<FileSectionAttribute>(), field)).Where(t => t.Item1 != null))
                 {
                     // Only sections whose flag is in blockSelection are parsed. Sections with a
@@ -676,7 +676,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     if ((posStart == 0) && (posEnd > -1))
                     {
                         bool matchDateAndTime = DateTime.TryParse(item.Substring(1, posEnd - 1), out _);
-                        if (matchDateAndTime)
+                        if (matchDateAndTime && (item.Length >= posEnd + 2))
                         {
                             tempStr = item.Insert(posEnd + 2, @"^");
                             list.Add(tempStr.Trim());
@@ -767,9 +767,11 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                 }
 
                 dateTimeStr = dateTimeStr.Trim();
-                unixTimeMilliseconds =
-                    (ulong) (new DateTimeOffset(DateTime.ParseExact(dateTimeStr, format,
-                        CultureInfo.InvariantCulture).ToLocalTime())).ToUnixTimeMilliseconds();
+                if (DateTime.TryParseExact(dateTimeStr, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed) || DateTime.TryParse(dateTimeStr, out parsed))
+                {
+                    unixTimeMilliseconds =
+                        (ulong) (new DateTimeOffset(parsed.ToLocalTime())).ToUnixTimeMilliseconds();
+                }
             }
             return unixTimeMilliseconds;
         }
