@@ -180,7 +180,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 
                                 // A zero period becomes 1 so the rounding modulus below never
                                 // divides by zero.
-                                uint th_period = (uint)((overheadData.period != 0) ? overheadData.period : 1);
+                                uint th_period = (uint)((overheadData.period != 0) ? (overheadData.period < 0 ? -overheadData.period : overheadData.period) : 1);
 
                                 // Update the record
                                 spartanRecord.ThPeriod = th_period;
