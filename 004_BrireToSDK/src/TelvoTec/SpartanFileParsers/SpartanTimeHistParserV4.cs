@@ -221,7 +221,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 								// A PARTIAL record moves the time forward only to the next
 								// multiple of the period, for example 100250 with a 1000 ms
 								// increment moves to 101000.
-								dsTimeStamp += (long)(!tmpHistory.Flags.HasFlag(TimeHistoryFlags.PARTIAL) ? tsIncrement : tsIncrement - dsTimeStamp % tsIncrement); // adjust the time stamp when PARTIAL flag is set
+								dsTimeStamp += (long)(!tmpHistory.Flags.HasFlag(TimeHistoryFlags.PARTIAL) || tsIncrement == 0 ? tsIncrement : tsIncrement - dsTimeStamp % tsIncrement); // adjust the time stamp when PARTIAL flag is set
 								// Runs of PAUSED records are collapsed: only the first record of
 								// each run is kept, while time still moves forward for every one.
 								if (tmpHistory.Flags.HasFlag(TimeHistoryFlags.PAUSED))
