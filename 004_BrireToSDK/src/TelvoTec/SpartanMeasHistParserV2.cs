@@ -69,7 +69,7 @@ namespace BrireTo.SDK.TelvoTec {
             if (intervalsWithAnyError > 0)
               parseResult = ParseResult.IndividualItemErrors;
             else
-              parseResult = result ? ParseResult.Success : ParseResult.CriticalError;
+              parseResult = parseError == ParseError.None ? ParseResult.Success : ParseResult.CriticalError;
           }
         }
       }
