@@ -77,7 +77,7 @@ namespace BrireTo.SDK.TelvoTec {
         // overall data END
         // OBA data START
         if (ValidateBlock(overallDataFile.obaDataHeader, overallDataFile.obaDataFooter,
-          remainingBytes.Take(Marshal.SizeOf(overallDataFile.measurementSettings)), BlockTagSpartan.OBA, 1)) {
+          remainingBytes.Take(Marshal.SizeOf(overallDataFile.obaData)), BlockTagSpartan.OBA, 1)) {
           var obaData = new ObaData48Bins_t() {
             oba = new DetectorTs_t[SpartanConstants.NumObaAllBins]
           };
