@@ -47,6 +47,7 @@ namespace BrireTo.SDK.TelvoTec
                 source.Read(data, 0, data.Length);
 
                 int successCount = 0;
+                bool preCalOkay = false;
                 int offset = 0;
 
                 // Every field is read from the buffer at once. The checks below only decide which
@@ -179,6 +180,7 @@ namespace BrireTo.SDK.TelvoTec
                     calData.date = overallPart.preCalData.date;
                     calData.sensitivity = overallPart.preCalData.sensitivity;
                     SpartanRecord.PreCal = calData;
+                    preCalOkay = true;
                     successCount++;
                     sectionOkay = true;
                 }
@@ -198,7 +200,8 @@ namespace BrireTo.SDK.TelvoTec
                     // Uses the PreCal value from the block just before, so the pre-calibration
                     // must be handled first. Example: pre 49.8 and post 50.0 give a deviation of
                     // 0.2.
-                    calData.deviation = calData.sensitivity - SpartanRecord.PreCal.sensitivity;
+                    if (preCalOkay)
+                        calData.deviation = calData.sensitivity - SpartanRecord.PreCal.sensitivity;
                     SpartanRecord.PostCal = calData;
                     successCount++;
                     sectionOkay = true;
