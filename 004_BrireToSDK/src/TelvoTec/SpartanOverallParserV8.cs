@@ -239,7 +239,7 @@ namespace BrireTo.SDK.TelvoTec
                 while (idx + 4 <= rangeDataEnd)
                 {
                     // Get the tag id
-                    BitConverter.ToUInt16(overallBytes, idx);
+                    var tagId = BitConverter.ToUInt16(overallBytes, idx);
                     idx += 2;
 
                     // Get the size
@@ -247,7 +247,7 @@ namespace BrireTo.SDK.TelvoTec
                     idx += 2;
 
                     // Grab the data
-                    switch (tagSz)
+                    switch (tagId)
                     {
                         case (int)RangeDataTag.Overload:
                             if (idx + 4 <= rangeDataEnd)
@@ -313,6 +313,10 @@ namespace BrireTo.SDK.TelvoTec
                                     idx += 4;
                                 }
                             }
+                            break;
+
+                        default:
+                            idx += tagSz;
                             break;
                     }
                 }
