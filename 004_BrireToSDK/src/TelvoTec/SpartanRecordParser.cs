@@ -671,9 +671,9 @@ namespace BrireTo.SDK.TelvoTec
           int idx1 = lSplit.IndexOf("[");
           int idx2 = lSplit.IndexOf("]");
 
-          if (idx1 == 0 && idx2 > -1 && DateTime.TryParse(lSplit.Substring(1, idx2 - 1), out _))
+          if (idx1 == 0 && idx2 > -1 && idx2 + 2 <= lSplit.Length && DateTime.TryParse(lSplit.Substring(1, idx2 - 1), out _))
           {
-            // Insert throws when the line ends right at "]", because idx2 + 2 is then past the end
+            // Lines that end right at "]" are skipped, because idx2 + 2 would then be past the end
             // of the string.
             newNote = lSplit.Insert(idx2 + 2, "^");
             retVal.Add(newNote);
@@ -778,8 +778,11 @@ namespace BrireTo.SDK.TelvoTec
 
         dateTimeStr = dateTimeStr.Trim();
         // ParseExact yields an Unspecified kind, which ToLocalTime treats as UTC before the result
-        // is converted to Unix milliseconds. Malformed text throws FormatException.
-        timestampMs = (ulong)new DateTimeOffset(DateTime.ParseExact(dateTimeStr, format, CultureInfo.InvariantCulture).ToLocalTime()).ToUnixTimeMilliseconds();
+        // is converted to Unix milliseconds. Malformed text gives 0.
+        if (DateTime.TryParseExact(dateTimeStr, format, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime parsed))
+        {
+          timestampMs = (ulong)new DateTimeOffset(parsed.ToLocalTime()).ToUnixTimeMilliseconds();
+        }
       }
 
       return timestampMs;
