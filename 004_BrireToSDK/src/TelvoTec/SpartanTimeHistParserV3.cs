@@ -162,9 +162,8 @@ namespace BrireTo.SDK.TelvoTec
                                 }
 
                                 // A period of zero becomes 1, so the modulo and multiply below
-                                // never use zero. A negative period is cast to a very large
-                                // unsigned value.
-                                uint period = (uint)(overhead.period == 0 ? 1 : overhead.period);
+                                // never use zero. A negative period uses its magnitude.
+                                uint period = (uint)(overhead.period == 0 ? 1 : Math.Abs((int)overhead.period));
                                 sr.ThPeriod = (float)period;
                                 if (sr.MetricMetaMapping == null)
                                 {
