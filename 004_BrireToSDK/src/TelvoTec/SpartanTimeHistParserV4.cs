@@ -190,7 +190,7 @@ namespace BrireTo.SDK.TelvoTec
                                             }
                                             // T entry partials can result in offset more than full 1s (ex: curTime = 9999 + 10000 + (10000-9999))
                                             // keep updating the new offset with full stamp after we sent the partial stamp with offset.
-                                            curTime += (long)(timeHistoryEntry.Flags.HasFlag(TimeHistoryFlags.PARTIAL) ? (recordTmsOffset - (ulong)(curTime % recordTmsOffset)) : recordTmsOffset);
+                                            curTime += (long)(timeHistoryEntry.Flags.HasFlag(TimeHistoryFlags.PARTIAL) && recordTmsOffset > 0 ? (recordTmsOffset - (ulong)(curTime % recordTmsOffset)) : recordTmsOffset);
 
                                             // A run of paused entries is collapsed into its first
                                             // entry.
