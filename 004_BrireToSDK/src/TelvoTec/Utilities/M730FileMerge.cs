@@ -10,6 +10,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Legacy;
+using BrireTo.SDK.LorvaDex.MetaData;
 using BrireTo.SDK.TelvoTec.Base;
 using BrireTo.SDK.TelvoTec.Interface;
 
@@ -74,7 +75,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 var inputFile1 = Translate1.TranslateFileComplete(in1, SpartanFileBlock.Overall | SpartanFileBlock.Note, 0, 1);
                 var inputFile2 = Translate2.TranslateFileComplete(in2, SpartanFileBlock.Overall | SpartanFileBlock.Note, 0, 1);
                 // The ?. guards only against a null first entry. An empty RecordList throws, and
-                // that exception is swallowed by the catch below.
+                // that exception is reported through the result by the catch below.
                 var rec1 = inputFile1.Item2.RecordList[0]?.Record;
                 var rec2 = inputFile2.Item2.RecordList[0]?.Record;
                 // Any input that does not parse as a SpartanRecord is reported through the result
@@ -102,7 +103,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                             ExcdData = await MergeExceedanceData().ConfigureAwait(false),
                             PreCal = await MergePreCalibrationData().ConfigureAwait(false),
                             PostCal = await MergePostCalibrationData().ConfigureAwait(false),
-                            Notes = await MergeNotesData().ConfigureAwait(false)
+                            Notes = await MergeNotesData().ConfigureAwait(false),
+                            MetaRec = new SpartanMetaRecord()
                         };
                         var manifest = await CreateManifest().ConfigureAwait(false);
                         // The block length counts only the manifest entries, not the headers and
@@ -175,10 +177,15 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             }
             catch (Exception e)
             {
-                // Every exception inside the merge ends up here and is not rethrown. The returned
-                // object may then have no "Result" key, or a partly written output file may
-                // remain.
+                // Every exception inside the merge ends up here and is not rethrown. It is reported
+                // through the result, and any partly written output file is removed.
                 e.ToFullExceptionString();
+                result["Result"] = false;
+                result["Message"] = e.Message;
+                if (File.Exists(mergeFile))
+                {
+                    File.Delete(mergeFile);
+                }
             }
             return result;
         }
@@ -400,12 +407,12 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 UInt64 count1 = InRecord1.OverallData.twa[i].count;
                 // The merged level is the count-weighted mean of both levels. For example, 80 over
                 // 100 counts and 90 over 300 counts gives (8000 + 27000) / 400 = 87.5. If both
-                // counts are zero this is 0/0, which yields NaN.
+                // counts are zero the level is 0.
                 double totalLevelAvg = (double)InRecord1.OverallData.twa[i].level * count1;
                 UInt64 count2 = InRecord2.OverallData.twa[i].count;
                 totalLevelAvg += (double)InRecord2.OverallData.twa[i].level * count2;
                 mergedData.twa[i].time = InRecord1.OverallData.twa[i].time + InRecord2.OverallData.twa[i].time;
-                mergedData.twa[i].level = (float)(totalLevelAvg / mergedData.twa[i].count);
+                mergedData.twa[i].level = mergedData.twa[i].count == 0 ? 0f : (float)(totalLevelAvg / mergedData.twa[i].count);
                 // Time is always derived from the merged count times the update interval, so the
                 // sum on the line above never reaches the output.
                 mergedData.twa[i].time = mergedData.twa[i].count * SpartanConstants.OverallUpdateTime;
@@ -625,6 +632,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             catch (Exception err)
             {
                 err.ToFullExceptionString();
+                throw;
             }
         }
         public virtual async Task WriteMergedOverallData(FileStream outStream)
@@ -690,13 +698,13 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             catch (Exception err)
             {
                 err.ToFullExceptionString();
+                throw;
             }
         }
         public virtual async Task WriteMergedSessionLogData(FileStream outStream)
         {
             // The section is written when either input has a session log. An input with zero
-            // length yields a negative size, though, which EnsureSectionInFile rejects by
-            // throwing.
+            // length contributes an empty payload.
             if (Translate1.FileManifest.sessionLogManifestEntry.length > 0 || Translate2.FileManifest.sessionLogManifestEntry.length > 0)
             {
                 var header = await CreateFileInfoHeader(BlockTagSpartan.SessionLog, SpartanConstants.SLogVersion, "SLOG").ConfigureAwait(false);
@@ -705,8 +713,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 // Only the payload is kept from each input; its own file header, block header and
                 // footer are removed. The payloads are then rewrapped as one block with a new
                 // header and footer.
-                int size1 = Translate1.FileManifest.sessionLogManifestEntry.length - SpartanFileHeaderSize - SpartanBlockHeaderSize - SpartanBlockFooterSize;
-                int size2 = Translate2.FileManifest.sessionLogManifestEntry.length - SpartanFileHeaderSize - SpartanBlockHeaderSize - SpartanBlockFooterSize;
+                int size1 = Translate1.FileManifest.sessionLogManifestEntry.length > 0 ? Translate1.FileManifest.sessionLogManifestEntry.length - SpartanFileHeaderSize - SpartanBlockHeaderSize - SpartanBlockFooterSize : 0;
+                int size2 = Translate2.FileManifest.sessionLogManifestEntry.length > 0 ? Translate2.FileManifest.sessionLogManifestEntry.length - SpartanFileHeaderSize - SpartanBlockHeaderSize - SpartanBlockFooterSize : 0;
                 // These checks run outside the inner try, so an out-of-range section propagates to
                 // MergeFiles instead of being logged here.
                 EnsureSectionInFile(InRecord1.FilePath, (long)Translate1.FileManifest.sessionLogManifestEntry.startOffset + SpartanFileHeaderSize + SpartanBlockHeaderSize, size1);
@@ -754,6 +762,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 catch (Exception err)
                 {
                     err.ToFullExceptionString();
+                    throw;
                 }
             }
         }
@@ -787,6 +796,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 catch (Exception err)
                 {
                     err.ToFullExceptionString();
+                    throw;
                 }
             }
         }
@@ -828,6 +838,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 catch (Exception trace)
                 {
                     trace.ToFullExceptionString();
+                    throw;
                 }
             }
         }
@@ -873,6 +884,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 catch (Exception err)
                 {
                     err.ToFullExceptionString();
+                    throw;
                 }
             }
         }
