@@ -124,8 +124,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                             manifest.overallManifestEntry.tag = (Int32)ManifestSectionTag.OverallData;
                             await this.WriteMergedOverallData(outStream).ConfigureAwait(false);
                             // Each section length is the distance the stream moved while that
-                            // section was written. A writer that writes nothing, or swallows its
-                            // own exception, leaves a length of 0 here.
+                            // section was written. A writer that writes nothing leaves a length
+                            // of 0 here.
                             manifest.overallManifestEntry.length = (int)outStream.Position - manifest.overallManifestEntry.startOffset;
 
                             // Write the Session Log -------------------------------
@@ -594,6 +594,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             catch (System.Exception e)
             {
                 e.ToFullExceptionString();
+                throw;
             }
         }
 
@@ -869,6 +870,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                 catch (System.Exception e)
                 {
                     e.ToFullExceptionString();
+                    throw;
                 }
             }
         }
