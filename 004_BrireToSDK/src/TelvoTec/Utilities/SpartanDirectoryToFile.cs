@@ -85,8 +85,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
         }
 
         /// <summary>
-        /// Writes nothing when the file is missing, yet CreateManifest still counted any name
-        /// containing SREC. Gaps in the SREC1..n numbering therefore shift the offsets that follow.
+        /// Writes nothing when the file is missing. CreateManifest counts only names of the form
+        /// SREC{n}.wav, and TranslateDirectory passes only those files that exist.
         /// </summary>
         public static void AppendSoundRecording(IOClass.FileStream outStream, string filePath)
         {
@@ -184,18 +184,26 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_OVERALL_STORED));
                     // The calibration block sits right after OVERALL.BIN because the overall
                     // manifest length includes one calibration block and its header and footer.
-                    AppendPostCal(output, postCal, header, footer);
+                    if (File.Exists(Path.Combine(directoryPath, FILE_NAME_OVERALL_STORED)))
+                        AppendPostCal(output, postCal, header, footer);
                     // System health has no manifest entry of its own. Its size is folded into the
                     // overall entry, so it must follow the calibration block.
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_SYSHEALTH));
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_SLOG));
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_NOTE));
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_TIME_HIST));
-                    // Loops over the count of files whose name contains SREC, not over the files
-                    // that actually exist.
-                    for (int i = 1; i <= manifest.soundRecordsManifestEntry.number; i++)
+                    // Loops over the existing SREC{n}.wav files in number order, the same set
+                    // that CreateManifest counted.
+                    var recordings = new List<string>();
+                    foreach (var file in IOClass.Directory.EnumerateFiles(directoryPath))
                     {
-                        AppendSoundRecording(output, Path.Combine(directoryPath, FILE_NAME_SREC + $"{i}.wav"));
+                        if (SoundRecordingNumber(Path.GetFileName(file)) > 0)
+                            recordings.Add(file);
+                    }
+                    recordings.Sort((a, b) => SoundRecordingNumber(Path.GetFileName(a)).CompareTo(SoundRecordingNumber(Path.GetFileName(b))));
+                    foreach (var recording in recordings)
+                    {
+                        AppendSoundRecording(output, recording);
                     }
 
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_MEAS_HIST));
@@ -257,9 +265,8 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                         manifest.timeHistManifestEntry.tag = (int)BlockTagSpartan.TimeHistManifestEntry;
                         manifest.timeHistManifestEntry.length = (int)fileInformation.Length;
                     }
-                    // Contains, not equality, so any name holding SREC (e.g. SREC1.wav or a stray
-                    // SREC.txt) counts as a recording and raises number.
-                    if(fileName.Contains(FILE_NAME_SREC))
+                    // Only names of the form SREC{n}.wav count as a recording and raise number.
+                    if(SoundRecordingNumber(fileName) > 0)
                     {
                         manifest.soundRecordsManifestEntry.length += (int)fileInformation.Length;
                         manifest.soundRecordsManifestEntry.length += (Marshal.SizeOf(fileInfo) + Marshal.SizeOf(blockHeader));
@@ -317,6 +324,15 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 
             return manifest;
 
+        }
+
+        private static int SoundRecordingNumber(string fileName)
+        {
+            if (!fileName.StartsWith(FILE_NAME_SREC, StringComparison.Ordinal) || !fileName.EndsWith(".wav", StringComparison.Ordinal))
+                return -1;
+            int n;
+            var digits = fileName.Substring(FILE_NAME_SREC.Length, fileName.Length - FILE_NAME_SREC.Length - 4);
+            return Int32.TryParse(digits, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out n) && n > 0 ? n : -1;
         }
     }
 }
