@@ -98,6 +98,23 @@ namespace BrireTo.SDK.Tests.Spartan
             Assert.Equal(new[] { "first note", "second note" }, rec.Notes);
         }
 
+        [Fact]
+        public async Task M730MergeOfARecordingWithoutASessionLogKeepsTheOthers()
+        {
+            string early = Recording("M730", "early.ld7", Start);
+            string dir = Path.Combine(_dir, "src", "early.ld7");
+            File.Delete(Path.Combine(dir, "SLOG"));
+            SpartanDirectoryToFile.TranslateDirectory(dir, early);
+            string late = Recording("M730", "late.ld7", Later);
+            string merged = Path.Combine(_dir, "merged.ld7");
+
+            JObject result = await Merge("M730", early, late, merged);
+
+            Assert.True((bool)result["Result"], (string)result["Message"]);
+            var rec = (SpartanRecord)new SpartanTranslator().TranslateFileComplete(merged).Item2.RecordList.Single().Record;
+            Assert.Equal(new[] { Later, Later + SpartanTestFolder.RunTime }, rec.SessionLog.Select(e => e.Timestamp));
+        }
+
         [Theory]
         [InlineData("Spartan", "No virtual dosimeter settings match")]
         [InlineData("M730", "Time History settings mismatch.")]

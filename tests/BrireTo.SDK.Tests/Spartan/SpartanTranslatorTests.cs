@@ -117,6 +117,25 @@ namespace BrireTo.SDK.Tests.Spartan
             string packed = Path.Combine(_dir, "packed.ld7");
             Assert.True(SpartanDirectoryToFile.TranslateDirectory(folder, packed));
             AssertHoldsTheWrittenMeasurement(Translate(packed, out _));
+
+            // A recording numbered with a gap is packed as the manifest counts it; the gap reads as
+            // an empty slot.
+            File.Move(Path.Combine(folder, "SREC1.wav"), Path.Combine(folder, "SREC2.wav"));
+            Assert.True(SpartanDirectoryToFile.TranslateDirectory(folder, packed));
+            var sounds = Translate(packed, out _).SoundRecords;
+            Assert.Equal(2, sounds.Count);
+            Assert.Null(sounds[0]);
+            Assert.Equal(SpartanTestFolder.Wave(Path.GetTempPath()).Length, sounds[1].DataStream.Length);
+        }
+
+        [Fact]
+        public void MarkerNoteWithADateInAnotherFormatIsKeptOutOfTheMarkers()
+        {
+            string file = SpartanTestFolder.WriteFile(_dir, "23111408.ld7", notes: new[] { "[14.11.2023 10:00:00] " + GalneRo.X21_MARKER_CHAR + "tap" });
+
+            SpartanRecord rec = Translate(file, out _);
+
+            Assert.Empty(rec.MetaRec.MarkersBlock.Markers);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
+using BrireTo.SDK.LorvaDex.Utilities;
 using Xunit;
 
 namespace BrireTo.SDK.Tests.Utilities
@@ -25,6 +26,7 @@ namespace BrireTo.SDK.Tests.Utilities
                 Assert.Equal("1.2.3", reloaded.OptionsFileVersion);
                 Assert.Equal(21.5, (double)reloaded.ToJson()["Options"]["Units"]["Temp"]);
                 Assert.False(reloaded.TryGet("Options", "Missing", out int _));
+                Assert.Equal(21.5, new OptionsFileManager(options, tmp.Stores, tmp.Env).Get("Options/Units", "Temp", 0.0));
 
                 reloaded.DeleteSubkeyValue("Options/Units", "TEMP");
                 reloaded.DeleteAllSubkeys("Logging");
