@@ -55,7 +55,7 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 
                     value.DataStream.Position = 0;
 
-                    using (Stream fStream = _dataStoreProvider.GetStream(absAudioPath, FileMode.OpenOrCreate))
+                    using (Stream fStream = _dataStoreProvider.GetStream(absAudioPath, FileMode.Create))
                     {
                         value.DataStream.CopyTo(fStream);
                         fStream.Flush();
