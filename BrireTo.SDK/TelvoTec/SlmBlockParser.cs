@@ -99,7 +99,7 @@ namespace BrireTo.SDK.TelvoTec
             userPref = LDConvert.ByteArrayToStruct<UserPreferences_t>(buf, 0);
             CorrectUserPreferencesForVersionNumber(dataRec, ref userPref);
 
-            // Fix for Ticket #38610
+            // The FFT user units follow the transducer block when their unit types differ.
             int xducerBlockUnitType = (rec.SysProperties.XducerUnits.data >> 16);
             int fftUserUnitType = (userPref.FftUserXducerUnits.data >> 16);
 

@@ -363,7 +363,7 @@ namespace BrireTo.SDK.TelvoTec
         {
           rec.MeterType = LDConvert.GetMeterTypeFromModel(rec.Model);
 
-          //LDT-610 : Fix for post cal date of all zero and/or cal level greater than CriterionLevel (OSHA/HC)
+          // Fix for post cal date of all zero and/or cal level greater than CriterionLevel (OSHA/HC)
           MeasSettingsSpartan_t retVal = rec.MeasSettings;
           // Any dosimeter channel configured as OSHA/HC has its criterion level forced to the
           // fixed constant, whatever the file stored.
@@ -444,7 +444,7 @@ namespace BrireTo.SDK.TelvoTec
 
           if (ret != ParseResult.Success)
           {
-            // LDT-394:  We couldn't completely parse.  Set result type appropriately.
+            // We couldn't completely parse.  Set result type appropriately.
             ret = ParseResult.ParseError;
           }
         }
@@ -513,7 +513,7 @@ namespace BrireTo.SDK.TelvoTec
 
                   if (ret == ParseResult.NoResult)
                   {
-                    // LDT-394:  We couldn't completely parse.  Set result type appropriately.
+                    // We couldn't completely parse.  Set result type appropriately.
                     ret = ParseResult.ParseError;
                   }
                 }

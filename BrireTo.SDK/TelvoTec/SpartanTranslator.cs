@@ -342,7 +342,7 @@ namespace BrireTo.SDK.TelvoTec
                             dataRec.MetaRec.IsReadOnlyFile = !fs.CanWrite;
                             if (generalInfo != null)
                             {
-                                // Writing the meta data to the file messes with the summary data translation so avoid that if we are just getting summary data (Issue #1094)
+                                // Writing the meta data to the file messes with the summary data translation so avoid that if we are just getting summary data
                                 if (writingMetaData)
                                 {
                                     SpartanMetaRecord meta = dataRec.MetaRec;

@@ -754,7 +754,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 				{
 					dataRec.Issues.Add(errorResponse);
 				}
-				// SLS-1175
 				var obaData48 = new ObaData48Bins_t();
 				obaData48.oba = new DetectorTs_t[SpartanConstants.NumObaAllBins];
 				for (var i = 0; i < SpartanConstants.NumOba; ++i)

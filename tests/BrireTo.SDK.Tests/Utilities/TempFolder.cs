@@ -11,7 +11,7 @@ namespace BrireTo.SDK.Tests.Utilities
     /// </summary>
     internal sealed class TempFolder : IDisposable, IBuigalneRo
     {
-        public string Root { get; } = Path.Combine(Path.GetTempPath(), "i10-" + Guid.NewGuid().ToString("N"));
+        public string Root { get; } = Path.Combine(Path.GetTempPath(), "sdk-test-" + Guid.NewGuid().ToString("N"));
 
         public string Version => "1.2.3";
 
