@@ -46,8 +46,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             SystemSettings_t systemSettings = new SystemSettings_t();
 
-            int t8 = Marshal.SizeOf(systemSettings);
-            int len = Math.Min(t8, bi.dataLen);
+            int structSize = Marshal.SizeOf(systemSettings);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -84,8 +84,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             UserPreferences_t userPref = new UserPreferences_t();
 
-            int t51 = Marshal.SizeOf(userPref);
-            int len = Math.Min(t51, bi.dataLen);
+            int structSize = Marshal.SizeOf(userPref);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -155,16 +155,16 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             MeasControls_t measControls = new MeasControls_t();
 
-            int t9 = Marshal.SizeOf(measControls);
+            int structSize = Marshal.SizeOf(measControls);
             int len = bi.dataLen - 16;
-            int size = Math.Min(t9, len);
+            int size = Math.Min(structSize, len);
             byte[] buf = new byte[size];
 
             fs.Read(buf, 0, size);
 
-            if (len > t9)
+            if (len > structSize)
             {
-                fs.Seek(len - t9, SeekOrigin.Current);
+                fs.Seek(len - structSize, SeekOrigin.Current);
             }
 
             byte[] Dbuf = new byte[16];
@@ -379,8 +379,8 @@ namespace BrireTo.SDK.TelvoTec
         {
             CalHistory_t cal = new CalHistory_t();
 
-            int t15 = Marshal.SizeOf(cal);
-            int len = Math.Min(t15, bi.dataLen);
+            int structSize = Marshal.SizeOf(cal);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -406,8 +406,8 @@ namespace BrireTo.SDK.TelvoTec
 
             slm2 allData = new slm2();
 
-            int t39 = Marshal.SizeOf(allData);
-            int len = Math.Min(t39, bi.dataLen);
+            int structSize = Marshal.SizeOf(allData);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -588,8 +588,8 @@ namespace BrireTo.SDK.TelvoTec
 
             slm2 allData = new slm2();
 
-            int t39 = Marshal.SizeOf(allData);
-            int len = Math.Min(t39, bi.dataLen);
+            int structSize = Marshal.SizeOf(allData);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -771,15 +771,15 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             Twa_t[] Doses = new Twa_t[SlmConstants.DoseChannels];
 
-            int t40 = Marshal.SizeOf(Doses[0]) * SlmConstants.DoseChannels;
-            int len = Math.Min(t40, bi.dataLen);
+            int structSize = Marshal.SizeOf(Doses[0]) * SlmConstants.DoseChannels;
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
 
-            if (bi.dataLen > t40)
+            if (bi.dataLen > structSize)
             {
-                fs.Seek(bi.dataLen - t40, SeekOrigin.Current);
+                fs.Seek(bi.dataLen - structSize, SeekOrigin.Current);
             }
 
             for (int nDx = 0; nDx < SlmConstants.DoseChannels; ++nDx)
@@ -809,8 +809,8 @@ namespace BrireTo.SDK.TelvoTec
 
             LnTable_t lnTab = new LnTable_t();
 
-            int t5 = Marshal.SizeOf(lnTab);
-            int len = Math.Min(t5, bi.dataLen);
+            int structSize = Marshal.SizeOf(lnTab);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             int lnTabSize = len / 4 - 1;
@@ -913,10 +913,10 @@ namespace BrireTo.SDK.TelvoTec
                 return;
             }
 
-            int t18 = Marshal.SizeOf(Log);
+            int structSize = Marshal.SizeOf(Log);
             int len17 = bi.dataLen / bi.numRecords;
-            int len18 = Math.Min(t18, len17);
-            byte[] buf17 = new byte[len18];
+            int len18 = Math.Min(structSize, len17);
+            byte[] buf = new byte[len18];
 
             int nRecs = bi.dataLen / len17;
 
@@ -927,8 +927,8 @@ namespace BrireTo.SDK.TelvoTec
                     break;
                 }
 
-                fs.Read(buf17, 0, len18);
-                Log = LDConvert.ByteArrayToStruct<SessionLog_t>(buf17, 0);
+                fs.Read(buf, 0, len18);
+                Log = LDConvert.ByteArrayToStruct<SessionLog_t>(buf, 0);
 
                 // Backward compatibility for File version < 3
                 if (bi.ver < 3)
@@ -1010,11 +1010,11 @@ namespace BrireTo.SDK.TelvoTec
             BinaryReader br = new BinaryReader(fs);
 
             long dataStart = fs.Position;
-            byte[] buf1 = br.ReadBytes(4);
+            byte[] buf = br.ReadBytes(4);
 
             fs.Position = dataStart;
 
-            string audioType = Encoding.UTF8.GetString(buf1).ToLower();
+            string audioType = Encoding.UTF8.GetString(buf).ToLower();
 
             if ("oggs" == audioType)
             {
@@ -1147,20 +1147,20 @@ namespace BrireTo.SDK.TelvoTec
 
             EventCounter_t[] Events = new EventCounter_t[SlmConstants.NumEventCounters];
 
-            int t0 = Marshal.SizeOf(Events[0]) * SlmConstants.NumEventCounters;
-            int len = Math.Min(t0, bi.dataLen);
+            int structSize = Marshal.SizeOf(Events[0]) * SlmConstants.NumEventCounters;
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
 
-            if (bi.dataLen > t0)
+            if (bi.dataLen > structSize)
             {
-                fs.Seek(bi.dataLen - t0, SeekOrigin.Current);
+                fs.Seek(bi.dataLen - structSize, SeekOrigin.Current);
             }
 
             for (int nDx = 0; nDx < SlmConstants.NumEventCounters; ++nDx)
             {
-                Events[nDx] = LDConvert.ByteArrayToStruct<EventCounter_t>(buf, nDx * t0 / SlmConstants.NumEventCounters);
+                Events[nDx] = LDConvert.ByteArrayToStruct<EventCounter_t>(buf, nDx * structSize / SlmConstants.NumEventCounters);
             }
 
             rec.Trig1Count = Events[0].count;
@@ -1197,8 +1197,8 @@ namespace BrireTo.SDK.TelvoTec
                 TimeHistory_t History = new TimeHistory_t();
 
                 int recSize = Marshal.SizeOf(History);
-                int len19 = Math.Min(recSize, bi.dataLen);
-                byte[] buf19 = new byte[len19];
+                int len = Math.Min(recSize, bi.dataLen);
+                byte[] buf = new byte[len];
 
                 int nRecs = bi.dataLen / (recSize + selectorSize);
                 int adjust = selectorSize;
@@ -1212,7 +1212,7 @@ namespace BrireTo.SDK.TelvoTec
                 rec.THMngr.THStructVer = bi.ver;
                 rec.THMngr.THDataOffset = fs.Position;
 
-                int t25 = System.Environment.Is64BitProcess || (false == _limitFor32Bit) ? nRecs : GalneRo.MaxExcelRows;
+                int maxRecords = System.Environment.Is64BitProcess || (false == _limitFor32Bit) ? nRecs : GalneRo.MaxExcelRows;
 
                 long lastValidTimeStamp = 0;
 
@@ -1222,12 +1222,12 @@ namespace BrireTo.SDK.TelvoTec
 
                 bool firstRecord = true;
 
-                for (int rDx = 0; (rDx < nRecs) && (rDx < t25) && (fs.Position < fs.Length); ++rDx)
+                for (int rDx = 0; (rDx < nRecs) && (rDx < maxRecords) && (fs.Position < fs.Length); ++rDx)
                 {
                     TimeHistoryRecord Rec = new TimeHistoryRecord();
 
-                    fs.Read(buf19, 0, len19);
-                    History = LDConvert.ByteArrayToStruct<TimeHistory_t>(buf19, 0);
+                    fs.Read(buf, 0, len);
+                    History = LDConvert.ByteArrayToStruct<TimeHistory_t>(buf, 0);
 
                     Rec.Flag = History.flag;
                     Rec.TimeStamp = History.timestamp;
@@ -1405,11 +1405,11 @@ namespace BrireTo.SDK.TelvoTec
                     rec.THMngr.THRecs.Add(Rec);
                 }
 
-                if (t25 < nRecs || rec.THMngr.THRecs.Count < nRecs)
+                if (maxRecords < nRecs || rec.THMngr.THRecs.Count < nRecs)
                 {
-                    rec.TimeHistoryTruncated = t25 < nRecs;
+                    rec.TimeHistoryTruncated = maxRecords < nRecs;
                     rec.THMngr.NumTHRecords = rec.THMngr.THRecs.Count;
-                    adjust = (nRecs - t25) * (recSize + selectorSize);
+                    adjust = (nRecs - maxRecords) * (recSize + selectorSize);
                     fs.Seek(adjust, SeekOrigin.Current);
                 }
             }
@@ -1541,7 +1541,7 @@ namespace BrireTo.SDK.TelvoTec
 
             EventRecord_t exceed = new EventRecord_t();
 
-            int t21 = Marshal.SizeOf(exceed);
+            int structSize = Marshal.SizeOf(exceed);
             int spectraSize = 0;
 
             if ((rec.PurOptions & 2) > 0)
@@ -1571,8 +1571,8 @@ namespace BrireTo.SDK.TelvoTec
 
             int nRecs = bi.dataLen / bi.numRecords;
             int exceedanceSize = nRecs - spectraSize;
-            int len24 = Math.Min(t21, exceedanceSize);
-            byte[] buf24 = new byte[len24];
+            int len = Math.Min(structSize, exceedanceSize);
+            byte[] buf24 = new byte[len];
 
             int numRecs = bi.dataLen / nRecs;
 
@@ -1582,13 +1582,13 @@ namespace BrireTo.SDK.TelvoTec
             {
                 eventInfo = new EventInfo();
 
-                fs.Read(buf24, 0, len24);
+                fs.Read(buf24, 0, len);
                 exceed = LDConvert.ByteArrayToStruct<EventRecord_t>(buf24, 0);
 
                 // Seek past extra data
-                if (exceedanceSize > len24)
+                if (exceedanceSize > len)
                 {
-                    fs.Seek(exceedanceSize - len24, SeekOrigin.Current);
+                    fs.Seek(exceedanceSize - len, SeekOrigin.Current);
                 }
 
                 eventInfo.Id = nDx;
@@ -1875,8 +1875,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             Overload_t over = new Overload_t();
 
-            int t41 = Marshal.SizeOf(over);
-            int len = Math.Min(t41, bi.dataLen);
+            int structSize = Marshal.SizeOf(over);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -1900,8 +1900,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             DailyNoise_t NDB = new DailyNoise_t();
 
-            int t43 = Marshal.SizeOf(NDB);
-            int len = Math.Min(t43, bi.dataLen);
+            int structSize = Marshal.SizeOf(NDB);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -1923,8 +1923,8 @@ namespace BrireTo.SDK.TelvoTec
         {
             Gps_t Gps = new Gps_t();
 
-            int t44 = Marshal.SizeOf(Gps);
-            int len = Math.Min(t44, bi.dataLen);
+            int structSize = Marshal.SizeOf(Gps);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -1966,10 +1966,10 @@ namespace BrireTo.SDK.TelvoTec
             {
                 int objLen5 = bi.dataLen / rec.NumOBA;  // this should be the size of the LnTable_t structure
                 int tabSize = (rec.LnInfo.version == SlmConstants.NewCalcLnVersion) ? SlmConstants.NumLnStatBins + 1 : SlmConstants.NumStatBins;
-                int len6 = Math.Min(tabSize * 4, objLen5);
-                byte[] buf6 = new byte[len6];
+                int len = Math.Min(tabSize * 4, objLen5);
+                byte[] buf = new byte[len];
 
-                int allSpectraSize = len6 * rec.NumOBA;
+                int allSpectraSize = len * rec.NumOBA;
                 int allSpectraSize2 = allSpectraSize;
 
                 tabSize -= 1;
@@ -1978,10 +1978,10 @@ namespace BrireTo.SDK.TelvoTec
 
                 for (int spectra = 0; spectra < rec.NumOBA; ++spectra)
                 {
-                    fs.Read(buf6, 0, len6);
+                    fs.Read(buf, 0, len);
 
                     // Legacy parse here
-                    LnTable_t lnTab = LDConvert.ByteArrayToStruct<LnTable_t>(buf6, 0);
+                    LnTable_t lnTab = LDConvert.ByteArrayToStruct<LnTable_t>(buf, 0);
 
                     stats[spectra].lnTable = lnTab;
                     stats[spectra].version = bi.ver;
@@ -2011,8 +2011,8 @@ namespace BrireTo.SDK.TelvoTec
             {
                 int tabSize = (rec.LnInfo.version == SlmConstants.NewCalcLnVersion) ? SlmConstants.NumLnStatBins + 1 : SlmConstants.NumStatBins;
                 int lenToken = 4 * tabSize;
-                int len10 = Math.Min(lenToken, bi.dataLen);
-                byte[] buf10 = new byte[len10];
+                int len = Math.Min(lenToken, bi.dataLen);
+                byte[] buf = new byte[len];
 
                 int allSpectraSize = lenToken * rec.NumOBA;
                 int allSpectraSize2 = allSpectraSize;
@@ -2021,11 +2021,11 @@ namespace BrireTo.SDK.TelvoTec
 
                 for (int spectra = 0; spectra < rec.NumOBA; ++spectra)
                 {
-                    fs.Read(buf10, 0, len10);
+                    fs.Read(buf, 0, len);
 
                     for (int dIdx = 0; dIdx < tabSize; ++dIdx)
                     {
-                        rec.SpectralLns[spectra, dIdx] = BitConverter.ToInt32(buf10, dIdx * 4);
+                        rec.SpectralLns[spectra, dIdx] = BitConverter.ToInt32(buf, dIdx * 4);
                     }
                 }
 
@@ -2044,8 +2044,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             WeatherData_t Weath = new WeatherData_t();
 
-            int t47 = Marshal.SizeOf(Weath);
-            int len = Math.Min(t47, bi.dataLen);
+            int structSize = Marshal.SizeOf(Weath);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2077,8 +2077,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             CalHistory2_t CalHistory = new CalHistory2_t();
 
-            int t16 = Marshal.SizeOf(CalHistory);
-            int len = Math.Min(t16, bi.dataLen);
+            int structSize = Marshal.SizeOf(CalHistory);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2155,8 +2155,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             EnvPreampInfo_t ep = new EnvPreampInfo_t();
 
-            int t11 = Marshal.SizeOf(ep);
-            int len = Math.Min(t11, bi.dataLen);
+            int structSize = Marshal.SizeOf(ep);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2180,8 +2180,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             EnvPreampData_t epData = new EnvPreampData_t();
 
-            int t12 = Marshal.SizeOf(epData);
-            int len = Math.Min(t12, bi.dataLen);
+            int structSize = Marshal.SizeOf(epData);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2205,19 +2205,19 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             Rt60_AverageT2_t Rt60 = new Rt60_AverageT2_t();
 
-            int t48 = Marshal.SizeOf(Rt60);
-            int len48 = Math.Min(t48, bi.dataLen);
-            byte[] buf48 = new byte[len48];
+            int structSize = Marshal.SizeOf(Rt60);
+            int len = Math.Min(structSize, bi.dataLen);
+            byte[] buf = new byte[len];
 
-            fs.Read(buf48, 0, len48);
+            fs.Read(buf, 0, len);
 
             // seek past extra data
-            if (bi.dataLen > len48)
+            if (bi.dataLen > len)
             {
-                fs.Seek(bi.dataLen - len48, SeekOrigin.Current);
+                fs.Seek(bi.dataLen - len, SeekOrigin.Current);
             }
 
-            Rt60 = LDConvert.ByteArrayToStruct<Rt60_AverageT2_t>(buf48, 0);
+            Rt60 = LDConvert.ByteArrayToStruct<Rt60_AverageT2_t>(buf, 0);
 
             // Common Timing
             rec.P1.Rx.T2.TotalCount = Rt60.com.totalCount;
@@ -2360,19 +2360,19 @@ namespace BrireTo.SDK.TelvoTec
 
             ByTimeSpectraLevel_t abtsRec = new ByTimeSpectraLevel_t();
 
-            int t34 = Marshal.SizeOf(abtsRec);
-            int len13 = Math.Min(t34, bi.dataLen);
-            byte[] buf14 = new byte[len13];
+            int structSize = Marshal.SizeOf(abtsRec);
+            int len = Math.Min(structSize, bi.dataLen);
+            byte[] buf = new byte[len];
 
-            fs.Read(buf14, 0, len13);
+            fs.Read(buf, 0, len);
 
             // seek past extra data
-            if (bi.dataLen > len13)
+            if (bi.dataLen > len)
             {
-                fs.Seek(bi.dataLen - len13, SeekOrigin.Current);
+                fs.Seek(bi.dataLen - len, SeekOrigin.Current);
             }
 
-            abtsRec = LDConvert.ByteArrayToStruct<ByTimeSpectraLevel_t>(buf14, 0);
+            abtsRec = LDConvert.ByteArrayToStruct<ByTimeSpectraLevel_t>(buf, 0);
 
             // Common Timing
             Rt60Bandwidth rtbw = Rt60Bandwidth.Off;
@@ -2466,18 +2466,18 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             FftRecord_t fftData = new FftRecord_t();
 
-            int t49 = Marshal.SizeOf(fftData.stInfo);
-            int len50 = Math.Min(t49, bi.dataLen);
-            int bufSize = len50;
-            byte[] buf50 = new byte[len50];
+            int structSize = Marshal.SizeOf(fftData.stInfo);
+            int len = Math.Min(structSize, bi.dataLen);
+            int bufSize = len;
+            byte[] buf = new byte[len];
 
-            fs.Read(buf50, 0, len50);
-            fftData.stInfo = LDConvert.ByteArrayToStruct<FftInfo_t>(buf50, 0);
+            fs.Read(buf, 0, len);
+            fftData.stInfo = LDConvert.ByteArrayToStruct<FftInfo_t>(buf, 0);
             rec.FftOverall.Fft = fftData;
 
             uint arraySize = fftData.stInfo.arrSize;
 
-            if (arraySize > 0 && (long)arraySize * 2 * GalneRo.nBytesFloat <= (long)bi.dataLen - len50)
+            if (arraySize > 0 && (long)arraySize * 2 * GalneRo.nBytesFloat <= (long)bi.dataLen - len)
             {
                 rec.FftOverall.InitLevelArrays(arraySize);
 
@@ -2526,13 +2526,13 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             FftTriggerInfo_t trig = new FftTriggerInfo_t();
 
-            int t53 = Marshal.SizeOf(trig);
-            int len52 = Math.Min(t53, bi.dataLen);
-            byte[] buf52 = new byte[len52];
+            int structSize = Marshal.SizeOf(trig);
+            int len = Math.Min(structSize, bi.dataLen);
+            byte[] buf = new byte[len];
 
-            fs.Read(buf52, 0, len52);
+            fs.Read(buf, 0, len);
 
-            trig = LDConvert.ByteArrayToStruct<FftTriggerInfo_t>(buf52, 0);
+            trig = LDConvert.ByteArrayToStruct<FftTriggerInfo_t>(buf, 0);
             rec.FftOverall.TriggerInfo = trig;
         }
 
@@ -2549,23 +2549,23 @@ namespace BrireTo.SDK.TelvoTec
             //
             FftRecord_t fftData = new FftRecord_t();
 
-            int t59 = Marshal.SizeOf(fftData.stInfo);
-            int len58 = Math.Min(t59, bi.dataLen);
-            byte[] buf58 = new byte[len58];
-            fs.Read(buf58, 0, len58);
+            int structSize = Marshal.SizeOf(fftData.stInfo);
+            int len = Math.Min(structSize, bi.dataLen);
+            byte[] buf = new byte[len];
+            fs.Read(buf, 0, len);
 
-            fftData.stInfo = LDConvert.ByteArrayToStruct<FftInfo_t>(buf58, 0);
+            fftData.stInfo = LDConvert.ByteArrayToStruct<FftInfo_t>(buf, 0);
             MeasureFft p = new MeasureFft
             {
                 Fft = fftData
             };
             uint arraySize = fftData.stInfo.arrSize;
-            int bufSize = len58;
+            int bufSize = len;
 
             //
             // If there are more recs
             //
-            if (arraySize > 0 && (long)arraySize * 2 * GalneRo.nBytesFloat <= (long)bi.dataLen - len58)
+            if (arraySize > 0 && (long)arraySize * 2 * GalneRo.nBytesFloat <= (long)bi.dataLen - len)
             {
                 p.InitLevelArrays(arraySize);
 
@@ -2636,18 +2636,18 @@ namespace BrireTo.SDK.TelvoTec
 
             SystemMetrics_t metrics = new SystemMetrics_t();
 
-            int t60 = Marshal.SizeOf(metrics);
-            int len59 = Math.Min(t60, bi.dataLen);
-            byte[] buf59 = new byte[len59];
+            int structSize = Marshal.SizeOf(metrics);
+            int len = Math.Min(structSize, bi.dataLen);
+            byte[] buf = new byte[len];
 
-            fs.Read(buf59, 0, len59);
+            fs.Read(buf, 0, len);
 
-            if (bi.dataLen > len59)
+            if (bi.dataLen > len)
             {
-                fs.Seek(bi.dataLen - len59, SeekOrigin.Current);
+                fs.Seek(bi.dataLen - len, SeekOrigin.Current);
             }
 
-            metrics = LDConvert.ByteArrayToStruct<SystemMetrics_t>(buf59, 0);
+            metrics = LDConvert.ByteArrayToStruct<SystemMetrics_t>(buf, 0);
             rec.SystemMetrics = metrics;
         }
 
@@ -2668,15 +2668,15 @@ namespace BrireTo.SDK.TelvoTec
                 return;
             }
 
-            int t61 = Marshal.SizeOf(config);
+            int structSize = Marshal.SizeOf(config);
             int len = bi.dataLen / bi.numRecords;
-            int len60 = Math.Min(t61, len);
-            byte[] buf60 = new byte[len60];
+            int len60 = Math.Min(structSize, len);
+            byte[] buf = new byte[len60];
 
             for (int nDx = 0; nDx < bi.numRecords; ++nDx)
             {
-                fs.Read(buf60, 0, len60);
-                config = LDConvert.ByteArrayToStruct<EventTriggerConfig_t>(buf60, 0);
+                fs.Read(buf, 0, len60);
+                config = LDConvert.ByteArrayToStruct<EventTriggerConfig_t>(buf, 0);
                 rec.EventTriggers.Add(config);
 
                 if (len > len60)
@@ -2694,8 +2694,8 @@ namespace BrireTo.SDK.TelvoTec
             SlmRecord rec = dataRec;
             PTBInfo_t info = new PTBInfo_t();
 
-            int t62 = Marshal.SizeOf(info);
-            int len = Math.Min(t62, bi.dataLen);
+            int structSize = Marshal.SizeOf(info);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2717,8 +2717,8 @@ namespace BrireTo.SDK.TelvoTec
         {
             LnStatConfig_t config = new LnStatConfig_t();
 
-            int t64 = Marshal.SizeOf(config);
-            int len = Math.Min(t64, bi.dataLen);
+            int structSize = Marshal.SizeOf(config);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2741,8 +2741,8 @@ namespace BrireTo.SDK.TelvoTec
         {
             RA_OBA_RESULT rcOba = new RA_OBA_RESULT();
 
-            int t65 = Marshal.SizeOf(rcOba);
-            int len = Math.Min(t65, bi.dataLen);
+            int structSize = Marshal.SizeOf(rcOba);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2793,8 +2793,8 @@ namespace BrireTo.SDK.TelvoTec
         {
             RA_NC_RESULT rcNc = new RA_NC_RESULT();
 
-            int t66 = Marshal.SizeOf(rcNc);
-            int len = Math.Min(t66, bi.dataLen);
+            int structSize = Marshal.SizeOf(rcNc);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
@@ -2841,8 +2841,8 @@ namespace BrireTo.SDK.TelvoTec
         {
             RA_RC_RESULT rcRc = new RA_RC_RESULT();
 
-            int t67 = Marshal.SizeOf(rcRc);
-            int len = Math.Min(t67, bi.dataLen);
+            int structSize = Marshal.SizeOf(rcRc);
+            int len = Math.Min(structSize, bi.dataLen);
             byte[] buf = new byte[len];
 
             fs.Read(buf, 0, len);
