@@ -198,10 +198,10 @@ namespace BrireTo.SDK.LorvaDex.Utilities
                     value = (int)json[name];
                     break;
                 case "Single":
-                    value = (float)(float)json[name];
+                    value = (float)json[name];
                     break;
                 case "Double":
-                    value = (double)(double)json[name];
+                    value = (double)json[name];
                     break;
                 case "Boolean":
                     // Accepts "true"/"false" or an integer, where only values above zero are true,

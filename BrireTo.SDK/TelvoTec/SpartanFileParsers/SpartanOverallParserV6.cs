@@ -60,7 +60,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					 allDataBlocks.deviceInfoFooter.endtag == -729999988 &&
 					 allDataBlocks.deviceInfoHeader.ver == SpartanConstants.DeviceInfoVersion1 &&
 					 allDataBlocks.deviceInfoHeader.length > 0 &&
-					 (ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.deviceInfo)) ==
+					 Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.deviceInfo)) ==
 						  allDataBlocks.deviceInfoFooter.crc)
 				{
 					// The record copies are taken only after tags, version, length and CRC all
@@ -94,7 +94,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					allDataBlocks.systemSettingsFooter.endtag == -729999999 &&
 					allDataBlocks.systemSettingsHeader.ver == SpartanConstants.SystemSettingsVersion3 &&
 					allDataBlocks.systemSettingsHeader.length > 0 &&
-					(ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.systemSettings)) ==
+					Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.systemSettings)) ==
 					allDataBlocks.systemSettingsFooter.crc)
 				{
 					record30.SysSettings = (SysSettingsSpartan_t)allDataBlocks.systemSettings;
@@ -116,7 +116,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					allDataBlocks.measurementSettingsFooter.endtag == -729999998 &&
 					allDataBlocks.measurementSettingsHeader.ver == 2 &&
 					allDataBlocks.measurementSettingsHeader.length > 0 &&
-					(ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.measurementSettings)) ==
+					Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.measurementSettings)) ==
 					allDataBlocks.measurementSettingsFooter.crc)
 				{
 					// fix a bug in a flawed V6 fw version, but reflect it."Corrects for an issue with F/W Version 8.0.0.4."
@@ -153,7 +153,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					allDataBlocks.overallDataFooter.endtag == -729999996 &&
 					allDataBlocks.overallDataHeader.ver == SpartanConstants.OverallDataVersionV1 &&
 					allDataBlocks.overallDataHeader.length > 0 &&
-					(ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.overallData)) ==
+					Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.overallData)) ==
 					allDataBlocks.overallDataFooter.crc)
 				{
 					// The overall levels are mapped onto the record through the same property
@@ -180,7 +180,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					// Unlike the other blocks, a CRC mismatch here still copies the bands into the
 					// record. Only the valid count and the OBA error flag reflect the failure.
 					if (0 ==
-						(ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.obaData)) -
+						Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.obaData)) -
 						allDataBlocks.obaDataFooter.crc)
 					{
 						cnt++;
@@ -212,7 +212,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					allDataBlocks.excdDataFooter.endtag == -729999985 &&
 					allDataBlocks.excdDataHeader.ver == SpartanConstants.ExcdDataVersion &&
 					allDataBlocks.excdDataHeader.length > 0 &&
-					(ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.excdData)) ==
+					Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.excdData)) ==
 						allDataBlocks.excdDataFooter.crc)
 				{
 					// The exceedance struct is stored as it is, with no conversion.
@@ -234,7 +234,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					allDataBlocks.preCalDataFooter.endtag == -729999987 &&
 					allDataBlocks.preCalDataHeader.ver == 1 &&
 					allDataBlocks.preCalDataHeader.length > 0 &&
-					(ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.preCalData)) ==
+					Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.preCalData)) ==
 						allDataBlocks.preCalDataFooter.crc)
 				{
 					// copy the Pre-cal data
@@ -259,7 +259,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
 					allDataBlocks.postCalDataFooter.endtag == -729999986 &&
 					allDataBlocks.postCalDataHeader.ver == 1 &&
 					allDataBlocks.postCalDataHeader.length > 0 &&
-					(ushort)Crc.Crc16((ushort)0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.postCalData)) ==
+					Crc.Crc16(0, buff, muxPtr, Marshal.SizeOf(allDataBlocks.postCalData)) ==
 						allDataBlocks.postCalDataFooter.crc)
 				{
 					// copy the Post-cal data and its deviation from the Pre-cal

@@ -46,7 +46,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallDataStruct.deviceInfoFooter.endtag == -729999988 &&
                     overallDataStruct.deviceInfoHeader.ver == SpartanConstants.DeviceInfoVersion1 &&
                     overallDataStruct.deviceInfoHeader.length > 0 &&
-                    Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.deviceInfo)) == overallDataStruct.deviceInfoFooter.crc)
+                    Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.deviceInfo)) == overallDataStruct.deviceInfoFooter.crc)
                 {
                     var deviceInfo = (DeviceInfoSpartan_t) overallDataStruct.deviceInfo;
                     spartanRecord.DeviceInfo = deviceInfo;
@@ -70,7 +70,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallDataStruct.systemSettingsFooter.endtag == -729999999 &&
                     overallDataStruct.systemSettingsHeader.ver == SpartanConstants.SystemSettingsVersion3 &&
                     overallDataStruct.systemSettingsHeader.length > 0 &&
-                    Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.systemSettings)) == overallDataStruct.systemSettingsFooter.crc)
+                    Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.systemSettings)) == overallDataStruct.systemSettingsFooter.crc)
                 {
                     var sysSettings = (SysSettingsSpartan_t) overallDataStruct.systemSettings;
                     spartanRecord.SysSettings = sysSettings;
@@ -85,7 +85,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallDataStruct.measurementSettingsFooter.endtag == -729999998 &&
                     overallDataStruct.measurementSettingsHeader.ver == SpartanConstants.MeasSettingsVersion2 &&
                     overallDataStruct.measurementSettingsHeader.length > 0 &&
-                    Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.measurementSettings)) == overallDataStruct.measurementSettingsFooter.crc)
+                    Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.measurementSettings)) == overallDataStruct.measurementSettingsFooter.crc)
                 {
                     // Dos1Enable is forced on before the settings are converted and stored, so a
                     // stored value of off never reaches the record.
@@ -114,7 +114,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallDataStruct.overallDataFooter.endtag == -729999996 &&
                     overallDataStruct.overallDataHeader.ver == SpartanConstants.OverallDataVersionV1 &&
                     overallDataStruct.overallDataHeader.length > 0 &&
-                    Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.overallData)) == overallDataStruct.overallDataFooter.crc)
+                    Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.overallData)) == overallDataStruct.overallDataFooter.crc)
                 {
                     var overallSettings = (OverallDataSpartan_t) overallDataStruct.overallData;
                     spartanRecord.AssignPropertiesFromStruct(overallSettings);
@@ -134,7 +134,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     && overallDataStruct.obaDataHeader.ver == 1
                     && overallDataStruct.obaDataHeader.length > 0)
                 {
-                    if (Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.obaData)) == overallDataStruct.obaDataFooter.crc)
+                    if (Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.obaData)) == overallDataStruct.obaDataFooter.crc)
                     {
                         numParsed++;
                         parseSuccessful = true;
@@ -156,7 +156,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallDataStruct.excdDataFooter.endtag == -729999985 &&
                     overallDataStruct.excdDataHeader.ver == SpartanConstants.ExcdDataVersion &&
                     overallDataStruct.excdDataHeader.length > 0 &&
-                    Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.excdData)) == overallDataStruct.excdDataFooter.crc)
+                    Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.excdData)) == overallDataStruct.excdDataFooter.crc)
                 {
                     spartanRecord.ExcdData = overallDataStruct.excdData;
                     numParsed++;
@@ -170,7 +170,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallDataStruct.preCalDataFooter.endtag == -729999987 &&
                     overallDataStruct.preCalDataHeader.ver == SpartanConstants.PrePostCalVersion &&
                     overallDataStruct.preCalDataHeader.length > 0 &&
-                    Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.preCalData)) == overallDataStruct.preCalDataFooter.crc)
+                    Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.preCalData)) == overallDataStruct.preCalDataFooter.crc)
                 {
                     spartanRecord.PreCal = overallDataStruct.preCalData;
                     numParsed++;
@@ -184,7 +184,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
                     overallDataStruct.postCalDataFooter.endtag == -729999986 &&
                     overallDataStruct.postCalDataHeader.ver == SpartanConstants.PrePostCalVersion &&
                     overallDataStruct.postCalDataHeader.length > 0 &&
-                    Crc.Crc16((ushort) 0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.postCalData)) == overallDataStruct.postCalDataFooter.crc)
+                    Crc.Crc16(0, offsetInBytes, total, Marshal.SizeOf(overallDataStruct.postCalData)) == overallDataStruct.postCalDataFooter.crc)
                 {
                     // If the stored deviation differs from the post-cal sensitivity minus the
                     // pre-cal sensitivity by more than the tolerance, it is replaced. For example,

@@ -157,7 +157,7 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                             // and the block header, and it runs after all five entries have their
                             // offset, tag and length, so any entry changed after this line would
                             // not match its checksum.
-                            manifest.blockFooter.crc = Crc.Crc16((ushort)0, dataBuff, FileMergeBase.SpartanFileHeaderSize + FileMergeBase.SpartanBlockHeaderSize,
+                            manifest.blockFooter.crc = Crc.Crc16(0, dataBuff, FileMergeBase.SpartanFileHeaderSize + FileMergeBase.SpartanBlockHeaderSize,
                                 Marshal.SizeOf<ManifestEntrySpartan_t>() * SpartanConstants.Mx21ManifestSections.Length);
                             // This second write carries the filled-in offsets, lengths and the
                             // footer CRC computed just above.
