@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using BrireTo.SDK.LorvaDex.Archive;
+using BrireTo.SDK.LorvaDex.Extension;
 using BrireTo.SDK.LorvaDex.Interface;
 
 namespace BrireTo.SDK.LorvaDex.Legacy
@@ -30,9 +31,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                 if (DataStream == null) return new byte[0];
                 var pos = DataStream.Position;
                 DataStream.Position = 0;
-                var b = new byte[DataStream.Length];
-                int read = 0, n;
-                while (read < b.Length && (n = DataStream.Read(b, read, b.Length - read)) > 0) read += n;
+                var b = DataStream.ReadBytes((int)DataStream.Length);
                 DataStream.Position = pos;
                 return b;
             }
