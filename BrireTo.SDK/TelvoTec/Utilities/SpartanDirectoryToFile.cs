@@ -2,6 +2,7 @@ using IOClass = System.IO;
 using static System.String;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
@@ -194,16 +195,13 @@ namespace BrireTo.SDK.TelvoTec.Utilities
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_TIME_HIST));
                     // Loops over the existing SREC{n}.wav files in number order, the same set
                     // that CreateManifest counted.
-                    var recordings = new List<string>();
-                    foreach (var file in IOClass.Directory.EnumerateFiles(directoryPath))
-                    {
-                        if (SoundRecordingNumber(Path.GetFileName(file)) > 0)
-                            recordings.Add(file);
-                    }
-                    recordings.Sort((a, b) => SoundRecordingNumber(Path.GetFileName(a)).CompareTo(SoundRecordingNumber(Path.GetFileName(b))));
+                    var recordings = IOClass.Directory.EnumerateFiles(directoryPath)
+                        .Select(file => (file, number: SoundRecordingNumber(Path.GetFileName(file))))
+                        .Where(r => r.number > 0)
+                        .OrderBy(r => r.number);
                     foreach (var recording in recordings)
                     {
-                        AppendSoundRecording(output, recording);
+                        AppendSoundRecording(output, recording.file);
                     }
 
                     AppendFileData(output, Path.Combine(directoryPath, FILE_NAME_MEAS_HIST));
