@@ -41,6 +41,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
                                                     // read in the next block
                 source.Read(overallBytes, 0, SpartanRecordParser.BlockHeaderSize);
                 var blockHeader = LDConvert.ByteArrayToStruct<BlockHeaderSpartan_t>(overallBytes);
+                var payloadStart = source.Position;
                 switch (GetBlockTagFromStartTag(blockHeader.starttag)) {
                     case BlockTagSpartan.DeviceInfo:
                         var versionOk = ParseDeviceInfo(source, dataRec, overallBytes, parseSuccesses, blockHeader);
@@ -171,6 +172,10 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
                         }
                         break;
                 }
+                // A block whose header check failed is stepped over, payload and footer.
+                if (source.Position == payloadStart) {
+                    _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
+                }
             }
 
             dataRec.AssignPropertiesFromStruct(_overallFile);
@@ -223,7 +228,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -331,7 +335,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -370,7 +373,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -405,7 +407,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -445,7 +446,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -480,7 +480,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -515,7 +514,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -550,7 +548,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -585,7 +582,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -620,7 +616,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -655,7 +650,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -690,7 +684,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -729,7 +722,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -764,7 +756,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -810,7 +801,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
@@ -845,7 +835,6 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers {
             }
             else {
                 dataRec.Issues.Add(errorMessage);
-                _ = source.Seek(blockHeader.length + SpartanRecordParser.BlockFooterSize, SeekOrigin.Current);
             }
             return (parseSuccesses, versionOk);
         }
