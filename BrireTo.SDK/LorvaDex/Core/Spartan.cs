@@ -514,7 +514,9 @@ namespace BrireTo.SDK.LorvaDex.Core
             {
                 uint obaCount = 0;
                 Timestamp = recTimestamp;
-                foreach (X21MetricMeta elem in metaList)
+                // Without a metric mapping the row keeps its flags and timestamp and reads no
+                // metrics.
+                foreach (X21MetricMeta elem in metaList ?? Enumerable.Empty<X21MetricMeta>())
                 {
                     if (elem.IsMetric && index + 4 <= data.Length)
                     {
@@ -704,8 +706,7 @@ namespace BrireTo.SDK.LorvaDex.Core
             }
             else
             {
-                // Only reached when metaMapping is null; that constructor iterates metaList, so it
-                // needs a non-null list unless the row is a stop.
+                // Only reached when metaMapping is null; that constructor then reads no metrics.
                 return new TimeHistoryEntry_t(recTimestamp, buf, isStopOrPause, metaMapping);
             }
         }

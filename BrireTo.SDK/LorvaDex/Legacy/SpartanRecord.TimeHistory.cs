@@ -106,7 +106,8 @@ namespace BrireTo.SDK.LorvaDex.Legacy
                         skip = 1;
                     }
 
-                    List<X21MetricMeta> linearMetrics = MetricMetaMapping.Where(m => m.IsMetric && m.IsLinear).OrderBy(m => m.Column).ToList();
+                    // A record without a metric mapping gives only each row's timestamp and flags.
+                    List<X21MetricMeta> linearMetrics = MetricMetaMapping?.Where(m => m.IsMetric && m.IsLinear).OrderBy(m => m.Column).ToList() ?? new List<X21MetricMeta>();
 
                     long lastTimestamp = 0;
 
@@ -461,8 +462,9 @@ namespace BrireTo.SDK.LorvaDex.Legacy
         /// <param name="value">Value to format</param>
         /// <param name="precision">Precision for the number</param>
         /// <param name="limit">Limit until using overflow rules</param>
+        /// <param name="culture">Culture to write the number in; the current culture when null</param>
         /// <returns>Nicely formatted string</returns>
-        public virtual string FormatValue(double value, int precision = 1, int limit = 999)
+        public virtual string FormatValue(double value, int precision = 1, int limit = 999, IFormatProvider culture = null)
         {
             string floatString = $"F{precision}";
             // A limit of zero or less turns off the overflow check. With the default of 999, a
@@ -473,7 +475,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
             }
             else if (!(value < -99.0))
             {
-                return value.ToString(floatString);
+                return value.ToString(floatString, culture);
             }
             else
             {
@@ -501,7 +503,7 @@ namespace BrireTo.SDK.LorvaDex.Legacy
 
         public virtual string FormatValueLocalized(double value, System.Globalization.CultureInfo culture, int precision = 1, int limit = 999)
         {
-            string returnVal = FormatValue(value, precision, limit);
+            string returnVal = FormatValue(value, precision, limit, culture);
             FormattableString formattableValue = $"{returnVal}";
 
             return formattableValue.ToString(culture);

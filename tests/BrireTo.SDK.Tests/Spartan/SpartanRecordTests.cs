@@ -54,6 +54,7 @@ namespace BrireTo.SDK.Tests.Spartan
             var overall = root["overallData"];
             Assert.Equal("80.0", (string)overall["LAeq"]);
             Assert.Equal("83.0", (string)overall["LCeq"]);
+            Assert.Equal("80,0", rec.FormatValueLocalized(rec.LAeq, locale: "de-DE"));
             Assert.Equal("110.0 dB", (string)overall["LApk"]);
             Assert.Equal($"{80 + Db(60):F1} dB", (string)overall["SEL"]);
             Assert.Equal(2, (int)overall["SPL1Count"]);
@@ -84,6 +85,14 @@ namespace BrireTo.SDK.Tests.Spartan
             Assert.Equal(new[] { 1700000002000, 0, 81.0, 101.0 }, rows[1]);
             // Without a stop the window runs to the last row.
             Assert.Equal(window["Data"].ToString(), rec.GetTimeHistoryRecords(1)["Data"].ToString());
+
+            // A row read without a metric mapping, in a record that has none, keeps its time and
+            // flags; the headers come from the record's flag word.
+            var bare = new SpartanRecord { TimeHistoryMetricFlags = TimeHistoryMetricFlags.LAeq };
+            bare.TimeHistory.Add(TimeHistoryEntry_t.Deserialize_v3(SpartanTestFolder.Start, new MemoryStream(new byte[] { 0, 0, 0x1A, 0x1F }), null, TimeHistoryMetricFlags.LAeq, 4));
+            JObject bareWindow = bare.GetTimeHistoryRecords();
+            Assert.Equal(new[] { "timestamp", "flags", "LAeq" }, bareWindow["Metrics"].Select(m => (string)m));
+            Assert.Equal(new[] { 1700000000000, 0.0 }, bareWindow["Data"].Single().Select(v => (double)v));
         }
 
         [Fact]
