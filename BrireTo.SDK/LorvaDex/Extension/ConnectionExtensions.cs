@@ -36,7 +36,7 @@ namespace BrireTo.SDK.LorvaDex.Extension
 
 				// The start stage returns the block size, the number of parallel streams and the
 				// key that later send and close requests must carry.
-				var query = string.Format("/v2/sdk?func=upload&stage=start&filename={0}&type={1}&fileSize={2}", remoteName, (int)type, length);
+				var query = string.Format("/v2/sdk?func=upload&stage=start&filename={0}&type={1}&fileSize={2}", HttpUtility.UrlEncode(remoteName), (int)type, length);
 
 				using (var resp = await conn.GetJsonAsync(query))
 				{
@@ -66,6 +66,7 @@ namespace BrireTo.SDK.LorvaDex.Extension
 
 							var tcs = new TaskCompletionSource<bool>();
 							int sentCount = 0;
+							bool blockFailed = false;
 
 							// An empty file has no blocks, so nothing would ever complete the wait
 							// below.
@@ -103,18 +104,26 @@ namespace BrireTo.SDK.LorvaDex.Extension
 										{
 											var sendQuery = string.Format("/v2/sdk?func=upload&stage=send&key={0}&blockNum={1}&__length__={2}", key, tempBlockIndex, buffTemp.Length);
 
-											using (var blockResp = await conn.GetJsonAsync(sendQuery, buffTemp))
+											try
 											{
-												if (blockResp?.Success == true)
+												using (var blockResp = await conn.GetJsonAsync(sendQuery, buffTemp))
 												{
-													if ((blockResp.Json as JObject) is JObject respJson && respJson.ContainsKey("blockNum"))
+													// A block the meter does not acknowledge fails the
+													// upload.
+													if (!(blockResp?.Success == true && (blockResp.Json as JObject) is JObject respJson && respJson.ContainsKey("blockNum")))
 													{
-														// The buffer goes back to the pool only when the
-														// meter acknowledges the block.
-														buffers.Enqueue(buffer);
+														blockFailed = true;
 													}
 												}
 											}
+											catch (Exception)
+											{
+												blockFailed = true;
+											}
+											// The buffer goes back to the pool whether or not the
+											// block went through, so the loop never waits on a lost
+											// slot.
+											buffers.Enqueue(buffer);
 
 											// Done once every block's send has finished, whichever
 											// finishes last, so close never overtakes a block.
@@ -136,12 +145,17 @@ namespace BrireTo.SDK.LorvaDex.Extension
 							using (var closeResp = await conn.GetJsonAsync(query))
 							{
 							}
+
+							if (blockFailed)
+							{
+								result["Result"] = "Failed";
+							}
 						}
 					}
 					else
 					{
-						// Only a failed start stage marks the result; an otherwise finished upload
-						// returns an empty object.
+						// A failed start stage, or a block that failed, marks the result; a finished
+						// upload returns an empty object.
 						result["Result"] = "Failed";
 					}
 				}

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Extension;
+using BrireTo.SDK.LorvaDex.Interface;
 using BrireTo.SDK.Stubs.Meter;
 using Xunit;
 
@@ -25,13 +26,37 @@ namespace BrireTo.SDK.Tests.Communication
             new Random(7).NextBytes(payload);
             var source = new MemoryStream(new byte[startOffset].Concat(payload).ToArray()) { Position = startOffset };
 
-            var result = await meter.Upload((VerbatimTransferFileType)3, "setup.bin", source).WaitAsync(TimeSpan.FromSeconds(20));
+            var result = await meter.Upload((VerbatimTransferFileType)3, "setup 1&2.bin", source).WaitAsync(TimeSpan.FromSeconds(20));
 
             Assert.Empty(result);
-            Assert.Equal(payload, File.ReadAllBytes(Path.Combine(_folder, "setup.bin")));
+            Assert.Equal(payload, File.ReadAllBytes(Path.Combine(_folder, "setup 1&2.bin")));
             var blocks = meter.ReceivedBlocks.OrderBy(b => b.BlockNum).ToList();
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, blocks.Select(b => b.BlockNum));
             Assert.Equal(new[] { 1024, 1024, 1024, 1024, 904 }, blocks.Select(b => b.Length));
+        }
+
+        [Fact]
+        public async Task RefusedBlockMarksFailureOnceTheOtherBlocksAreSent()
+        {
+            var meter = new MeterConnectionStub(_folder, blockSize: 1024, streams: 1);
+
+            var result = await new RefusesBlockOne(meter).Upload((VerbatimTransferFileType)3, "setup.bin", new MemoryStream(new byte[3000])).WaitAsync(TimeSpan.FromSeconds(20));
+
+            Assert.Equal("Failed", (string)result["Result"]);
+            Assert.Equal(new[] { 0, 2 }, meter.ReceivedBlocks.Select(b => b.BlockNum));
+        }
+
+        /// <summary>
+        /// A link on which the meter refuses block 1 of a staged upload.
+        /// </summary>
+        private sealed class RefusesBlockOne : ILDConnection
+        {
+            private readonly ILDConnection _meter;
+
+            public RefusesBlockOne(ILDConnection meter) => _meter = meter;
+
+            public Task<JsonResponse> GetJsonAsync(string query, byte[] body = null) =>
+                query.Contains("&blockNum=1&") ? Task.FromResult(new JsonResponse()) : _meter.GetJsonAsync(query, body);
         }
 
         [Fact]
