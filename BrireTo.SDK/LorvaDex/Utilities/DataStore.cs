@@ -171,13 +171,22 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 				access = FileAccess.ReadWrite;
 			}
 			_storeMutex.WaitOne();
-			if (!Directory.Exists(Path.GetDirectoryName(_fullPath)))
+			try
 			{
-				Directory.CreateDirectory(Path.GetDirectoryName(_fullPath));
+				if (!Directory.Exists(Path.GetDirectoryName(_fullPath)))
+				{
+					Directory.CreateDirectory(Path.GetDirectoryName(_fullPath));
+				}
+				NotifyingFileStream notifyingFileStream = new NotifyingFileStream(_fullPath, mode, access);
+				notifyingFileStream.NotifyClose += Res_NotifyClose;
+				return notifyingFileStream;
 			}
-			NotifyingFileStream notifyingFileStream = new NotifyingFileStream(_fullPath, mode, access);
-			notifyingFileStream.NotifyClose += Res_NotifyClose;
-			return notifyingFileStream;
+			catch
+			{
+				// No stream was opened, so no close will release the mutex.
+				_storeMutex.ReleaseMutex();
+				throw;
+			}
 		}
 
 		private void Res_NotifyClose(object sender, FileEventArgs e)

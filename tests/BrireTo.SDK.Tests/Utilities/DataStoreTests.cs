@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Utilities;
 using Xunit;
 
@@ -31,6 +33,9 @@ namespace BrireTo.SDK.Tests.Utilities
 
                 store.Delete();
                 Assert.False(store.Exists());
+                // A stream that does not open leaves the store free for the next caller.
+                Assert.Throws<FileNotFoundException>(() => store.GetStream(FileMode.Open));
+                Assert.True(Task.Run(() => store.Exists()).Wait(TimeSpan.FromSeconds(5)));
             }
         }
 
