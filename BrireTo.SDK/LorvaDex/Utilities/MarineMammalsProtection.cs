@@ -272,6 +272,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			double peak = 0.0;
 			int postPeakCount = 0;
 			IAudioStream source = GetSourceFromAudioFile(soundRec, ref compressed);
+			// A recording whose audio cannot be had gives no events.
+			if (source == null)
+			{
+				return;
+			}
 			double sample = 0.0;
 			int sampleSize = source.SampleSize;
 			int remaining = (int)source.Length;
@@ -316,6 +321,11 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 								{
 									peak = sample;
 									peakIndex = dataBuffer.LastPushIndex();
+									// The window start is peakIndex minus the pre-peak length,
+									// wrapped back into the ring when it falls before slot zero.
+									// It follows each new peak, so an event that never falls
+									// under the re-arm level still has its window.
+									beginIndex = ((peakIndex - _prePeakSamples >= 0) ? (peakIndex - _prePeakSamples) : (dataBuffer.Length + (peakIndex - _prePeakSamples) - 1));
 									postPeakCount = 0;
 								}
 								else
@@ -325,9 +335,6 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 								if (sample < _rawTriggerMinus40dB)
 								{
 									belowThreshold = true;
-									// The window start is peakIndex minus the pre-peak length,
-									// wrapped back into the ring when it falls before slot zero.
-									beginIndex = ((peakIndex - _prePeakSamples >= 0) ? (peakIndex - _prePeakSamples) : (dataBuffer.Length + (peakIndex - _prePeakSamples) - 1));
 								}
 							}
 							else if (belowThreshold)
@@ -360,13 +367,13 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 							_log.Error(ex, LogLevel.Error);
 						}
 					}
-					// Loop ends only when all bytes are consumed. An exception inside the try
-					// skips this line, so the same remaining count is retried.
+					// Loop ends when all bytes are consumed, or below when a read fails.
 					done = remaining <= 0;
 				}
 				catch (Exception ex2)
 				{
 					_log.Error(ex2, LogLevel.Error);
+					done = true;
 				}
 			}
 		}
@@ -444,6 +451,12 @@ namespace BrireTo.SDK.LorvaDex.Utilities
 			{
 				bytes = new byte[source.Length];
 				source.Read(bytes, 0, (int)source.Length);
+			}
+			else
+			{
+				// Without its audio the record gives no samples and no peak.
+				peak = 0.0;
+				return new double[0];
 			}
 			double[] samples = new double[bytes.Length / source.SampleSize];
 			int peakIndex = 0;

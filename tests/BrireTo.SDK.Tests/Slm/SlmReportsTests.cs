@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using BrireTo.SDK.LorvaDex.Core;
 using BrireTo.SDK.LorvaDex.Core.ReportGen;
 using BrireTo.SDK.LorvaDex.Interface;
@@ -80,10 +81,12 @@ namespace BrireTo.SDK.Tests.Slm
             Assert.Equal(20 - 10 * Math.Log10(0.008), mtf, 6);
         }
 
-        [Fact]
-        public void ExtractsTheEventsAboveTheTriggerLevelFromTheAudioRecords()
+        /// <summary>
+        /// A record with one 8 kHz recording of the given counts. Low range off, no gain,
+        /// calibration scale 1: the audio calibration factor is about 1e6.
+        /// </summary>
+        private SlmRecord WithAudio(short[] counts)
         {
-            // Low range off, no gain, calibration scale 1: the audio calibration factor is about 1e6.
             SlmRecord rec = Translate(
                 SlmArchive.Block(BlockTag.System, LDConvert.StructToByteArray(new SystemSettings_t { VoltageCalibration = 1.63e9f })),
                 SlmArchive.Settings(s => { s.SRRange.data = 1; return s; }),
@@ -92,6 +95,16 @@ namespace BrireTo.SDK.Tests.Slm
                 {
                     entries = Enumerable.Range(0, SlmConstants.CalHists).Select(i => new CalData2_t { calibrationDate = i == 0 ? 500u : 0, calibrationScale = 1, spectralData = new float[36] }).ToArray()
                 })));
+            var wav = new MemoryStream();
+            WaveAudio.CreateHeader(8000, 1, 16, counts.Length * 2).CopyTo(wav);
+            wav.Write(counts.SelectMany(BitConverter.GetBytes).ToArray());
+            new SlmTranslator().InsertAudioIntoSlmRecord(rec, wav.ToArray());
+            return rec;
+        }
+
+        [Fact]
+        public void ExtractsTheEventsAboveTheTriggerLevelFromTheAudioRecords()
+        {
             // 3 s at 8 kHz: 10 samples of 4000 counts (~192 dB) at 0.5 s, 10 of 1500 (~183 dB, under
             // the 185 dB trigger) at 1.5 s.
             short[] counts = new short[24000];
@@ -100,10 +113,7 @@ namespace BrireTo.SDK.Tests.Slm
                 counts[4000 + i] = 4000;
                 counts[12000 + i] = 1500;
             }
-            var wav = new MemoryStream();
-            WaveAudio.CreateHeader(8000, 1, 16, counts.Length * 2).CopyTo(wav);
-            wav.Write(counts.SelectMany(BitConverter.GetBytes).ToArray());
-            new SlmTranslator().InsertAudioIntoSlmRecord(rec, wav.ToArray());
+            SlmRecord rec = WithAudio(counts);
 
             using (var tmp = new TempFolder())
             {
@@ -132,6 +142,53 @@ namespace BrireTo.SDK.Tests.Slm
                 rec.UserProperties = new UserPreferences_t { OptionsMask = new set_UnsignedInt { data = (uint)PurchasedOption.Events } };
                 rec.MeasSnapShotEnable = true;
                 Assert.Equal(ProcessingType.ExtractEvents, protection.GetMethod(rec, true));
+            }
+        }
+
+        [Fact]
+        public void AnEventThatStaysAboveTheReArmLevelIsMeasuredAroundItsPeak()
+        {
+            // 10 samples of 4000 counts at 1.5 s, then 100 counts (~160 dB, over the 145 dB re-arm
+            // level) to the end.
+            short[] counts = new short[24000];
+            for (int i = 12000; i < counts.Length; i++)
+            {
+                counts[i] = (short)(i < 12010 ? 4000 : 100);
+            }
+            SlmRecord rec = WithAudio(counts);
+
+            using (var tmp = new TempFolder())
+            {
+                var options = tmp.NewOptions();
+                var protection = new MarineMammalsProtection(options, new WaveSamples(), new LogProvider(tmp.Paths, options));
+                double c = protection.GetMeterAudioCalConstant(rec);
+
+                protection.ProcessMarineMammalsSoundRecords(rec, ProcessingType.ExtractEvents);
+
+                // 800 samples before the peak, the peak and 3200 after it: 10 of 4000 and 3191 of 100.
+                MarineMammalsData ev = Assert.Single(rec.MarineMammalsResults);
+                Assert.Equal(10 * Math.Log10((10 * Math.Pow(4000 * c, 2) + 3191 * Math.Pow(100 * c, 2)) / 8000), ev.Sel, 3);
+            }
+        }
+
+        [Fact]
+        public void ARecordingWhoseAudioCannotBeReadGivesNoEvents()
+        {
+            SlmRecord rec = WithAudio(new short[8000]);
+
+            using (var tmp = new TempFolder())
+            {
+                var options = tmp.NewOptions();
+                var log = new LogProvider(tmp.Paths, options);
+                var withoutFactory = new MarineMammalsProtection(options, null, log);
+
+                withoutFactory.ProcessMarineMammalsSoundRecords(rec, ProcessingType.ExtractEvents);
+                Assert.Empty(withoutFactory.LoadSingleEventSoundRecIntoArray(rec.SessionLog.AudioData[0], 1, out double peak));
+                Assert.Equal(0, peak);
+
+                var failingReads = new MarineMammalsProtection(options, new WaveSamples { FailReads = true }, log);
+                Assert.True(Task.Run(() => failingReads.ProcessMarineMammalsSoundRecords(rec, ProcessingType.ExtractEvents)).Wait(TimeSpan.FromSeconds(10)));
+                Assert.Empty(rec.MarineMammalsResults);
             }
         }
 
@@ -188,6 +245,11 @@ namespace BrireTo.SDK.Tests.Slm
         {
             private Stream _data;
 
+            /// <summary>
+            /// Every read fails, as on a recording that cannot be read.
+            /// </summary>
+            public bool FailReads { get; set; }
+
             public int SampleSize => 2;
 
             public long Length => _data.Length - 44;
@@ -195,10 +257,10 @@ namespace BrireTo.SDK.Tests.Slm
             public IAudioStream GetStream(Stream data)
             {
                 data.Position = 44;
-                return new WaveSamples { _data = data };
+                return new WaveSamples { _data = data, FailReads = FailReads };
             }
 
-            public int Read(byte[] buffer, int offset, int count) => _data.Read(buffer, offset, count);
+            public int Read(byte[] buffer, int offset, int count) => FailReads ? throw new IOException("read failed") : _data.Read(buffer, offset, count);
         }
     }
 }
