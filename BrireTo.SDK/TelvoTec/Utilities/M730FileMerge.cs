@@ -806,9 +806,10 @@ namespace BrireTo.SDK.TelvoTec.Utilities
             {
                 await WriteTimeHistoryFileHeaderBlock(outStream).ConfigureAwait(false);
                 // Only each input's file header is removed. Its inner time-history blocks are
-                // copied unchanged after a single new file header.
-                int size1 = Translate1.FileManifest.timeHistManifestEntry.length - SpartanFileHeaderSize;
-                int size2 = Translate2.FileManifest.timeHistManifestEntry.length - SpartanFileHeaderSize;
+                // copied unchanged after a single new file header. An input without time history
+                // adds nothing.
+                int size1 = Translate1.FileManifest.timeHistManifestEntry.length > 0 ? Translate1.FileManifest.timeHistManifestEntry.length - SpartanFileHeaderSize : 0;
+                int size2 = Translate2.FileManifest.timeHistManifestEntry.length > 0 ? Translate2.FileManifest.timeHistManifestEntry.length - SpartanFileHeaderSize : 0;
                 EnsureSectionInFile(InRecord1.FilePath, (long)Translate1.FileManifest.timeHistManifestEntry.startOffset + SpartanFileHeaderSize, size1);
                 EnsureSectionInFile(InRecord2.FilePath, (long)Translate2.FileManifest.timeHistManifestEntry.startOffset + SpartanFileHeaderSize, size2);
                 byte[] data1 = new byte[size1];

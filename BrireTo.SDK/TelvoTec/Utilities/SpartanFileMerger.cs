@@ -268,9 +268,9 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 
 				// This is the same layout as the notes: headers and footer are removed from each
 				// input's section, and the bodies are joined under a new header with a chained
-				// CRC.
-				int sessionLogSize1 = trans1.FileManifest.sessionLogManifestEntry.length - Marshal.SizeOf(fileHeader) - Marshal.SizeOf(blockHeader) - Marshal.SizeOf(blockEnd);
-				int sessionLogSize2 = trans2.FileManifest.sessionLogManifestEntry.length - Marshal.SizeOf(fileHeader) - Marshal.SizeOf(blockHeader) - Marshal.SizeOf(blockEnd);
+				// CRC. An input without a session log adds nothing.
+				int sessionLogSize1 = Math.Max(0, trans1.FileManifest.sessionLogManifestEntry.length - Marshal.SizeOf(fileHeader) - Marshal.SizeOf(blockHeader) - Marshal.SizeOf(blockEnd));
+				int sessionLogSize2 = Math.Max(0, trans2.FileManifest.sessionLogManifestEntry.length - Marshal.SizeOf(fileHeader) - Marshal.SizeOf(blockHeader) - Marshal.SizeOf(blockEnd));
 				byte[] slog1 = new byte[sessionLogSize1];
 				byte[] slog2 = new byte[sessionLogSize2];
 				blockHeader.length = sessionLogSize1 + sessionLogSize2;
@@ -326,9 +326,9 @@ namespace BrireTo.SDK.TelvoTec.Utilities
 				fileHeader1.size = 0;
 
 				// Time history has only a file header to strip. The block data that follows it is
-				// copied as is, in start-time order.
-				int thSize1 = trans1.FileManifest.timeHistManifestEntry.length - Marshal.SizeOf(fileHeader1);
-				int thSize2 = trans2.FileManifest.timeHistManifestEntry.length - Marshal.SizeOf(fileHeader1);
+				// copied as is, in start-time order. An input without time history adds nothing.
+				int thSize1 = Math.Max(0, trans1.FileManifest.timeHistManifestEntry.length - Marshal.SizeOf(fileHeader1));
+				int thSize2 = Math.Max(0, trans2.FileManifest.timeHistManifestEntry.length - Marshal.SizeOf(fileHeader1));
 				byte[] th1 = new byte[thSize1];
 				byte[] th2 = new byte[thSize2];
 				//Read time history in from first file

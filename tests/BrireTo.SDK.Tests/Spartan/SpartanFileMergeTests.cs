@@ -98,21 +98,32 @@ namespace BrireTo.SDK.Tests.Spartan
             Assert.Equal(new[] { "first note", "second note" }, rec.Notes);
         }
 
-        [Fact]
-        public async Task M730MergeOfARecordingWithoutASessionLogKeepsTheOthers()
+        [Theory]
+        [InlineData("M730", "SLOG")]
+        [InlineData("M730", "TIMEHIST")]
+        [InlineData("Spartan", "SLOG")]
+        [InlineData("Spartan", "TIMEHIST")]
+        public async Task MergeOfARecordingWithoutASectionKeepsTheOthers(string merger, string section)
         {
-            string early = Recording("M730", "early.ld7", Start);
+            string early = Recording(merger, "early.ld7", Start);
             string dir = Path.Combine(_dir, "src", "early.ld7");
-            File.Delete(Path.Combine(dir, "SLOG"));
+            File.Delete(Path.Combine(dir, section));
             SpartanDirectoryToFile.TranslateDirectory(dir, early);
-            string late = Recording("M730", "late.ld7", Later);
+            string late = Recording(merger, "late.ld7", Later);
             string merged = Path.Combine(_dir, "merged.ld7");
 
-            JObject result = await Merge("M730", early, late, merged);
+            JObject result = await Merge(merger, early, late, merged);
 
             Assert.True((bool)result["Result"], (string)result["Message"]);
             var rec = (SpartanRecord)new SpartanTranslator().TranslateFileComplete(merged).Item2.RecordList.Single().Record;
-            Assert.Equal(new[] { Later, Later + SpartanTestFolder.RunTime }, rec.SessionLog.Select(e => e.Timestamp));
+            if (section == "SLOG")
+            {
+                Assert.Equal(new[] { Later, Later + SpartanTestFolder.RunTime }, rec.SessionLog.Select(e => e.Timestamp));
+            }
+            else
+            {
+                Assert.Equal(SpartanTestFolder.ThLAeq, rec.TimeHistory.Select(t => t.Laeq));
+            }
         }
 
         [Theory]
