@@ -12,7 +12,7 @@ namespace BrireTo.SDK.TelvoTec
 	[FileSection(Section = SpartanFileBlock.SESSION_LOG)]
 	public class SpartanSessionLogParserV1 : SpartanFileParsers.SpartanRecordParser
 	{
-		public override (ParseResult Result, ParseError ParseError) Parse (Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse (Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			var outResult = ParseResult.Success;
 			ParseError parseError = ParseError.NoError;

@@ -16,7 +16,7 @@ namespace BrireTo.SDK.TelvoTec
 		private readonly string []      _splitTokens     = {"SREC", "."};
 		private readonly Regex          _srecNumPattern  = new Regex (@"SREC(\d+)\D*", RegexOptions.Compiled);
 
-		public override (ParseResult Result, ParseError ParseError) Parse (Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+		public override (ParseResult, ParseError) Parse (Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
 		{
 			var outResult = ParseResult.NoResult;
 			ParseError parseError = ParseError.NoError;

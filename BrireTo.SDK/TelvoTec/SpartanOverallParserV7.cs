@@ -84,7 +84,7 @@ namespace BrireTo.SDK.TelvoTec
                 }
                 // Each section records its outcome, and success is reset afterwards so that a pass
                 // cannot carry over into the next section's flag.
-                parseError = SetParseErrors(parseError, (ParseError.PreCal), success);
+                parseError = SetParseErrors(parseError, (ParseError.DeviceInfo), success);
                 success = false;
 
                 // This advances past the previous data and footer and the next header. The fields

@@ -18,7 +18,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// Reads v2 sections, which carry only the general measurement component, one block after
         /// another with no count limit.
         /// </summary>
-        public override (ParseResult Result, ParseError Error) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult parseResult = ParseResult.NoResult;
             ParseError parseError = ParseError.None;

@@ -16,7 +16,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         private const int SpartanTagBase = 730000000;
 
         /// <inheritdoc/>
-        public override (ParseResult parseResult, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             // Notes start as Success, so an empty section or a non-SpartanRecord reports success,
             // unlike the time-history parser.

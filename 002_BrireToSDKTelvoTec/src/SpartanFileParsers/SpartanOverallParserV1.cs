@@ -21,7 +21,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// checksum pass into the record. All four blocks must pass for Success; any failure gives
         /// CriticalError, with a flag per failed block.
         /// </summary>
-        public override (ParseResult Status, ParseError Errors) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult status = ParseResult.NoResult;
             ParseError errors = ParseError.NoFail;

@@ -20,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// only when its start tag, end tag, version and a nonzero length match and its CRC16
         /// matches the footer. Success needs all five blocks.
         /// </summary>
-        public override (ParseResult Status, ParseError Errors) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult status = ParseResult.NoResult;
             ParseError errors = ParseError.NoFail;

@@ -20,7 +20,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         /// version, length and CRC checks are folded into one condition, so a block is taken only
         /// when all of them pass.
         /// </summary>
-        public override (ParseResult Status, ParseError Errors) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult status = ParseResult.NoResult;
             ParseError errors = ParseError.NoFail;

@@ -39,7 +39,7 @@ namespace BrireTo.SDK.TelvoTec.SpartanFileParsers
         // 20 byte overhead
         // 237 records
         /// <inheritdoc/>
-        public override unsafe (ParseResult parseResult, ParseError parseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
+        public override unsafe (ParseResult, ParseError) Parse(Stream source, SpartanFileBlockVersion blockVersion, ManifestEntrySpartan_t manifestEntry, ISpartanRecord record)
         {
             ParseResult parseResult = ParseResult.NoResult;
             ParseError parseError = ParseError.NONE;
