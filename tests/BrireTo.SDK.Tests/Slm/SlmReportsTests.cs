@@ -134,6 +134,19 @@ namespace BrireTo.SDK.Tests.Slm
                 Assert.Equal(sel, 10 * Math.Log10(rec.MarineMammalsSummary.MammalSelSummation), 3);
                 Assert.Equal(0, rec.MarineMammalsSummary.FishSelSummation);
 
+                // An event that never falls under the re-arm level (145 dB) is measured around its
+                // peak too: 10 samples of 4000 counts at 1.5 s, then 100 counts (~160 dB) to the
+                // end. Its window is 800 samples before the peak, the peak and 3200 after it: 10
+                // of 4000 and 3191 of 100.
+                short[] steady = new short[24000];
+                for (int i = 12000; i < steady.Length; i++)
+                {
+                    steady[i] = (short)(i < 12010 ? 4000 : 100);
+                }
+                SlmRecord loud = WithAudio(steady);
+                protection.ProcessMarineMammalsSoundRecords(loud, ProcessingType.ExtractEvents);
+                Assert.Equal(10 * Math.Log10((10 * Math.Pow(4000 * c, 2) + 3191 * Math.Pow(100 * c, 2)) / 8000), Assert.Single(loud.MarineMammalsResults).Sel, 3);
+
                 Assert.Equal(ProcessingType.NotEnabled, protection.GetMethod(rec, true));
                 options.Set("Options", "UnderwaterMammalProtection", true);
                 Assert.Equal(ProcessingType.NotEnabled, protection.GetMethod(rec, true));
@@ -142,32 +155,6 @@ namespace BrireTo.SDK.Tests.Slm
                 rec.UserProperties = new UserPreferences_t { OptionsMask = new set_UnsignedInt { data = (uint)PurchasedOption.Events } };
                 rec.MeasSnapShotEnable = true;
                 Assert.Equal(ProcessingType.ExtractEvents, protection.GetMethod(rec, true));
-            }
-        }
-
-        [Fact]
-        public void AnEventThatStaysAboveTheReArmLevelIsMeasuredAroundItsPeak()
-        {
-            // 10 samples of 4000 counts at 1.5 s, then 100 counts (~160 dB, over the 145 dB re-arm
-            // level) to the end.
-            short[] counts = new short[24000];
-            for (int i = 12000; i < counts.Length; i++)
-            {
-                counts[i] = (short)(i < 12010 ? 4000 : 100);
-            }
-            SlmRecord rec = WithAudio(counts);
-
-            using (var tmp = new TempFolder())
-            {
-                var options = tmp.NewOptions();
-                var protection = new MarineMammalsProtection(options, new WaveSamples(), new LogProvider(tmp.Paths, options));
-                double c = protection.GetMeterAudioCalConstant(rec);
-
-                protection.ProcessMarineMammalsSoundRecords(rec, ProcessingType.ExtractEvents);
-
-                // 800 samples before the peak, the peak and 3200 after it: 10 of 4000 and 3191 of 100.
-                MarineMammalsData ev = Assert.Single(rec.MarineMammalsResults);
-                Assert.Equal(10 * Math.Log10((10 * Math.Pow(4000 * c, 2) + 3191 * Math.Pow(100 * c, 2)) / 8000), ev.Sel, 3);
             }
         }
 
